@@ -342,7 +342,7 @@ namespace ChaosNight
             // Only negative manual balance changes made inside a game start or double/split scope
             // are examined. Payouts, typed input, percentage previews and charges outside a game
             // scope all pass through unchanged.
-            if (disposed || !NetworkServer.active || kind != ChangeType.Manual || amount >= BigNumber.Zero
+            if (disposed || !NetworkServer.active || kind != ChangeType.GAMBLE || amount >= BigNumber.Zero
                 || Scope == null || Scope.Input || Scope.Percentage || Scope.Game == null) return true;
             try
             {

@@ -75,7 +75,7 @@ namespace ChaosNight {
                         // example when a player disconnects mid-loop.
                         if (!FeaturesEnabled() || !CurrentOwned(target.Connection, target.Profile, target.Organs)) { changed++; continue; }
                         BodyRepairProof proof = Proof(plan.Manager, target.Connection, target.Profile, target.Organs);
-                        if (BodyRepairPolicy.Classify(proof) != BodyRepairDisposition.NativeRepairAvailable) { changed++; continue; }
+                        if (BodyRepairPolicy.Classify(proof) != BodyRepairDisposition.Eligible) { changed++; continue; }
                         // All four parts are set to true by Steam id. Success is only counted once
                         // both the Steam-keyed record and the connection-keyed record read back
                         // whole and still point at this character.
@@ -121,7 +121,7 @@ namespace ChaosNight {
             // mismatched state, waits.
             bool gameplayReady = manager != null && manager.isServer && organs != null && organs.isServer &&
                 ((scene.name == "HomeScene" && manager.state == GameState.Home) ||
-                 (scene.name == "CasinoScene" && manager.state == GameState.Level));
+                 (scene.name == "CasinoScene" && manager.state == GameState.Casino));
             note = "Wait until native scene loading or the reset finishes.";
             // _isTransitioning and the per-connection scene-ready set must both show that loading
             // has finished for every party member.
@@ -138,7 +138,7 @@ namespace ChaosNight {
                 PlayerProfile profile = connection.identity.GetComponent<PlayerProfile>();
                 PlayerOrgans character = connection.identity.GetComponent<PlayerOrgans>();
                 BodyRepairDisposition state = BodyRepairPolicy.Classify(Proof(organs, connection, profile, character));
-                if (state == BodyRepairDisposition.NativeRepairAvailable) plan.Targets.Add(new Target { Connection = connection, Profile = profile, Organs = character });
+                if (state == BodyRepairDisposition.Eligible) plan.Targets.Add(new Target { Connection = connection, Profile = profile, Organs = character });
                 else if (state == BodyRepairDisposition.AlreadyWhole) plan.Whole++;
                 else if (state == BodyRepairDisposition.TemporarilyBusy) plan.Busy++;
                 else plan.Incomplete++;
@@ -322,7 +322,7 @@ namespace ChaosNight {
         public static string SelfTest() {
             if (!NativeApiAvailable()) throw new InvalidOperationException("Native body repair API shape changed.");
             var proof = new BodyRepairProof { CurrentConnection = true, Authenticated = true, Ready = true, OwnedSpawnedCharacter = true, CurrentOrgans = true, ActiveCharacter = true, NativeReferencesReady = true, NativeDataBound = true, LeftEye = true, RightEye = true, Mouth = true, Body = false };
-            if (BodyRepairPolicy.Classify(proof) != BodyRepairDisposition.NativeRepairAvailable || BodyRepairPolicy.CanStart(true, false, true, true, true, true, false, false)) throw new InvalidOperationException("Body repair policy failed.");
+            if (BodyRepairPolicy.Classify(proof) != BodyRepairDisposition.Eligible || BodyRepairPolicy.CanStart(true, false, true, true, true, true, false, false)) throw new InvalidOperationException("Body repair policy failed.");
             return "PASS: native scoped body repair API and host/missing-body policy (offline)";
         }
         /// <summary>

@@ -186,7 +186,7 @@ namespace ChaosNight
                 // is recorded, so a fade that starts in another scene or during a state change is
                 // never tracked.
                 if (!ExactFields() || !allowed() || owner == null || scene.name != "CasinoScene" ||
-                    !ReferenceEquals(InstanceField.GetValue(null), owner) || owner.state != GameState.PlayState ||
+                    !ReferenceEquals(InstanceField.GetValue(null), owner) || owner.state != GameState.Casino ||
                     (bool)TransitionField.GetValue(owner)) return;
                 bool isServer = owner.isServer;
                 if (!HasExpiryProof(owner, isServer)) return;
@@ -237,7 +237,7 @@ namespace ChaosNight
                 if (!ExactFields() || !allowed() || manager == null || player == null || target == null ||
                     scene.name != "CasinoScene" || scene.handle != (SceneHandle)sceneHandle ||
                     !ReferenceEquals(InstanceField.GetValue(null), manager) || manager.daysPassed != expiredDay ||
-                    manager.state != GameState.PlayState || manager.isServer != serverReceipt ||
+                    manager.state != GameState.Casino || manager.isServer != serverReceipt ||
                     manager.gameObject.scene.handle != (SceneHandle)managerSceneHandle || (bool)TransitionField.GetValue(manager) ||
                     !HasExpiryProof(manager, serverReceipt) || !receipt.Matches(player, player.PlayCount) ||
                     !ReferenceEquals(FeedbackField.GetValue(manager), player))

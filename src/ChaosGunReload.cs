@@ -574,7 +574,7 @@ public sealed class ChaosGunReload : System.IDisposable
         var baseWidth = 218f;
         // The scale is capped so the panel fits the screen. For example, a width of 1000 allows at
         // most (1000 − 24) / 218 ≈ 4.48.
-        var scale = Mathf.Min(GunMagazine.HudScale(Screen.height), Mathf.Max(1, Screen.width - 24f) / baseWidth);
+        var scale = Mathf.Min((float)GunMagazine.HudScale(Screen.height), Mathf.Max(1, Screen.width - 24f) / baseWidth);
         scale = Mathf.Min(scale, Mathf.Max(1, Screen.height - 24f) / 104f);
         var width = baseWidth * scale;
         var height = 104f * scale;

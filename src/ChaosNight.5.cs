@@ -48,7 +48,7 @@ namespace ChaosNight
         static bool Prefix(BigNumber amount, ChangeType changeType, ref bool __result)
         {
             if (Plugin.Instance == null || !Plugin.Instance.BlockNewWagers ||
-                changeType != ChangeType.TRANSACTION || !(amount < BigNumber.Zero)) return true;
+                changeType != ChangeType.GAMBLE || !(amount < BigNumber.Zero)) return true;
             __result = false;
             return false;
         }

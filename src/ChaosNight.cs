@@ -85,7 +85,7 @@ namespace ChaosNight {
             bool bound = game != null && ReferenceEquals(game.Keypad, keypad);
             // Refreshes happen only in CasinoScene during QuotaDay, with the manager, keypad and
             // game all server-side and active.
-            if (!BetDisplayPolicy.CanRefresh(true, true, scene.IsValid() && scene.isLoaded && scene.name == "CasinoScene", manager != null, manager != null && manager.isServer && manager.state == GameState.QuotaDay, keypad.isServer && keypad.gameObject.activeInHierarchy && keypad.isActiveAndEnabled, game != null && game.isServer && game.gameObject.activeInHierarchy, bound)) return;
+            if (!BetDisplayPolicy.CanRefresh(true, true, scene.IsValid() && scene.isLoaded && scene.name == "CasinoScene", manager != null, manager != null && manager.isServer && manager.state == GameState.Casino, keypad.isServer && keypad.gameObject.activeInHierarchy && keypad.isActiveAndEnabled, game != null && game.isServer && game.gameObject.activeInHierarchy, bound)) return;
             Quote quote; if (!keypads.TryGetValue(keypad, out quote)) return;
             BigNumber min = game.MinBet, max = game.MaxBet;
             // The labels are re-sent only when forced, when the game changed, or when the mantissa
@@ -217,7 +217,7 @@ namespace ChaosNight {
                 if (!controller.gameObject.activeInHierarchy || !controller.isActiveAndEnabled || body == null || carry == null || controller.head == null || !BedWakePolicy.SameOwner(body, controller.GetComponent<Rigidbody>()) || !BedWakePolicy.SameOwner(carry, controller.GetComponent<PlayerCarry>())) return false;
                 // Marking the player as waking and moving input to the local layer happens before
                 // the state change, so movement input is live once the player is freed.
-                Waking.SetValue(controller, true); InputEvents.ActiveLayer = InputLayer.Local; controller.IsLocked = false;
+                Waking.SetValue(controller, true); InputEvents.ActiveLayer = InputLayer.Unbound; controller.IsLocked = false;
                 PlayerController.PlayerState oldState = controller.State; controller.State = PlayerController.PlayerState.DisableMovement;
                 // Assigning the state it already holds may not run the state transition. Calling
                 // SetPlayerState directly makes the DisableMovement handling happen in both cases.

@@ -444,7 +444,7 @@ namespace ChaosNight
                 HostActive = NetworkServer.active,
                 CompatibleRoom = active && featureAllowed(),
                 CasinoDay = manager != null && manager.state ==
-                    GameState.Day && manager.HasDayStarted,
+                    GameState.Casino && manager.HasDayStarted,
                 CurrentConnection = currentConnection,
                 Authenticated = sender != null && sender.isAuthenticated,
                 Ready = sender != null && sender.isReady,

@@ -239,7 +239,7 @@ namespace ChaosNight
         {
             // Only the exact NPC type counts, not subclasses. The victim, dead guests and guests
             // on other floors are left out.
-            return npc != null && npc.GetType() == typeof(NPC) && npc.netId != 0 && npc.netId != (current == null ? 0 : current.Victim) && npc.gameObject.activeInHierarchy && npc.isActiveAndEnabled && npc.State != NPC.NPCState.DEATH && !dead(npc) && npc.GetComponentInParent<CasinoFloor>() == floor;
+            return npc != null && npc.GetType() == typeof(NPC) && npc.netId != 0 && npc.netId != (current == null ? 0 : current.Victim) && npc.gameObject.activeInHierarchy && npc.isActiveAndEnabled && npc.State != NPC.NPCState.Dead && !dead(npc) && npc.GetComponentInParent<CasinoFloor>() == floor;
         }
 
         private bool Destination(NPC npc, NavMeshAgent agent, out Vector3 destination)

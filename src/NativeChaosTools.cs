@@ -364,10 +364,10 @@ internal static class NativeSessionReset
             throw new InvalidOperationException("The native game is already transitioning.");
         Scene scene = SceneManager.GetActiveScene();
         Log("Native Home reload requested: from=" + scene.name + ", handle=" + scene.handle
-            + ", sameLobby=" + (manager.state == GameState.Lobby) + ".");
+            + ", sameLobby=" + (manager.state == GameState.Home) + ".");
         // When the game is already in Lobby, the current Home scene is reloaded by hand. Any other
         // state goes through the native ServerSetScene.
-        if (manager.state == GameState.Lobby)
+        if (manager.state == GameState.Home)
         {
             if (NetworkSingleton<GameUI>.Instance == null || ResetTransitionUi == null || ToggleInputs == null || LastSceneReadySent == null)
                 throw new MissingMemberException("The native Home reload API is incompatible.");
@@ -388,7 +388,7 @@ internal static class NativeSessionReset
         }
         else
         {
-            manager.ServerSetScene(GameState.Lobby);
+            manager.ServerSetScene(GameState.Home);
         }
     }
 

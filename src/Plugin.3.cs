@@ -96,7 +96,7 @@ internal void ClearStatsWagers(){ statsWagers.Clear(); }
 /// </summary>
 private void TickDailyNegatives(){ float now=Time.time;double elapsed=Math.Max(0,now-lastNegativeTime);lastNegativeTime=now;
 if(!(NetworkServer.active&&compatible&&inDay&&!daySuspended&&!sessionResetActive&&engine!=null&&String.IsNullOrEmpty(holdReason)))return;
-GameManager game=Extensions.NetworkSingleton<GameManager>.Instance;if(game==null||game.state!=GameState.LOCAL_GAME||!game.HasDayStarted||Time.timeScale<=0||NativeTransition==null||(bool)NativeTransition.GetValue(game)||network==null||!network.ReadyForChaos)return;
+GameManager game=Extensions.NetworkSingleton<GameManager>.Instance;if(game==null||game.state!=GameState.Casino||!game.HasDayStarted||Time.timeScale<=0||NativeTransition==null||(bool)NativeTransition.GetValue(game)||network==null||!network.ReadyForChaos)return;
 // Timers only advance while some timed risk is still open. The popup refreshes at most once per
 // second.
 Safe(()=>{bool active=false;foreach(var pending in engine.State.Negatives)if(pending.Timed&&!pending.Completed&&!pending.Failed){active=true;break;}if(active){var expired=engine.TickNegatives(elapsed);if(expired.Count>0){Apply(expired);Changed();}}if(engine.State.PendingPenaltyRewards.Count>0)Apply(new List<Reward>(engine.State.PendingPenaltyRewards));if(active&&now>=nextNegativePresentation){nextNegativePresentation=now+1;Changed();}});

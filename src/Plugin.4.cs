@@ -91,7 +91,7 @@ namespace ChaosNight
         {
             // This runs on the server only, at most once per day, and only while playing.
             if(!NetworkServer.active||!compatible||inDay||
-                manager.state!=GameState.PLAYING)
+                manager.state!=GameState.Casino)
                 return;
             Safe(delegate {
                 LoadCheckpoint();
@@ -426,7 +426,7 @@ namespace ChaosNight
         internal void End(GameManager manager)
         {
             if(!NetworkServer.active||!inDay||manager.state!=
-                GameState.PLAYING)
+                GameState.Casino)
                 return;
             Safe(delegate {
                 // A lost network suspends the day first, so the branches below close it without
@@ -548,7 +548,7 @@ namespace ChaosNight
                 nativeChaosCashDay=BigNumber.Zero;
                 wagers.Clear();
                 // A fresh epoch separates this attempt's NPC state from the failed attempt.
-                npcAttemptEpoch=Guid.NewGuid().ToString("N");
+                npcAttemptEpoch=System.Guid.NewGuid().ToString("N");
                 if(npcCombat!=null)
                     npcCombat.ResetAuthoritativeDeaths();
                 Changed();
@@ -786,7 +786,7 @@ namespace ChaosNight
         {
             // Only a reward from an earlier day, paid while playing, rewrites the pre-day
             // snapshot. When there is no snapshot, this returns null.
-            if(manager==null||manager.state!=GameState.PLAYING||
+            if(manager==null||manager.state!=GameState.Casino||
                 reward.Day>=manager.daysPassed+1||
                 string.IsNullOrEmpty(preDayEngineJson))
                 return null;
@@ -820,7 +820,7 @@ namespace ChaosNight
         private void PreserveEarlierDayPayment(Reward reward,BigNumber cash,
             GameManager manager,MoneyManager money,string preparedRetry)
         {
-            if(manager==null||manager.state!=GameState.PLAYING||
+            if(manager==null||manager.state!=GameState.Casino||
                 reward.Day>=manager.daysPassed+1)
                 return;
             // Absorb the native increment into the day-start baseline so

@@ -20,8 +20,6 @@ using UnityEngine.UI;
 
 namespace ChaosNight
 {
-    [BepInPlugin("co.quasaza.gwyf.chaosnight", "Chaos Night", "0.6.4")]
-    [BepInProcess("Gamble With Your Friends.exe")]
     public sealed partial class Plugin : BaseUnityPlugin
     {
         private UiState BuildView()
@@ -462,7 +460,7 @@ namespace ChaosNight
             daySuspended = false;
             quotaChanged = false;
             // A new attempt epoch separates NPC deaths in this run from those in the previous one.
-            npcAttemptEpoch = Guid.NewGuid().ToString("N");
+            npcAttemptEpoch = System.Guid.NewGuid().ToString("N");
             if (npcCombat != null) npcCombat.ResetAuthoritativeDeaths();
             skippedNativeDay = -1;
             originalQuota = BigNumber.Zero;
@@ -487,7 +485,7 @@ namespace ChaosNight
             guestNpcDayToken = null;
             guestRevision = -1;
             // A new session id makes guests accept this host's revisions from scratch.
-            session = Guid.NewGuid().ToString("N");
+            session = System.Guid.NewGuid().ToString("N");
             // The revision still climbs and is never reset.
             revision++;
             preDayEngineJson = null;
@@ -520,7 +518,7 @@ namespace ChaosNight
                 RestoreNativeTarget(GameManager.Instance);
             }
             // The previous input layer is restored only if the overlay still owns input.
-            if (uiWasOpen && InputEvents.ActiveLayer == InputLayer.Overlay)
+            if (uiWasOpen && InputEvents.ActiveLayer == InputLayer.UI_INPUT)
                 InputEvents.ActiveLayer = previousLayer;
             if (roundTravel != null) roundTravel.Dispose();
             if (npcCombat != null) npcCombat.Dispose();

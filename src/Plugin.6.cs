@@ -143,10 +143,10 @@ namespace ChaosNight
                 || Extensions.NetworkSingleton<SaveManager>.Instance == null
                 || GetSaveData() == null)
                 return "Load a saved run first.";
-            if (restart && manager.state != GameState.DAY)
+            if (restart && manager.state != GameState.Casino)
                 return "Start a casino day first.";
-            if (!restart && manager.state != GameState.DAY
-                && manager.state != GameState.HOME)
+            if (!restart && manager.state != GameState.Casino
+                && manager.state != GameState.Home)
                 return "Available in the house or during a casino day.";
             ulong[] ignoredPlayers;
             SessionIdentityStatus identityStatus;
@@ -617,7 +617,7 @@ namespace ChaosNight
                     // and every native readiness gate to be current.
                     if (scene.name == "HomeScene"
                         && scene.handle != (SceneHandle)previousHomeSceneHandle
-                        && gameManager != null && gameManager.state == GameState.HOME
+                        && gameManager != null && gameManager.state == GameState.Home
                         && !NativeTransitioning && saveManager != null
                         && NativeLoadedField != null
                         && (bool)NativeLoadedField.GetValue(saveManager)
@@ -678,7 +678,7 @@ namespace ChaosNight
             var manager = Extensions.NetworkSingleton<GameManager>.Instance;
             // A vote is tied to the current casino day, so leaving DAY or entering a transition
             // cancels it.
-            if (manager == null || manager.state != GameState.DAY || NativeTransitioning)
+            if (manager == null || manager.state != GameState.Casino || NativeTransitioning)
             {
                 if (restartVote.Cancel(LocalPlayerId()))
                 {
@@ -831,7 +831,7 @@ namespace ChaosNight
         string PrepareEarlierDayNativeRestart(
             Reward reward, BigNumber cash, GameManager manager)
         {
-            if (manager == null || manager.state != GameState.DAY
+            if (manager == null || manager.state != GameState.Casino
                 || reward.Day >= manager.daysPassed + 1
                 || dayStartNativeDay != manager.daysPassed + 1
                 || string.IsNullOrEmpty(dayStartNativeJson))
@@ -862,7 +862,7 @@ namespace ChaosNight
             // has none.
             var oldRecord = new BigNumber(row.profitAmountM, row.profitAmountE);
             var total = oldRecord + cash;
-            total.WriteSave(ref row.profitAmount, ref row.profitAmountM, ref row.profitAmountE);
+            total.WriteSave(out row.profitAmount, out row.profitAmountM, out row.profitAmountE);
             var result = JsonUtility.ToJson(data, true);
             // Held to the same 64 KiB limit as the start-of-day snapshot.
             if (System.Text.Encoding.UTF8.GetByteCount(result)

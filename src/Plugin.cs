@@ -460,7 +460,7 @@ namespace ChaosNight
             // with a positive quota basis, since the quota ratio below divides by originalQuota.
             if (!NetworkServer.active || !NativeFeaturesAllowed() || !CurrentNpcDayActive() ||
                 manager == null ||
-                manager.state != GameState.Day || !manager.HasDayStarted ||
+                manager.state != GameState.Casino || !manager.HasDayStarted ||
                 engine.State.Day != manager.daysPassed + 1 ||
                 Extensions.NetworkSingleton<MoneyManager>.Instance == null ||
                 originalQuota <= BigNumber.Zero)

@@ -46,7 +46,7 @@ namespace ChaosNight
                 // State 1 is the resumption point this check waits for; any mismatch leaves native
                 // behaviour alone.
                 if (state != 1 || !object.ReferenceEquals(managed, TimerOwner) || managed == null || !managed.isServer
-                    || !NetworkServer.active || managed.state != GameState.Gameplay || !managed.HasDayStarted
+                    || !NetworkServer.active || managed.state != GameState.Casino || !managed.HasDayStarted
                     || !(bool)Expired.GetValue(managed) || SceneManager.GetActiveScene().name != "CasinoScene") return;
                 plugin.PrepareExpiredTimerItems(ElevatorInstance.GetValue(null) as ElevatorManager);
                 plugin.TraceTimerReturn("Expired timer: native item cleanup and return sequence resumed.");
@@ -97,7 +97,7 @@ namespace ChaosNight
             // The enabled flag is also passed as partyReady, and serverScope as sameOwner; a null
             // manager counts as transitioning and a null elevator as busy.
             bool allowed = TimerReturnPolicy.CanContinue(enabled, owner, TimerOwner != null, serverScope,
-                SceneManager.GetActiveScene().name == "CasinoScene", managed != null && managed.state == GameState.Gameplay && managed.HasDayStarted,
+                SceneManager.GetActiveScene().name == "CasinoScene", managed != null && managed.state == GameState.Casino && managed.HasDayStarted,
                 managed != null && (bool)Expired.GetValue(managed), managed == null || (bool)Transitioning.GetValue(managed),
                 elevator == null || elevator.isTeleporting, enabled,
                 elevator == null ? -1 : (int)Floor.GetValue(elevator), targetFloor);

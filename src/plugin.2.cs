@@ -63,7 +63,7 @@ namespace ChaosNight
                     "The paired restart snapshot is not the current day.");
                 // A new epoch makes the financial day key distinct for each run of the same day,
                 // so incidents committed in an earlier run do not carry over.
-                string epoch = Guid.NewGuid().ToString("N");
+                string epoch = System.Guid.NewGuid().ToString("N");
                 string financial = PoliceFinancialDayKey(data, day, key, epoch);
                 policeBailState = new PoliceBailJournalState {
                     SaveName = data.saveName, Seed = data.seed, Day = day, ChapterKey = key,
@@ -144,7 +144,7 @@ namespace ChaosNight
                 || !string.IsNullOrEmpty(holdReason)) return "Bail is unavailable.";
             GameManager game = GameManager.Instance;
             SaveData data = GetSaveData();
-            if (game == null || game.state != GameState.inGame || data == null
+            if (game == null || game.state != GameState.Casino || data == null
                 || SaveManager.Instance == null || sessionResetActive || NativeTransitioning
                 || PoliceBailBlocking) return "Wait for the current transition.";
             ulong[] voters;
@@ -477,7 +477,7 @@ namespace ChaosNight
             // The starting snapshot is limited to 64 KiB of UTF-8 to keep the journal bounded.
             if (Encoding.UTF8.GetByteCount(json) > 65536)
                 throw new InvalidDataException("Fresh starting progress exceeds its limit.");
-            string epoch = Guid.NewGuid().ToString("N");
+            string epoch = System.Guid.NewGuid().ToString("N");
             int day = snapshot.daysPassed + 1;
             BigNumber money = snapshot.GetMoney();
             string financial = PoliceFinancialDayKey(snapshot, day, key, epoch);
@@ -499,7 +499,7 @@ namespace ChaosNight
             policeBailState = null;
             policeBailResume = false;
             // A new generation makes incidents journaled before this reset count as stale.
-            policeBailGeneration = Guid.NewGuid().ToString("N");
+            policeBailGeneration = System.Guid.NewGuid().ToString("N");
         }
 
         private void DisposePoliceBail()
@@ -586,7 +586,7 @@ namespace ChaosNight
             StatsStore index = new StatsStore(indexPath);
             string error;
             StatsState indexState = statsForceFresh ? null : index.Load(out error);
-            string runId = indexState == null ? Guid.NewGuid().ToString("N") : indexState.RunId;
+            string runId = indexState == null ? System.Guid.NewGuid().ToString("N") : indexState.RunId;
             // An index file only maps a save to its run id, so it must carry no owner or revision,
             // and the id must be 32 lowercase hex characters.
             if (indexState != null && (indexState.Owner != 0 || indexState.Revision != 0 || !ValidStatsRunId(runId)))
@@ -647,7 +647,7 @@ namespace ChaosNight
         {
             // Bets appear as successful negative charges, so only those are counted and the stake
             // is stored as the positive amount.
-            if (!success || BlockNewWagers || kind != ChangeType.Bet || amount >= BigNumber.Zero
+            if (!success || BlockNewWagers || kind != ChangeType.GAMBLE || amount >= BigNumber.Zero
                 || BetContext == null || !StatsTrackingReady(profile)) return;
             StatsSafe(delegate {
                 EnsureStatsRun();

@@ -1,0 +1,239 @@
+// Stand-in for the host game's authored scenes: builds in code the casino, travel, item and NPC objects of HomeScene and CasinoScene.
+using System.Collections.Generic;
+using Mirror;
+using TMPro;
+using UnityEngine;
+using UnityEngine.AI;
+using UnityEngine.SceneManagement;
+
+/// <summary>Stand-in only: call Install() once at boot; each load of HomeScene or CasinoScene then gets its objects.</summary>
+public static class CasinoScene
+{
+    public const uint GunAssetId = 0x6A11;
+    private static bool installed;
+    private static readonly List<NetworkIdentity> sceneObjects = new List<NetworkIdentity>();
+    private static readonly List<NetworkIdentity> managers = new List<NetworkIdentity>();
+
+    public static void Install()
+    {
+        if (installed) return;
+        installed = true;
+        Lasting<ItemManager>("ItemManager");
+        Lasting<GameResultsManager>("GameResultsManager");
+        Lasting<PayoutTracker>("PayoutTracker");
+        Lasting<ChallengeManager>("ChallengeManager");
+        Lasting<UpgradeManager>("UpgradeManager");
+        var settings = ScriptableObject.CreateInstance<SpawnableSettings>();
+        settings.spawnables.Add(GunSpawnable());
+        Resources.Register("SpawnableSettings", settings);
+        SceneManager.sceneLoaded += OnSceneLoaded;
+    }
+
+    private static void Lasting<T>(string name) where T : Component
+    {
+        GameObject holder = new GameObject(name);
+        managers.Add(holder.AddComponent<NetworkIdentity>());
+        holder.AddComponent<T>();
+        Object.DontDestroyOnLoad(holder);
+    }
+
+    private static SpawnableSO GunSpawnable()
+    {
+        GameObject prefab = new GameObject("QuotaGun");
+        prefab.SetActive(false);
+        Object.DontDestroyOnLoad(prefab);
+        prefab.AddComponent<NetworkIdentity>();
+        QuotaGun gun = prefab.AddComponent<QuotaGun>();
+        Block(prefab.transform, "Barrel", new Vector3(0, 0, .2f), new Vector3(.06f, .08f, .4f), false);
+        var spawnable = ScriptableObject.CreateInstance<SpawnableSO>();
+        spawnable.spawnableID = 7; spawnable.prefab = prefab;
+        gun.spawnableSo = spawnable;
+        NetworkClient.RegisterPrefab(prefab, GunAssetId);
+        return spawnable;
+    }
+
+    private static void OnSceneLoaded(Scene scene, LoadSceneMode mode)
+    {
+        sceneObjects.Clear();
+        if (scene.name == "HomeScene") BuildHome();
+        else if (scene.name == "CasinoScene") BuildCasino();
+        else return;
+        if (!NetworkServer.active) return;
+        SpawnManagers();
+        foreach (NetworkIdentity identity in sceneObjects) if (identity != null) NetworkServer.Spawn(identity.gameObject);
+    }
+
+    /// <summary>Server: gives the lasting managers their net ids.</summary>
+    public static void SpawnManagers()
+    {
+        foreach (NetworkIdentity identity in managers) if (identity != null && identity.netId == 0 && NetworkServer.active) NetworkServer.Spawn(identity.gameObject);
+    }
+
+    private static void BuildCasino()
+    {
+        Local();
+        var elevator = Networked("Elevator").AddComponent<ElevatorManager>();
+        for (int index = 0; index < 2; index++)
+        {
+            var floor = new GameObject("Floor " + index).AddComponent<CasinoFloor>();
+            floor.floorIndex = index;
+            floor.transform.position = new Vector3(0, index * 20f, 0);
+            Block(floor.transform, "Ground", new Vector3(0, -.5f, 0), new Vector3(40, 1, 40), true);
+            floor.arrivalPoint = new GameObject("Arrival").transform;
+            floor.arrivalPoint.SetParent(floor.transform, false);
+            floor.arrivalPoint.localPosition = new Vector3(0, 0, -10);
+            elevator.floors.Add(floor);
+            Table<Blackjack>(floor, CasinoGameType.Blackjack, new Vector3(-6, 0, 4));
+            Table<Roulette>(floor, CasinoGameType.Roulette, new Vector3(-2, 0, 4));
+            Table<Poker>(floor, CasinoGameType.Poker, new Vector3(2, 0, 4));
+            Table<Plinko>(floor, CasinoGameType.Plinko, new Vector3(6, 0, 4));
+        }
+        new GameObject("NPCController").AddComponent<NPCController>();
+        var spawner = Networked("NPCSpawner").AddComponent<NPCSpawner>();
+        spawner.npcPrefab = NpcTemplate();
+        var holders = new List<NPCHolder>();
+        for (int index = 0; index < 4; index++)
+        {
+            var holder = new GameObject("NPCHolder " + index).AddComponent<NPCHolder>();
+            holder.transform.SetParent(elevator.floors[0].transform, false);
+            holder.transform.localPosition = new Vector3(-6 + index * 4, 0, 8);
+            holders.Add(holder);
+        }
+        if (NetworkServer.active) spawner.ServerSpawnNPCs(holders);
+        var summary = Canvas("DaySummary").AddComponent<DaySummaryUI>();
+        var skip = Networked("Skip").AddComponent<SkipUI>();
+        skip.transform.SetParent(summary.transform, false);
+        summary.skipUI = skip;
+        summary.gameObject.SetActive(false);
+        if (GameManager.Instance != null) GameManager.Instance.daySummaryUI = summary;
+    }
+
+    private static void BuildHome()
+    {
+        Local();
+        Block(null, "Ground", new Vector3(0, -.5f, 0), new Vector3(60, 1, 60), true);
+        var switcher = Networked("SceneSwitcher").AddComponent<SceneSwitcher>();
+        var doors = Networked("Limo").AddComponent<VehicleDoors>();
+        doors.transform.position = new Vector3(12, 0, 0);
+        var zone = Networked("LimoZone").AddComponent<AllPlayersTriggerZone>();
+        zone.transform.position = doors.transform.position;
+        zone.gameObject.AddComponent<BoxCollider>().size = new Vector3(4, 3, 6);
+        zone.GetComponent<BoxCollider>().isTrigger = true;
+        zone.GetComponent<BoxCollider>().center = new Vector3(0, 1.5f, 0);
+        var countdown = new GameObject("Countdown").AddComponent<TextMeshPro>();
+        countdown.transform.SetParent(zone.transform, false);
+        zone.countdownText = countdown;
+        zone.onCountDownEnd.AddPersistentListener(switcher.ServerProgressSceneWithoutInteraction);
+        zone.enabled = false;
+        doors.triggerZone = zone;
+        var phone = Networked("PhoneBooth").AddComponent<PhoneBooth>();
+        phone.transform.position = new Vector3(8, 0, -4);
+        phone.vehicleDoors = doors;
+        ItemShop();
+        Networked("BodyShreddingMachine").AddComponent<BodyShreddingMachine>().transform.position = new Vector3(-8, 0, -6);
+        new GameObject("SpawnBox").AddComponent<SpawnBoxPlayerRagdollTrigger>().transform.position = new Vector3(-8, 0, 6);
+        GameObject ui = Canvas("HomeUI");
+        var list = new GameObject("ChallengeList", typeof(RectTransform));
+        list.transform.SetParent(ui.transform, false);
+        ChallengeManager challenges = Extensions.NetworkSingleton<ChallengeManager>.Instance;
+        if (challenges != null) challenges.activeChallengeListParent = list.transform;
+        var panel = new GameObject("UpgradePanel", typeof(RectTransform));
+        panel.transform.SetParent(ui.transform, false);
+        var entries = new GameObject("Entries", typeof(RectTransform));
+        entries.transform.SetParent(panel.transform, false);
+        panel.AddComponent<UpgradeUI>().entryParent = entries.transform;
+    }
+
+    // The item truck: checkout button, Misfortune sign and the truck body the gun stand is placed by.
+    private static void ItemShop()
+    {
+        var shop = new GameObject("ItemShop").transform;
+        shop.position = new Vector3(-14, 0, 10);
+        var model = Child(shop, "Model", Vector3.zero);
+        var sign = Child(Child(model, "Signs", Vector3.zero), "SM_Misfortune", new Vector3(0, 2.5f, 0));
+        sign.gameObject.AddComponent<MeshFilter>();
+        sign.gameObject.AddComponent<MeshRenderer>();
+        var truck = Child(Child(model, "Base", Vector3.zero), "SM_ItemStoreTruck", new Vector3(0, 0, -2));
+        Block(truck, "Body", new Vector3(0, 1, 0), new Vector3(3, 2, 2), true);
+        var checkout = Networked("Checkout");
+        checkout.transform.SetParent(shop, false);
+        checkout.transform.localPosition = new Vector3(4, 0, -2);
+        var button = checkout.AddComponent<MerchantBuyButton>();
+        SpawnableSettings settings = Resources.Load<SpawnableSettings>("SpawnableSettings");
+        if (settings != null && settings.spawnables.Count > 0) button.spawnable = settings.spawnables[0];
+    }
+
+    private static void Table<T>(CasinoFloor floor, CasinoGameType type, Vector3 at) where T : GameBase
+    {
+        GameObject table = Networked(type + " Table");
+        table.transform.SetParent(floor.transform, false);
+        table.transform.localPosition = at;
+        Block(table.transform, "Top", new Vector3(0, .45f, 0), new Vector3(2, .9f, 1.2f), true);
+        T game = table.AddComponent<T>();
+        game.GameType = type;
+        game.casinoLevel = floor.floorIndex + 1;
+        var keypad = new GameObject("Keypad").AddComponent<Keypad>();
+        keypad.transform.SetParent(table.transform, false);
+        keypad.transform.localPosition = new Vector3(0, 1, -.7f);
+        var label = new GameObject("MinMax").AddComponent<TextMeshPro>();
+        label.transform.SetParent(keypad.transform, false);
+        keypad.minMaxBetText = label;
+        keypad.SetCasinoGame(game);
+    }
+
+    private static NPC NpcTemplate()
+    {
+        GameObject template = new GameObject("NPC");
+        template.SetActive(false);
+        template.AddComponent<NetworkIdentity>();
+        var box = template.AddComponent<BoxCollider>();
+        box.center = new Vector3(0, .9f, 0); box.size = new Vector3(.6f, 1.8f, .6f);
+        template.AddComponent<Rigidbody>().isKinematic = true;
+        template.AddComponent<NavMeshAgent>();
+        template.AddComponent<Animator>();
+        template.AddComponent<NPCEyes>();
+        NPC npc = template.AddComponent<NPC>();
+        npc.npcSfx = template.AddComponent<MoreMountains.Feedbacks.MMF_Player>();
+        return npc;
+    }
+
+    private static void Local()
+    {
+        var camera = new GameObject("Main Camera").AddComponent<Camera>();
+        camera.transform.position = new Vector3(0, 1.7f, -10);
+        new GameObject("LocalManager").AddComponent<LocalManager>().mainCamera = camera;
+    }
+
+    private static GameObject Networked(string name)
+    {
+        GameObject go = new GameObject(name);
+        sceneObjects.Add(go.AddComponent<NetworkIdentity>());
+        return go;
+    }
+
+    private static GameObject Canvas(string name)
+    {
+        var go = new GameObject(name, typeof(RectTransform));
+        go.AddComponent<Canvas>();
+        return go;
+    }
+
+    private static Transform Child(Transform parent, string name, Vector3 at)
+    {
+        var child = new GameObject(name).transform;
+        child.SetParent(parent, false);
+        child.localPosition = at;
+        return child;
+    }
+
+    // A blank placeholder box; solid ones carry a collider.
+    private static GameObject Block(Transform parent, string name, Vector3 at, Vector3 size, bool solid)
+    {
+        GameObject block = new GameObject(name);
+        block.transform.SetParent(parent, false);
+        block.transform.localPosition = at;
+        if (solid) block.AddComponent<BoxCollider>().size = size;
+        else block.transform.localScale = size;
+        return block;
+    }
+}
