@@ -163,16 +163,19 @@ namespace ChaosNight.Tests
         }
 
         [Fact]
-        public void TravelGuardDefersAFirstStepRefusalThenCancelsOnceAndDisposes()
+        public void TravelGuardDefersAFirstStepRefusalOrErrorThenStopsOnceAndDisposes()
         {
-            var native = new Steps(); int cancels = 0, failures = 0;
-            var guard = new RoundTravelCountdownGuard(native, () => false, () => cancels++, e => failures++);
-            Assert.True(guard.MoveNext());
-            Assert.Null(guard.Current);
-            Assert.Equal(0, cancels);
-            Assert.False(guard.MoveNext());
-            Assert.False(guard.MoveNext());
-            Assert.Equal(new[] { 1, 0, 1, 0 }, new[] { cancels, failures, native.Disposed, native.Count });
+            foreach (bool refused in new[] { true, false })
+            {
+                var native = new Steps { FailAt = 1 }; int cancels = 0, failures = 0;
+                var guard = new RoundTravelCountdownGuard(native, () => !refused, () => cancels++, e => failures++);
+                Assert.True(guard.MoveNext());
+                Assert.Null(guard.Current);
+                Assert.Equal(0, cancels + failures);
+                Assert.False(guard.MoveNext());
+                Assert.False(guard.MoveNext());
+                Assert.Equal(new[] { refused ? 1 : 0, refused ? 0 : 1, 1 }, new[] { cancels, failures, native.Disposed });
+            }
         }
 
         [Fact]

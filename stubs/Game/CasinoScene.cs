@@ -6,26 +6,33 @@ using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.SceneManagement;
 
-/// <summary>Stand-in only: call Install() once at boot; each load of HomeScene or CasinoScene then gets its objects.</summary>
+/// <summary>Stand-in only: call Install() at boot (again after an engine reset); each load of HomeScene or CasinoScene then gets its objects.</summary>
 public static class CasinoScene
 {
     public const uint GunAssetId = 0x6A11;
-    private static bool installed;
     private static readonly List<NetworkIdentity> sceneObjects = new List<NetworkIdentity>();
     private static readonly List<NetworkIdentity> managers = new List<NetworkIdentity>();
 
+    // Builds again whatever an engine reset destroyed or cleared.
     public static void Install()
     {
-        if (installed) return;
-        installed = true;
-        Lasting<ItemManager>("ItemManager");
-        Lasting<GameResultsManager>("GameResultsManager");
-        Lasting<PayoutTracker>("PayoutTracker");
-        Lasting<ChallengeManager>("ChallengeManager");
-        Lasting<UpgradeManager>("UpgradeManager");
-        var settings = ScriptableObject.CreateInstance<SpawnableSettings>();
-        settings.spawnables.Add(GunSpawnable());
-        Resources.Register("SpawnableSettings", settings);
+        managers.RemoveAll(identity => identity == null);
+        if (managers.Count == 0)
+        {
+            Lasting<ItemManager>("ItemManager");
+            Lasting<GameResultsManager>("GameResultsManager");
+            Lasting<PayoutTracker>("PayoutTracker");
+            Lasting<ChallengeManager>("ChallengeManager");
+            Lasting<UpgradeManager>("UpgradeManager");
+        }
+        SpawnableSettings settings = Resources.Load<SpawnableSettings>("SpawnableSettings");
+        if (settings == null || settings.spawnables.Count == 0 || settings.spawnables[0].prefab == null)
+        {
+            settings = ScriptableObject.CreateInstance<SpawnableSettings>();
+            settings.spawnables.Add(GunSpawnable());
+            Resources.Register("SpawnableSettings", settings);
+        }
+        SceneManager.sceneLoaded -= OnSceneLoaded;
         SceneManager.sceneLoaded += OnSceneLoaded;
     }
 
@@ -188,7 +195,7 @@ public static class CasinoScene
         template.AddComponent<NetworkIdentity>();
         var box = template.AddComponent<BoxCollider>();
         box.center = new Vector3(0, .9f, 0); box.size = new Vector3(.6f, 1.8f, .6f);
-        template.AddComponent<Rigidbody>().isKinematic = true;
+        template.AddComponent<Rigidbody>();
         template.AddComponent<NavMeshAgent>();
         template.AddComponent<Animator>();
         template.AddComponent<NPCEyes>();

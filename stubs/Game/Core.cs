@@ -220,10 +220,12 @@ public static class GameBoot
 {
     private static readonly List<GameObject> managers = new List<GameObject>();
 
-    /// <summary>Creates the lasting managers once (each on its own DontDestroyOnLoad object).</summary>
+    /// <summary>Creates the lasting managers (each on its own DontDestroyOnLoad object), the settings assets and the scene hooks; again after the engine was reset.</summary>
     public static void CreateManagers()
     {
+        managers.RemoveAll(manager => manager == null);
         if (managers.Count > 0) return;
+        InputEvents.Reset();
         HomeScene.Hook();
         GameSettings settings = ScriptableObject.CreateInstance<GameSettings>();
         settings.name = "GameSettings";
@@ -243,6 +245,7 @@ public static class GameBoot
         GameObject local = new GameObject("LocalSaveManager");
         local.AddComponent<LocalSaveManager>();
         Object.DontDestroyOnLoad(local);
+        CasinoScene.Install();
     }
 
     /// <summary>Server: spawns the manager objects so they carry net ids (call when the host starts).</summary>

@@ -6,15 +6,14 @@ using UnityEngine.SceneManagement;
 
 public static class HomeScene
 {
-    private static bool hooked;
-
-    /// <summary>Builds HomeScene's objects each time it loads (hooked once by GameBoot.CreateManagers).</summary>
+    /// <summary>Builds HomeScene's objects each time it loads (hooked by GameBoot.CreateManagers).</summary>
     public static void Hook()
     {
-        if (hooked) return;
-        hooked = true;
-        SceneManager.sceneLoaded += (scene, mode) => { if (scene.name == "HomeScene") Build(); };
+        SceneManager.sceneLoaded -= OnSceneLoaded;
+        SceneManager.sceneLoaded += OnSceneLoaded;
     }
+
+    private static void OnSceneLoaded(Scene scene, LoadSceneMode mode) { if (scene.name == "HomeScene") Build(); }
 
     public static void Build()
     {

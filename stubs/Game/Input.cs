@@ -15,6 +15,12 @@ public static class InputEvents
     public static Action<bool> OnInteractEvent;
     public static bool IsInteractPressed, IsUseItemPressed, IsThrowItemPressed, IsZoomPressed, IsJumpPressed, IsCrouchPressed, IsSprintPressed, IsEmoteWheelPressed;
 
+    internal static void Reset()
+    {
+        ActiveLayer = InputLayer.Unbound;
+        IsInteractPressed = IsUseItemPressed = IsThrowItemPressed = IsZoomPressed = IsJumpPressed = IsCrouchPressed = IsSprintPressed = IsEmoteWheelPressed = false;
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void UpdateInteract(bool pressed)
     {

@@ -20,7 +20,7 @@ public struct BigNumber : IEquatable<BigNumber>, IComparable<BigNumber>
         Mantissa = mantissa; Exponent = exponent;
         if (mantissa == 0 || double.IsNaN(mantissa) || double.IsInfinity(mantissa)) { if (mantissa == 0) Exponent = 0; return; }
         int shift = (int)Math.Floor(Math.Log10(Math.Abs(mantissa)));
-        Mantissa = mantissa / Math.Pow(10, shift); Exponent = exponent + shift;
+        Mantissa = shift >= 0 ? mantissa / Math.Pow(10, shift) : mantissa * Math.Pow(10, -shift); Exponent = exponent + shift;
         if (Math.Abs(Mantissa) >= 10) { Mantissa /= 10; Exponent++; }
         else if (Math.Abs(Mantissa) < 1) { Mantissa *= 10; Exponent--; }
     }
@@ -62,7 +62,7 @@ public struct BigNumber : IEquatable<BigNumber>, IComparable<BigNumber>
         if (a.Exponent < b.Exponent) { BigNumber t = a; a = b; b = t; }
         long gap = a.Exponent - b.Exponent;
         if (gap > 17) return a;
-        return new BigNumber(a.Mantissa + b.Mantissa / Math.Pow(10, gap), a.Exponent);
+        return new BigNumber(a.Mantissa * Math.Pow(10, gap) + b.Mantissa, b.Exponent);
     }
     public static BigNumber operator -(BigNumber a) { return new BigNumber(-a.Mantissa, a.Exponent); }
     public static BigNumber operator -(BigNumber a, BigNumber b) { return a + -b; }

@@ -83,7 +83,7 @@ namespace Mirror
         {
             if (connection == null) return;
             isConnected = false;
-            if (NetworkManager.singleton != null) NetworkManager.singleton.OnClientDisconnect();
+            if (NetworkManager.singleton != null) NetworkManager.singleton.StopClient();
             if (connection != null) Cleanup();
         }
 
@@ -114,8 +114,6 @@ namespace Mirror
         {
             handlers[NetworkMessages.GetId<T>()] = NetworkMessages.WrapHandler<T, NetworkConnection>((conn, msg) => handler(msg), requireAuthentication);
         }
-
-        public static void ReplaceHandler<T>(Action<T> handler, bool requireAuthentication = true) where T : struct, NetworkMessage { RegisterHandler(handler, requireAuthentication); }
 
         public static bool UnregisterHandler<T>() where T : struct, NetworkMessage { return handlers.Remove(NetworkMessages.GetId<T>()); }
 
@@ -177,7 +175,6 @@ namespace Mirror
                 identity.assetId = message.assetId;
                 spawned[message.netId] = identity;
             }
-            identity.isOwned = message.isOwner;
             if (message.isLocalPlayer) localPlayer = identity;
             if (identity.isClient) return;
             identity.isClient = true;

@@ -12,7 +12,6 @@ namespace Mirror
         public ulong sceneId;
         public bool isServer { get; internal set; }
         public bool isClient { get; internal set; }
-        public bool isOwned { get; internal set; }
         public bool isLocalPlayer { get { return ReferenceEquals(NetworkClient.localPlayer, this); } }
         public NetworkConnectionToClient connectionToClient { get; internal set; }
 
@@ -55,7 +54,6 @@ namespace Mirror
         public bool isServer { get { var id = netIdentity; return id != null && id.isServer; } }
         public bool isClient { get { var id = netIdentity; return id != null && id.isClient; } }
         public bool isLocalPlayer { get { var id = netIdentity; return id != null && id.isLocalPlayer; } }
-        public bool isOwned { get { var id = netIdentity; return id != null && id.isOwned; } }
         public NetworkConnectionToClient connectionToClient { get { var id = netIdentity; return id == null ? null : id.connectionToClient; } }
 
         /// <summary>Called when the server spawns this object.</summary>
@@ -64,22 +62,15 @@ namespace Mirror
         public virtual void OnStartClient() { }
     }
 
+    /// <summary>Markers only: nothing is replicated or called remotely.</summary>
     [AttributeUsage(AttributeTargets.Field)]
-    public class SyncVarAttribute : Attribute { public string hook; }
+    public class SyncVarAttribute : Attribute { }
     [AttributeUsage(AttributeTargets.Method)]
-    public class CommandAttribute : Attribute { public int channel = Channels.Reliable; public bool requiresAuthority = true; }
+    public class CommandAttribute : Attribute { public bool requiresAuthority = true; }
     [AttributeUsage(AttributeTargets.Method)]
-    public class ClientRpcAttribute : Attribute { public int channel = Channels.Reliable; public bool includeOwner = true; }
+    public class ClientRpcAttribute : Attribute { }
     [AttributeUsage(AttributeTargets.Method)]
-    public class TargetRpcAttribute : Attribute { public int channel = Channels.Reliable; }
-    [AttributeUsage(AttributeTargets.Method)]
-    public class ServerAttribute : Attribute { }
-    [AttributeUsage(AttributeTargets.Method)]
-    public class ClientAttribute : Attribute { }
-    [AttributeUsage(AttributeTargets.Method)]
-    public class ServerCallbackAttribute : Attribute { }
-    [AttributeUsage(AttributeTargets.Method)]
-    public class ClientCallbackAttribute : Attribute { }
+    public class TargetRpcAttribute : Attribute { }
 
     /// <summary>A plain list; nothing is replicated.</summary>
     public class SyncList<T> : List<T> { }

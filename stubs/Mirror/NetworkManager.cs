@@ -33,11 +33,7 @@ namespace Mirror
     {
         public static NetworkManager singleton { get; internal set; }
         public string networkAddress = "localhost";
-        public int maxConnections = 100;
-        public bool autoCreatePlayer = true;
-        public GameObject playerPrefab;
         public Transport transport;
-        public static string networkSceneName = "";
         AsyncOperation loadingSceneAsync;
 
         public virtual void Awake() { singleton = this; }
@@ -58,7 +54,6 @@ namespace Mirror
         public virtual void ServerChangeScene(string newSceneName)
         {
             NetworkServer.isLoadingScene = true;
-            networkSceneName = newSceneName;
             foreach (var conn in NetworkServer.connections.Values)
             {
                 conn.isReady = false;
@@ -72,7 +67,6 @@ namespace Mirror
         {
             NetworkClient.isLoadingScene = true;
             NetworkClient.NotReady();
-            networkSceneName = newSceneName;
             loadingSceneAsync = SceneManager.LoadSceneAsync(newSceneName);
         }
 
@@ -86,7 +80,7 @@ namespace Mirror
         public void StartHost()
         {
             Setup();
-            NetworkServer.Listen(maxConnections);
+            NetworkServer.Listen();
             OnStartServer();
             NetworkClient.ConnectHost();
             OnStartClient();
@@ -123,31 +117,28 @@ namespace Mirror
         public virtual void OnStopServer() { }
         public virtual void OnStartClient() { }
         public virtual void OnStopClient() { }
-        public virtual void OnServerConnect(NetworkConnectionToClient conn) { }
         public virtual void OnServerDisconnect(NetworkConnectionToClient conn) { NetworkServer.DestroyPlayerForConnection(conn); }
 
-        /// <summary>Makes the player object of a connection: playerPrefab, or a bare object with a NetworkIdentity.</summary>
+        /// <summary>Makes the player object of a connection: by default a bare object with a NetworkIdentity.</summary>
         public virtual void OnServerAddPlayer(NetworkConnectionToClient conn)
         {
-            GameObject player = playerPrefab != null ? Instantiate(playerPrefab) : new GameObject("Player");
-            if (player.GetComponent<NetworkIdentity>() == null) player.AddComponent<NetworkIdentity>();
-            player.name = "Player [connId=" + conn.connectionId + "]";
+            var player = new GameObject("Player [connId=" + conn.connectionId + "]");
+            player.AddComponent<NetworkIdentity>();
             NetworkServer.AddPlayerForConnection(conn, player);
         }
 
         public virtual void OnClientConnect()
         {
             if (!NetworkClient.ready) NetworkClient.Ready();
-            if (autoCreatePlayer) NetworkClient.AddPlayer();
+            NetworkClient.AddPlayer();
         }
 
         /// <summary>After a scene load: ready again, and ask for a player if there is none.</summary>
         public virtual void OnClientSceneChanged()
         {
             if (!NetworkClient.ready) NetworkClient.Ready();
-            if (autoCreatePlayer && NetworkClient.localPlayer == null) NetworkClient.AddPlayer();
+            if (NetworkClient.localPlayer == null) NetworkClient.AddPlayer();
         }
-        public virtual void OnClientDisconnect() { StopClient(); }
 
         /// <summary>On a guest, makes the local object for a netId the server spawned for it and no prefab or spawn handler covers.</summary>
         public virtual GameObject OnClientSpawnLocalPlayer(SpawnMessage message)

@@ -8,7 +8,7 @@ namespace Mirror
 
     public delegate void NetworkMessageDelegate(NetworkConnection connection, NetworkReader reader, int channelId);
 
-    public static class Channels { public const int Reliable = 0; public const int Unreliable = 1; }
+    public static class Channels { public const int Reliable = 0; }
 
     public static class NetworkMessages
     {
@@ -86,8 +86,8 @@ namespace Mirror
             Reader<ReadyMessage>.read = r => new ReadyMessage();
             Writer<AddPlayerMessage>.write = delegate { };
             Reader<AddPlayerMessage>.read = r => new AddPlayerMessage();
-            Writer<SpawnMessage>.write = (w, m) => { w.WriteUInt(m.netId); w.WriteBool(m.isLocalPlayer); w.WriteBool(m.isOwner); w.WriteUInt(m.assetId); w.WriteULong(m.sceneId); };
-            Reader<SpawnMessage>.read = r => new SpawnMessage { netId = r.ReadUInt(), isLocalPlayer = r.ReadBool(), isOwner = r.ReadBool(), assetId = r.ReadUInt(), sceneId = r.ReadULong() };
+            Writer<SpawnMessage>.write = (w, m) => { w.WriteUInt(m.netId); w.WriteBool(m.isLocalPlayer); w.WriteUInt(m.assetId); w.WriteULong(m.sceneId); };
+            Reader<SpawnMessage>.read = r => new SpawnMessage { netId = r.ReadUInt(), isLocalPlayer = r.ReadBool(), assetId = r.ReadUInt(), sceneId = r.ReadULong() };
             Writer<ObjectDestroyMessage>.write = (w, m) => w.WriteUInt(m.netId);
             Reader<ObjectDestroyMessage>.read = r => new ObjectDestroyMessage { netId = r.ReadUInt() };
             Writer<SceneMessage>.write = (w, m) => w.WriteString(m.sceneName);
@@ -99,7 +99,7 @@ namespace Mirror
 
     public struct ReadyMessage : NetworkMessage { }
     public struct AddPlayerMessage : NetworkMessage { }
-    public struct SpawnMessage : NetworkMessage { public uint netId; public bool isLocalPlayer; public bool isOwner; public uint assetId; public ulong sceneId; }
+    public struct SpawnMessage : NetworkMessage { public uint netId; public bool isLocalPlayer; public uint assetId; public ulong sceneId; }
     public struct ObjectDestroyMessage : NetworkMessage { public uint netId; }
     public struct SceneMessage : NetworkMessage { public string sceneName; }
     /// <summary>The server's clock, sent to each client on connect.</summary>

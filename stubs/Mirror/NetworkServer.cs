@@ -9,7 +9,6 @@ namespace Mirror
     {
         public static bool active { get; private set; }
         public static bool isLoadingScene;
-        public static int maxConnections;
         public static LocalConnectionToClient localConnection { get; private set; }
         public static readonly Dictionary<int, NetworkConnectionToClient> connections = new Dictionary<int, NetworkConnectionToClient>();
         public static readonly Dictionary<uint, NetworkIdentity> spawned = new Dictionary<uint, NetworkIdentity>();
@@ -18,10 +17,9 @@ namespace Mirror
         static uint nextNetId = 1;
 
         /// <summary>Starts the server; with Transport.active set it also listens for guests.</summary>
-        public static void Listen(int maxConns)
+        public static void Listen()
         {
             if (active) return;
-            maxConnections = maxConns;
             active = true;
             NetworkMessages.RegisterBuiltIns();
             RegisterHandler<ReadyMessage>((conn, msg) => SetClientReady(conn));
@@ -39,24 +37,11 @@ namespace Mirror
             handlers[NetworkMessages.GetId<T>()] = NetworkMessages.WrapHandler(handler, requireAuthentication);
         }
 
-        public static void ReplaceHandler<T>(Action<NetworkConnectionToClient, T> handler, bool requireAuthentication = true) where T : struct, NetworkMessage
-        {
-            RegisterHandler(handler, requireAuthentication);
-        }
-
         public static bool UnregisterHandler<T>() where T : struct, NetworkMessage { return handlers.Remove(NetworkMessages.GetId<T>()); }
-
-        public static void SendToAll<T>(T message, int channelId = Channels.Reliable, bool sendToReadyOnly = false) where T : struct, NetworkMessage
-        {
-            foreach (var conn in new List<NetworkConnectionToClient>(connections.Values))
-                if (!sendToReadyOnly || conn.isReady) conn.Send(message, channelId);
-        }
-
-        public static void SendToReady<T>(T message, int channelId = Channels.Reliable) where T : struct, NetworkMessage { SendToAll(message, channelId, true); }
 
         static void OnTransportConnected(int connectionId)
         {
-            if (connectionId == 0 || connections.ContainsKey(connectionId) || connections.Count >= maxConnections)
+            if (connectionId == 0 || connections.ContainsKey(connectionId))
             {
                 Transport.active.ServerDisconnect(connectionId);
                 return;
@@ -71,7 +56,6 @@ namespace Mirror
             // No authenticator: every connection counts as authenticated at once.
             conn.isAuthenticated = true;
             conn.Send(new TimeMessage { serverTime = NetworkTime.localTime });
-            if (NetworkManager.singleton != null) NetworkManager.singleton.OnServerConnect(conn);
         }
 
         internal static void SetLocalConnection(LocalConnectionToClient conn)
@@ -154,7 +138,7 @@ namespace Mirror
                 identity.StartBehaviours(false);
             }
             if (ownerConnection != null)
-                ownerConnection.Send(new SpawnMessage { netId = identity.netId, isLocalPlayer = ReferenceEquals(ownerConnection.identity, identity), isOwner = true, assetId = identity.assetId, sceneId = identity.sceneId });
+                ownerConnection.Send(new SpawnMessage { netId = identity.netId, isLocalPlayer = ReferenceEquals(ownerConnection.identity, identity), assetId = identity.assetId, sceneId = identity.sceneId });
         }
 
         public static void Destroy(GameObject obj)

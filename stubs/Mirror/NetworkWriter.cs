@@ -22,7 +22,6 @@ namespace Mirror
             return span;
         }
 
-        public void Reset() { Position = 0; }
         public byte[] ToArray() { return new ArraySegment<byte>(buffer, 0, Position).ToArray(); }
         public ArraySegment<byte> ToArraySegment() { return new ArraySegment<byte>(buffer, 0, Position); }
 
@@ -44,11 +43,6 @@ namespace Mirror
             WriteUInt((uint)bytes.Length + 1);
             WriteBytes(bytes, 0, bytes.Length);
         }
-        public void WriteArraySegmentAndSize(ArraySegment<byte> segment)
-        {
-            WriteUInt((uint)segment.Count + 1);
-            WriteBytes(segment.Array, segment.Offset, segment.Count);
-        }
         public void WriteString(string value) { WriteBytesAndSize(value == null ? null : Encoding.UTF8.GetBytes(value)); }
 
         public void Write<T>(T value)
@@ -68,7 +62,6 @@ namespace Mirror
         public NetworkReader(byte[] bytes) : this(new ArraySegment<byte>(bytes)) { }
 
         public int Remaining { get { return buffer.Count - Position; } }
-        public int Capacity { get { return buffer.Count; } }
 
         ReadOnlySpan<byte> Take(int count)
         {
@@ -88,18 +81,12 @@ namespace Mirror
         public float ReadFloat() { return BinaryPrimitives.ReadSingleLittleEndian(Take(4)); }
         public double ReadDouble() { return BinaryPrimitives.ReadDoubleLittleEndian(Take(8)); }
         public byte[] ReadBytes(int count) { return Take(count).ToArray(); }
-        public ArraySegment<byte> ReadBytesSegment(int count)
-        {
-            Take(count);
-            return new ArraySegment<byte>(buffer.Array, buffer.Offset + Position - count, count);
-        }
 
         public byte[] ReadBytesAndSize()
         {
             uint size = ReadUInt();
             return size == 0 ? null : ReadBytes(checked((int)(size - 1)));
         }
-        public ArraySegment<byte> ReadArraySegmentAndSize() { return ReadBytesSegment(checked((int)(ReadUInt() - 1))); }
         public string ReadString()
         {
             byte[] bytes = ReadBytesAndSize();

@@ -60,22 +60,15 @@ namespace UnityEngine.AI
         private Vector3? destinationField;
         public float speed { get; set; } = 3.5f;
         public float acceleration { get; set; } = 8f;
-        public float angularSpeed { get; set; } = 120f;
         public float stoppingDistance { get; set; }
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
         public int areaMask { get; set; } = NavMesh.AllAreas;
         public bool isStopped { get; set; }
         public bool updatePosition { get; set; } = true;
-        public bool updateRotation { get; set; } = true;
-        public bool autoBraking { get; set; } = true;
         public bool isOnNavMesh => isActiveAndEnabled && NavMesh.OnMesh(transform.position);
-        public bool hasPath => destinationField.HasValue;
-        public bool pathPending => false;
         public Vector3 velocity { get; set; }
-        public Vector3 nextPosition { get => transform.position; set => transform.position = value; }
         public Vector3 destination { get => destinationField ?? transform.position; set => SetDestination(value); }
-        public float remainingDistance => destinationField.HasValue ? Vector3.Distance(transform.position, destinationField.Value) : 0f;
         public NavMeshPath path { get; private set; } = new NavMeshPath();
         public bool SetDestination(Vector3 target)
         {
@@ -86,7 +79,6 @@ namespace UnityEngine.AI
         }
         public bool CalculatePath(Vector3 targetPosition, NavMeshPath path) => isOnNavMesh && NavMesh.CalculatePath(transform.position, targetPosition, areaMask, path) && path.status != NavMeshPathStatus.PathInvalid;
         public void ResetPath() { destinationField = null; path.ClearCorners(); velocity = Vector3.zero; }
-        public bool Warp(Vector3 newPosition) { transform.position = newPosition; ResetPath(); return NavMesh.OnMesh(newPosition); }
 
         /// <summary>Each frame the agent walks straight toward its destination at its speed.</summary>
         internal void Advance(float dt)

@@ -13,7 +13,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static bool isDebugBuild => true;
         private static void Emit(LogType type, string message, string stackTrace)
         {
             Console.WriteLine("[" + type + "] " + message + (string.IsNullOrEmpty(stackTrace) ? "" : "\n" + stackTrace));
@@ -21,34 +20,22 @@ namespace UnityEngine
         }
         public static void Log(object message) => Emit(LogType.Log, message?.ToString() ?? "Null", null);
         public static void Log(object message, Object context) => Log(message);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
         public static void LogWarning(object message) => Emit(LogType.Warning, message?.ToString() ?? "Null", null);
         public static void LogWarning(object message, Object context) => LogWarning(message);
-        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
         public static void LogError(object message) => Emit(LogType.Error, message?.ToString() ?? "Null", null);
         public static void LogError(object message, Object context) => LogError(message);
-        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
         public static void LogException(Exception exception) => Emit(LogType.Exception, exception.GetType().Name + ": " + exception.Message, exception.StackTrace);
         public static void LogException(Exception exception, Object context) => LogException(exception);
         public static void Assert(bool condition) { if (!condition) Emit(LogType.Assert, "Assertion failed", null); }
         public static void Assert(bool condition, object message) { if (!condition) Emit(LogType.Assert, message?.ToString(), null); }
-        public static void DrawLine(Vector3 start, Vector3 end) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f) { }
-        public static void DrawRay(Vector3 start, Vector3 dir) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f) { }
     }
 
-    public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13, OSXPlayer = 1 }
-    public enum SystemLanguage { English = 10, Unknown = 43 }
 
     public static class Application
     {
         private static string persistentPath;
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
         public static event LogCallback logMessageReceived;
-        public static event LogCallback logMessageReceivedThreaded;
-        public static event Action quitting;
-        public static event Func<bool> wantsToQuit;
 
         /// <summary>A setting: the stand-in reads UNITY_PERSISTENT_DATA_PATH, else a folder under the temp path, unless set here.</summary>
         public static string persistentDataPath
@@ -57,52 +44,18 @@ namespace UnityEngine
                 ?? Path.Combine(Path.GetTempPath(), "unity-persistent");
             set => persistentPath = value;
         }
-        public static string dataPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "Game_Data");
-        public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
-        public static string temporaryCachePath => Path.GetTempPath();
         public static bool isPlaying => true;
-        public static bool isEditor => false;
-        public static bool isBatchMode => true;
-        public static bool isFocused { get; set; } = true;
-        public static bool runInBackground { get; set; }
         public static string version { get; set; } = "1.0";
-        public static string unityVersion => "6000.0.0f1";
-        public static string productName { get; set; } = "Game";
-        public static string companyName { get; set; } = "";
-        public static string identifier { get; set; } = "";
-        public static int targetFrameRate { get; set; } = -1;
-        public static RuntimePlatform platform => OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
-        public static SystemLanguage systemLanguage => SystemLanguage.English;
-        /// <summary>Stand-in: set when Quit was called (and not refused by wantsToQuit).</summary>
-        public static bool QuitRequested { get; internal set; }
-        public static void Quit() => Quit(0);
-        public static void Quit(int exitCode)
-        {
-            if (wantsToQuit != null && wantsToQuit.GetInvocationList().Cast<Func<bool>>().Any(f => !f())) return;
-            QuitRequested = true;
-            quitting?.Invoke();
-        }
-        public static void OpenURL(string url) { }
         internal static void Raise(string message, string stackTrace, LogType type)
         {
             logMessageReceived?.Invoke(message, stackTrace, type);
-            logMessageReceivedThreaded?.Invoke(message, stackTrace, type);
         }
     }
-
-    public struct Resolution { public int width, height; public override string ToString() => width + " x " + height; }
-    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
 
     public static class Screen
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-        public static float dpi { get; set; } = 96f;
-        public static bool fullScreen { get; set; } = true;
-        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
-        public static Resolution currentResolution => new Resolution { width = width, height = height };
-        public static Rect safeArea => new Rect(0f, 0f, width, height);
-        public static void SetResolution(int width, int height, bool fullscreen) { Screen.width = width; Screen.height = height; fullScreen = fullscreen; }
     }
 
     public enum CursorLockMode { None, Locked, Confined }
@@ -134,8 +87,6 @@ namespace UnityEngine
             }
             return (T)o;
         }
-        public static void UnloadAsset(Object assetToUnload) { }
-        public static AsyncOperation UnloadUnusedAssets() { AsyncOperation op = new AsyncOperation(); op.Complete(); return op; }
     }
 
     public static class JsonUtility
@@ -214,19 +165,13 @@ namespace UnityEngine
         public int value { get => mask; set => mask = value; }
         public static implicit operator int(LayerMask m) => m.mask;
         public static implicit operator LayerMask(int intVal) => new LayerMask { mask = intVal };
-        /// <summary>Stand-in only: names a layer for NameToLayer/LayerToName/GetMask.</summary>
+        /// <summary>Stand-in only: names a layer for NameToLayer.</summary>
         public static void DefineLayer(int layer, string name) => layers[name] = layer;
         public static int NameToLayer(string layerName) => layerName != null && layers.TryGetValue(layerName, out int l) ? l : -1;
-        public static string LayerToName(int layer) => layers.FirstOrDefault(p => p.Value == layer).Key ?? "";
-        public static int GetMask(params string[] layerNames) => layerNames.Select(NameToLayer).Where(l => l >= 0).Aggregate(0, (m, l) => m | 1 << l);
     }
 
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeReference : Attribute { }
     [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
-    [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)] public class PropertyAttribute : Attribute { }
-    public sealed class HeaderAttribute : PropertyAttribute { public readonly string header; public HeaderAttribute(string header) { this.header = header; } }
-    public sealed class TooltipAttribute : PropertyAttribute { public readonly string tooltip; public TooltipAttribute(string tooltip) { this.tooltip = tooltip; } }
-    public sealed class RangeAttribute : PropertyAttribute { public readonly float min, max; public RangeAttribute(float min, float max) { this.min = min; this.max = max; } }
     [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
 }

@@ -103,11 +103,6 @@ namespace MoreMountains.Feedbacks
             foreach (MMF_Feedback f in order.Where(f => f != null).ToList()) { f.Owner = this; f.Play(position); }
             IsPlaying = FeedbacksList.Any(f => f != null && f.IsPlaying);
         }
-        public void StopFeedbacks()
-        {
-            foreach (MMF_Feedback f in FeedbacksList.Where(f => f != null)) f.Stop();
-            IsPlaying = false;
-        }
         private void Update()
         {
             if (!IsPlaying) return;

@@ -20,7 +20,6 @@ namespace UnityEngine
         internal bool destroyed, destroyPending;
 
         public virtual string name { get => objectName; set => objectName = value ?? ""; }
-        public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => id;
         public override int GetHashCode() => id;
         public override bool Equals(object other) => other is Object o ? this == o : other == null && destroyed;
@@ -139,7 +138,6 @@ namespace UnityEngine
         public bool CompareTag(string tag) => this.tag == tag;
         public bool activeSelf => activeSelfField;
         public bool activeInHierarchy => !destroyed && activeSelfField && (transformField.parent == null || transformField.parent.gameObject.activeInHierarchy);
-        public bool isStatic { get; set; }
 
         public void SetActive(bool value)
         {
@@ -230,15 +228,6 @@ namespace UnityEngine
             return found.ToArray();
         }
 
-        public void SendMessage(string methodName) => SendMessage(methodName, null);
-        public void SendMessage(string methodName, object value)
-        {
-            foreach (MonoBehaviour mb in components.OfType<MonoBehaviour>().ToList())
-            {
-                MethodInfo m = MonoBehaviour.FindMessage(mb.GetType(), methodName, value == null ? 0 : 1);
-                if (m != null) m.Invoke(mb, value == null ? null : new[] { value });
-            }
-        }
 
         /// <summary>A primitive with its renderer and collider; every shape's mesh is a box of its size.</summary>
         public static GameObject CreatePrimitive(PrimitiveType type)
@@ -258,13 +247,9 @@ namespace UnityEngine
         public static GameObject Find(string name)
         {
             foreach (GameObject go in EngineLoop.LiveObjects(typeof(GameObject), false).Cast<GameObject>())
-                if (name.Contains('/') ? go.transform.Path().EndsWith(name.TrimStart('/')) && (name[0] != '/' || go.transform.parent == null && go.name == name.Substring(1) || go.transform.Path() == name.Substring(1)) : go.name == name) return go;
+                if (name.StartsWith("/") ? go.transform.Path() == name.Substring(1) : go.transform.Path() == name || go.transform.Path().EndsWith("/" + name)) return go;
             return null;
         }
-        public static GameObject FindWithTag(string tag) => FindGameObjectsWithTag(tag).FirstOrDefault();
-        public static GameObject FindGameObjectWithTag(string tag) => FindWithTag(tag);
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-            => EngineLoop.LiveObjects(typeof(GameObject), false).Cast<GameObject>().Where(g => g.tag == tag).ToArray();
 
         internal override void DestroyNow()
         {
@@ -358,8 +343,6 @@ namespace UnityEngine
         public Component GetComponentInParent(Type type, bool includeInactive = false) => gameObject.GetComponentInParent(type, includeInactive);
         public T[] GetComponentsInParent<T>() => gameObject.GetComponentsInParent<T>();
         public T[] GetComponentsInParent<T>(bool includeInactive) => gameObject.GetComponentsInParent<T>(includeInactive);
-        public void SendMessage(string methodName) => gameObject.SendMessage(methodName);
-        public void SendMessage(string methodName, object value) => gameObject.SendMessage(methodName, value);
 
         internal override void DestroyNow()
         {
@@ -406,8 +389,6 @@ namespace UnityEngine
         private static readonly Dictionary<(Type, string, int), MethodInfo> messages = new Dictionary<(Type, string, int), MethodInfo>();
         internal bool awoken, started;
         internal readonly List<Coroutine> coroutines = new List<Coroutine>();
-
-        public bool useGUILayout { get; set; } = true;
 
         internal static MethodInfo FindMessage(Type type, string name, int args = 0)
         {
@@ -482,14 +463,6 @@ namespace UnityEngine
             foreach (Coroutine c in coroutines.ToList()) c.Stop();
             coroutines.Clear();
         }
-
-        public void Invoke(string methodName, float time) => EngineLoop.Schedule(this, methodName, Time.time + time, -1f);
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => EngineLoop.Schedule(this, methodName, Time.time + time, repeatRate);
-        public void CancelInvoke() => EngineLoop.CancelInvokes(this, null);
-        public void CancelInvoke(string methodName) => EngineLoop.CancelInvokes(this, methodName);
-        public bool IsInvoking(string methodName) => EngineLoop.IsInvoking(this, methodName);
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class ScriptableObject : Object

@@ -6,16 +6,9 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
-    [Flags] public enum RigidbodyConstraints { None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126 }
 
     public class PhysicsMaterial : Object
     {
-        public float dynamicFriction { get; set; } = 0.6f;
-        public float staticFriction { get; set; } = 0.6f;
-        public float bounciness { get; set; }
     }
 
     public struct Ray
@@ -37,7 +30,6 @@ namespace UnityEngine
         public Collider collider => colliderField;
         public Transform transform => colliderField == null ? null : colliderField.transform;
         public Rigidbody rigidbody => colliderField == null ? null : colliderField.attachedRigidbody;
-        public int triangleIndex => -1;
     }
 
     public class Collider : Component
@@ -173,57 +165,13 @@ namespace UnityEngine
         private static float SegmentDistance(Vector3 p, Vector3 a, Vector3 b) => Vector3.Distance(p, Closest(p, a, b));
     }
 
-    public class CharacterController : CapsuleCollider
-    {
-        public bool isGrounded { get; set; }
-        public Vector3 velocity { get; set; }
-        public void Move(Vector3 motion) => transform.position += motion;
-    }
-
-    public class Rigidbody : Component
-    {
-        public Vector3 velocity { get; set; }
-        public Vector3 linearVelocity { get => velocity; set => velocity = value; }
-        public Vector3 angularVelocity { get; set; }
-        public float mass { get; set; } = 1f;
-        public float drag { get; set; }
-        public float linearDamping { get => drag; set => drag = value; }
-        public float angularDrag { get; set; } = 0.05f;
-        public float angularDamping { get => angularDrag; set => angularDrag = value; }
-        public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
-        public bool detectCollisions { get; set; } = true;
-        public RigidbodyConstraints constraints { get; set; }
-        public RigidbodyInterpolation interpolation { get; set; }
-        public CollisionDetectionMode collisionDetectionMode { get; set; }
-        public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public void MovePosition(Vector3 position) => transform.position = position;
-        public void MoveRotation(Quaternion rot) => transform.rotation = rot;
-        public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
-        public void AddForce(Vector3 force, ForceMode mode)
-        {
-            if (isKinematic) return;
-            switch (mode)
-            {
-                case ForceMode.Impulse: velocity += force / mass; break;
-                case ForceMode.VelocityChange: velocity += force; break;
-                case ForceMode.Acceleration: velocity += force * Time.fixedDeltaTime; break;
-                default: velocity += force * (Time.fixedDeltaTime / mass); break;
-            }
-        }
-        public bool IsSleeping() => velocity == Vector3.zero && angularVelocity == Vector3.zero;
-        public void Sleep() { velocity = Vector3.zero; angularVelocity = Vector3.zero; }
-        public void WakeUp() { }
-    }
+    public class Rigidbody : Component { }
 
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 4;
         public const int DefaultRaycastLayers = -5;
         public const int AllLayers = -1;
         public static bool queriesHitTriggers { get; set; } = true;
-        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
 
         private static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction q)
         {
@@ -256,26 +204,10 @@ namespace UnityEngine
             hitInfo = hits.FirstOrDefault();
             return hits.Length > 0;
         }
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Cast(ray, 0f, maxDistance, layerMask, queryTriggerInteraction);
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Cast(new Ray(origin, direction), 0f, maxDistance, layerMask, queryTriggerInteraction);
         public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Fill(Cast(ray, 0f, maxDistance, layerMask, queryTriggerInteraction), results);
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Fill(Cast(new Ray(origin, direction), 0f, maxDistance, layerMask, queryTriggerInteraction), results);
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => SphereCast(new Ray(origin, direction), radius, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            RaycastHit[] hits = Cast(ray, radius, maxDistance, layerMask, queryTriggerInteraction);
-            hitInfo = hits.FirstOrDefault();
-            return hits.Length > 0;
-        }
-        public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Cast(ray, radius, maxDistance, layerMask, queryTriggerInteraction);
-        public static int SphereCastNonAlloc(Ray ray, float radius, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Fill(Cast(ray, radius, maxDistance, layerMask, queryTriggerInteraction), results);
         private static int Fill(RaycastHit[] hits, RaycastHit[] results)
         {
             int n = Math.Min(hits.Length, results.Length);
@@ -286,7 +218,7 @@ namespace UnityEngine
         /// <summary>Overlap of the box's world-space bounds with each collider's world-space bounds.</summary>
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            if (orientation == default(Quaternion) && orientation.w == 0f) orientation = Quaternion.identity;
+            if (orientation.x == 0f && orientation.y == 0f && orientation.z == 0f && orientation.w == 0f) orientation = Quaternion.identity;
             Bounds query = new Bounds(center, Vector3.zero);
             for (int i = 0; i < 8; i++)
                 query.Encapsulate(center + orientation * new Vector3((i & 1) == 0 ? -halfExtents.x : halfExtents.x, (i & 2) == 0 ? -halfExtents.y : halfExtents.y, (i & 4) == 0 ? -halfExtents.z : halfExtents.z));
@@ -294,9 +226,5 @@ namespace UnityEngine
         }
         public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => OverlapBox(center, halfExtents, orientation, layerMask, queryTriggerInteraction).Length > 0;
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Candidates(layerMask, queryTriggerInteraction).Where(c => c.bounds.SqrDistance(position) <= radius * radius).ToArray();
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => OverlapSphere(position, radius, layerMask, queryTriggerInteraction).Length > 0;
     }
 }

@@ -12,122 +12,46 @@ namespace UnityEngine
         public virtual int height { get; set; }
     }
 
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-
     public class Texture2D : Texture
     {
-        private Color[] pixels;
+        private readonly Color[] pixels;
         private static Texture2D white;
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, false) { }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
-        {
-            this.width = width; this.height = height; format = textureFormat;
-            pixels = new Color[width * height];
-        }
-        public TextureFormat format { get; }
-        public FilterMode filterMode { get; set; }
-        public TextureWrapMode wrapMode { get; set; }
+        public Texture2D(int width, int height) { this.width = width; this.height = height; pixels = new Color[width * height]; }
         public static Texture2D whiteTexture
         {
             get
             {
-                if (white == null) { white = new Texture2D(4, 4) { name = "UnityWhite" }; white.SetPixels(Enumerable.Repeat(Color.white, 16).ToArray()); }
+                if (white == null) { white = new Texture2D(4, 4) { name = "UnityWhite" }; for (int i = 0; i < 16; i++) white.pixels[i] = Color.white; }
                 return white;
             }
         }
-        public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color; }
-        public Color[] GetPixels() => (Color[])pixels.Clone();
-        public void SetPixels(Color[] colors) => pixels = (Color[])colors.Clone();
-        public Color32[] GetPixels32() => pixels.Select(c => (Color32)c).ToArray();
-        public void SetPixels32(Color32[] colors) => pixels = colors.Select(c => (Color)c).ToArray();
         public void Apply() { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
-        public bool Reinitialize(int width, int height) { this.width = width; this.height = height; pixels = new Color[width * height]; return true; }
     }
 
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public class Sprite : Object { }
 
-    public class Sprite : Object
-    {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; } = 100f;
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
-            => new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit };
-    }
-
-    public class Font : Object
-    {
-        public Font() { }
-        public Font(string name) { this.name = name; }
-        public int fontSize { get; set; }
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname) { fontSize = size };
-    }
-
-    public class Shader : Object
-    {
-        private static readonly Dictionary<string, Shader> shaders = new Dictionary<string, Shader>();
-        public static Shader Find(string name)
-        {
-            if (!shaders.TryGetValue(name, out Shader s) || s == null) shaders[name] = s = new Shader { name = name };
-            return s;
-        }
-        public static int PropertyToID(string name) => name.GetHashCode();
-    }
+    public class Font : Object { }
 
     public class Material : Object
     {
-        private readonly Dictionary<string, object> properties = new Dictionary<string, object>();
-        public Material(Shader shader) { this.shader = shader; }
-        public Material(Material source) { shader = source.shader; color = source.color; mainTexture = source.mainTexture; properties = new Dictionary<string, object>(source.properties); name = source.name; }
-        public Shader shader { get; set; }
+        public Material(Material source) { name = source.name; color = source.color; }
         public Color color { get; set; } = Color.white;
-        public Texture mainTexture { get; set; }
-        public int renderQueue { get; set; } = -1;
-        public bool HasProperty(string name) => properties.ContainsKey(name);
-        public void SetColor(string name, Color value) => properties[name] = value;
-        public Color GetColor(string name) => properties.TryGetValue(name, out object v) ? (Color)v : default;
-        public void SetFloat(string name, float value) => properties[name] = value;
-        public float GetFloat(string name) => properties.TryGetValue(name, out object v) ? (float)v : 0f;
-        public void SetInt(string name, int value) => properties[name] = value;
-        public void SetTexture(string name, Texture value) => properties[name] = value;
-        public Texture GetTexture(string name) => properties.TryGetValue(name, out object v) ? v as Texture : null;
-        public void EnableKeyword(string keyword) => properties["keyword:" + keyword] = true;
-        public void DisableKeyword(string keyword) => properties.Remove("keyword:" + keyword);
     }
 
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
-
-    public enum IndexFormat { UInt16, UInt32 }
-    public struct BoneWeight { public int boneIndex0, boneIndex1, boneIndex2, boneIndex3; public float weight0, weight1, weight2, weight3; }
 
     public sealed class Mesh : Object
     {
         private Vector3[] verts = new Vector3[0];
         private int[] tris = new int[0];
         public Mesh() { }
-        public IndexFormat indexFormat { get; set; }
         public Vector3[] vertices { get => (Vector3[])verts.Clone(); set => verts = (Vector3[])(value ?? new Vector3[0]).Clone(); }
         public int vertexCount => verts.Length;
         public int[] triangles { get => (int[])tris.Clone(); set => tris = (int[])(value ?? new int[0]).Clone(); }
         public Vector3[] normals { get; set; } = new Vector3[0];
-        public Vector4[] tangents { get; set; } = new Vector4[0];
-        public Vector2[] uv { get; set; } = new Vector2[0];
-        public Color[] colors { get; set; } = new Color[0];
-        public BoneWeight[] boneWeights { get; set; } = new BoneWeight[0];
-        public Matrix4x4[] bindposes { get; set; } = new Matrix4x4[0];
-        public int subMeshCount { get; set; } = 1;
         public Bounds bounds { get; set; }
         public bool isReadable => true;
-        public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
-        public void SetTriangles(List<int> triangles, int submesh) => tris = triangles.ToArray();
-        public void SetTriangles(int[] triangles, int submesh) => tris = (int[])triangles.Clone();
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh) => tris = (int[])indices.Clone();
-        public int[] GetTriangles(int submesh) => triangles;
         public void RecalculateBounds()
         {
             if (verts.Length == 0) { bounds = default; return; }
@@ -136,9 +60,6 @@ namespace UnityEngine
             bounds = b;
         }
         public void RecalculateNormals() => normals = Enumerable.Repeat(Vector3.up, verts.Length).ToArray();
-        public void RecalculateTangents() { }
-        public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
         /// <summary>A box mesh (8 corners, 12 triangles) of the given size around the origin.</summary>
         internal static Mesh Box(Vector3 size, string name)
         {
@@ -149,9 +70,7 @@ namespace UnityEngine
             m.RecalculateBounds();
             return m;
         }
-        public void Clear() { verts = new Vector3[0]; tris = new int[0]; normals = new Vector3[0]; uv = new Vector2[0]; colors = new Color[0]; boneWeights = new BoneWeight[0]; }
     }
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
 
     public sealed class MeshFilter : Component
     {
@@ -168,7 +87,6 @@ namespace UnityEngine
     {
         private Material[] materials = new Material[0];
         public bool enabled { get; set; } = true;
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public int sortingOrder { get; set; }
@@ -182,7 +100,6 @@ namespace UnityEngine
         }
         private bool ownMaterial;
         protected virtual Bounds LocalBounds() => GetComponent<MeshFilter>()?.sharedMesh?.bounds ?? default;
-        public Bounds localBounds => LocalBounds();
         /// <summary>World-space box around the local bounds' eight corners.</summary>
         public Bounds bounds => WorldBox(transform, LocalBounds());
         internal static Bounds WorldBox(Transform t, Bounds local)
@@ -203,26 +120,11 @@ namespace UnityEngine
         public Sprite sprite { get; set; }
         public Color color { get; set; } = Color.white;
     }
-    public class SkinnedMeshRenderer : Renderer
-    {
-        public Mesh sharedMesh { get; set; }
-        public Transform[] bones { get; set; } = new Transform[0];
-        public Transform rootBone { get; set; }
-        public bool updateWhenOffscreen { get; set; }
-        protected override Bounds LocalBounds() => sharedMesh?.bounds ?? default;
-        public void BakeMesh(Mesh mesh) { mesh.vertices = sharedMesh?.vertices; mesh.triangles = sharedMesh?.triangles; mesh.RecalculateBounds(); }
-    }
 
     public class Camera : Behaviour
     {
         public static Camera main => FindObjectsByType<Camera>(FindObjectsSortMode.InstanceID).FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
         public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
-        public float aspect => (float)Screen.width / Screen.height;
-        public int pixelWidth => Screen.width;
-        public int pixelHeight => Screen.height;
-        public int cullingMask { get; set; } = -1;
         public float depth { get; set; }
         /// <summary>Perspective projection of a world point to screen pixels; z is the distance along the view.</summary>
         public Vector3 WorldToScreenPoint(Vector3 position)
@@ -231,11 +133,6 @@ namespace UnityEngine
             float f = Screen.height * 0.5f / Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
             if (Mathf.Abs(local.z) < 1e-6f) return new Vector3(Screen.width * 0.5f, Screen.height * 0.5f, local.z);
             return new Vector3(Screen.width * 0.5f + local.x * f / local.z, Screen.height * 0.5f + local.y * f / local.z, local.z);
-        }
-        public Vector3 WorldToViewportPoint(Vector3 position)
-        {
-            Vector3 s = WorldToScreenPoint(position);
-            return new Vector3(s.x / Screen.width, s.y / Screen.height, s.z);
         }
         public Ray ViewportPointToRay(Vector3 pos) => ScreenPointToRay(new Vector3(pos.x * Screen.width, pos.y * Screen.height, pos.z));
         public Ray ScreenPointToRay(Vector3 pos)
@@ -250,17 +147,7 @@ namespace UnityEngine
     {
         private readonly Dictionary<string, object> parameters = new Dictionary<string, object>();
         public float speed { get; set; } = 1f;
-        public bool applyRootMotion { get; set; }
-        public void SetBool(string name, bool value) => parameters[name] = value;
-        public bool GetBool(string name) => parameters.TryGetValue(name, out object v) && (bool)v;
-        public void SetFloat(string name, float value) => parameters[name] = value;
-        public float GetFloat(string name) => parameters.TryGetValue(name, out object v) ? (float)v : 0f;
-        public void SetInteger(string name, int value) => parameters[name] = value;
-        public int GetInteger(string name) => parameters.TryGetValue(name, out object v) ? (int)v : 0;
-        public void SetTrigger(string name) => parameters[name] = true;
-        public void ResetTrigger(string name) => parameters.Remove(name);
         public void Play(string stateName) => parameters["state"] = stateName;
-        public void Rebind() => parameters.Clear();
     }
 
     public class Animation : Behaviour

@@ -28,17 +28,13 @@ namespace UnityEngine.SceneManagement
         private SceneManager.Info Data => SceneManager.Lookup(id);
         public SceneHandle handle => (SceneHandle)id;
         public string name => Data?.Name;
-        public string path => Data == null ? null : "Assets/Scenes/" + Data.Name + ".unity";
-        public int buildIndex => Data?.BuildIndex ?? -1;
         public bool isLoaded => Data != null && Data.Loaded;
         public bool IsValid() => Data != null;
-        public int rootCount => GetRootGameObjects().Length;
         public GameObject[] GetRootGameObjects()
         {
             int me = id;
             return EngineLoop.GameObjects.Where(g => g.transform.parent == null && g.sceneHandle == me).ToArray();
         }
-        public void GetRootGameObjects(List<GameObject> rootGameObjects) { rootGameObjects.Clear(); rootGameObjects.AddRange(GetRootGameObjects()); }
         public static bool operator ==(Scene a, Scene b) => a.id == b.id;
         public static bool operator !=(Scene a, Scene b) => a.id != b.id;
         public bool Equals(Scene other) => id == other.id;
@@ -48,18 +44,13 @@ namespace UnityEngine.SceneManagement
 
     public static class SceneManager
     {
-        internal sealed class Info { public string Name; public int BuildIndex = -1; public bool Loaded; }
+        internal sealed class Info { public string Name; public bool Loaded = true; }
         internal const int DontDestroyScene = -1000;
         private static readonly Dictionary<int, Info> scenes = new Dictionary<int, Info>();
-        private static readonly List<(string name, LoadSceneMode mode, AsyncOperation op)> pending = new List<(string, LoadSceneMode, AsyncOperation)>();
+        private static readonly List<(string name, AsyncOperation op)> pending = new List<(string, AsyncOperation)>();
         private static int nextHandle, active;
 
-        /// <summary>Stand-in only: scene names in build order (buildIndex and LoadScene(int) read it).</summary>
-        public static readonly List<string> BuildScenes = new List<string>();
-
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
-        public static event Action<Scene> sceneUnloaded;
-        public static event Action<Scene, Scene> activeSceneChanged;
 
         static SceneManager() => ResetScenes();
 
@@ -68,31 +59,17 @@ namespace UnityEngine.SceneManagement
         internal static void ResetScenes()
         {
             scenes.Clear(); pending.Clear();
-            scenes[DontDestroyScene] = new Info { Name = "DontDestroyOnLoad", Loaded = true };
+            scenes[DontDestroyScene] = new Info { Name = "DontDestroyOnLoad" };
             nextHandle = 0;
-            active = Create("", 0);
+            active = Create("");
         }
-        private static int Create(string name, int buildIndex)
+        private static int Create(string name)
         {
-            int h = ++nextHandle;
-            scenes[h] = new Info { Name = name, BuildIndex = buildIndex, Loaded = true };
-            return h;
+            scenes[++nextHandle] = new Info { Name = name };
+            return nextHandle;
         }
 
-        public static int sceneCount => scenes.Count(s => s.Key != DontDestroyScene && s.Value.Loaded);
-        public static int sceneCountInBuildSettings => BuildScenes.Count;
         public static Scene GetActiveScene() => new Scene(active);
-        public static bool SetActiveScene(Scene scene)
-        {
-            if (!scene.isLoaded) return false;
-            Scene old = GetActiveScene();
-            active = (int)scene.handle;
-            if (old != scene) Raise(activeSceneChanged, old, scene);
-            return true;
-        }
-        public static Scene GetSceneAt(int index) => new Scene(scenes.Where(s => s.Key != DontDestroyScene && s.Value.Loaded).Select(s => s.Key).ElementAt(index));
-        public static Scene GetSceneByName(string name) => new Scene(scenes.Where(s => s.Key != DontDestroyScene && s.Value.Loaded && s.Value.Name == name).Select(s => s.Key).FirstOrDefault());
-        public static Scene GetSceneByBuildIndex(int buildIndex) => new Scene(scenes.Where(s => s.Key != DontDestroyScene && s.Value.Loaded && s.Value.BuildIndex == buildIndex).Select(s => s.Key).FirstOrDefault());
         public static void MoveGameObjectToScene(GameObject go, Scene scene)
         {
             if (go.transform.parent != null) throw new ArgumentException("Gameobject is not a root in a scene");
@@ -100,44 +77,13 @@ namespace UnityEngine.SceneManagement
             go.sceneHandle = (int)scene.handle;
         }
 
-        public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
-        public static void LoadScene(int sceneBuildIndex) => LoadScene(BuildScenes[sceneBuildIndex], LoadSceneMode.Single);
-        public static void LoadScene(string sceneName, LoadSceneMode mode) => pending.Add((sceneName, mode, new AsyncOperation()));
-        public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex) => LoadSceneAsync(BuildScenes[sceneBuildIndex], LoadSceneMode.Single);
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
+        /// <summary>Single mode: at the next frame the other scenes unload, the new one becomes active, then sceneLoaded fires.</summary>
+        public static void LoadScene(string sceneName) => LoadSceneAsync(sceneName);
+        public static AsyncOperation LoadSceneAsync(string sceneName)
         {
             AsyncOperation op = new AsyncOperation();
-            pending.Add((sceneName, mode, op));
+            pending.Add((sceneName, op));
             return op;
-        }
-        public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName));
-        public static AsyncOperation UnloadSceneAsync(Scene scene)
-        {
-            AsyncOperation op = new AsyncOperation();
-            Unload((int)scene.handle);
-            op.Complete();
-            return op;
-        }
-
-        private static void Unload(int handle)
-        {
-            Info info = Lookup(handle);
-            if (info == null || !info.Loaded || handle == DontDestroyScene) return;
-            foreach (GameObject go in new Scene(handle).GetRootGameObjects()) Object.DestroyImmediate(go);
-            info.Loaded = false;
-            Raise(sceneUnloaded, new Scene(handle));
-        }
-
-        // As in Unity, a handler's exception is logged and the other handlers still run.
-        private static void Raise(Delegate handlers, params object[] args)
-        {
-            if (handlers == null) return;
-            foreach (Delegate d in handlers.GetInvocationList())
-            {
-                try { d.DynamicInvoke(args); }
-                catch (System.Reflection.TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
-            }
         }
 
         internal static void ProcessPending()
@@ -145,17 +91,19 @@ namespace UnityEngine.SceneManagement
             foreach (var load in pending.ToList())
             {
                 pending.Remove(load);
-                if (load.op.allowSceneActivation == false) { pending.Add(load); continue; }
-                Scene old = GetActiveScene();
-                int h = Create(load.name, BuildScenes.IndexOf(load.name));
-                if (load.mode == LoadSceneMode.Single)
+                foreach (int other in scenes.Keys.Where(k => k != DontDestroyScene && scenes[k].Loaded).ToList())
                 {
-                    foreach (int other in scenes.Keys.Where(k => k != h && k != DontDestroyScene).ToList()) Unload(other);
-                    active = h;
-                    EngineLoop.levelLoadTime = Time.time;
-                    Raise(activeSceneChanged, old, new Scene(h));
+                    foreach (GameObject go in new Scene(other).GetRootGameObjects()) Object.DestroyImmediate(go);
+                    scenes[other].Loaded = false;
                 }
-                Raise(sceneLoaded, new Scene(h), load.mode);
+                active = Create(load.name);
+                EngineLoop.levelLoadTime = Time.time;
+                // As in Unity, a handler's exception is logged and the other handlers still run.
+                foreach (Action<Scene, LoadSceneMode> handler in sceneLoaded?.GetInvocationList() ?? new Delegate[0])
+                {
+                    try { handler(new Scene(active), LoadSceneMode.Single); }
+                    catch (Exception e) { Debug.LogException(e); }
+                }
                 load.op.Complete();
             }
         }

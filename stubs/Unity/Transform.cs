@@ -22,7 +22,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => GetLocalPosition(); set => SetLocalPosition(value); }
         public Quaternion localRotation { get => localRotationField; set => localRotationField = value.normalized; }
         public Vector3 localScale { get => localScaleField; set => localScaleField = value; }
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
         public Vector3 position
         {
@@ -50,17 +49,11 @@ namespace UnityEngine
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
-        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { this.localPosition = localPosition; this.localRotation = localRotation; }
         public Vector3 TransformPoint(Vector3 position) => localToWorldMatrix.MultiplyPoint3x4(position);
         public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 InverseTransformPoint(Vector3 position) => worldToLocalMatrix.MultiplyPoint3x4(position);
         public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
         public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-        public Vector3 TransformVector(Vector3 vector) => localToWorldMatrix.MultiplyVector(vector);
-        public Vector3 InverseTransformVector(Vector3 vector) => worldToLocalMatrix.MultiplyVector(vector);
-        public void Translate(Vector3 translation) => Translate(translation, Space.Self);
-        public void Translate(Vector3 translation, Space relativeTo) => position += relativeTo == Space.World ? translation : TransformDirection(translation);
         public void Rotate(Vector3 eulers) => Rotate(eulers, Space.Self);
         public void Rotate(Vector3 eulers, Space relativeTo)
         {
@@ -70,28 +63,11 @@ namespace UnityEngine
         }
         public void Rotate(float xAngle, float yAngle, float zAngle) => Rotate(new Vector3(xAngle, yAngle, zAngle));
         public void Rotate(Vector3 axis, float angle) => localRotation = localRotation * Quaternion.AngleAxis(angle, axis);
-        public void LookAt(Transform target) => LookAt(target.position);
-        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
-        {
-            Vector3 d = worldPosition - position;
-            if (d != Vector3.zero) rotation = Quaternion.LookRotation(d, worldUp);
-        }
 
         public Transform parent { get => parentField; set => SetParent(value, true); }
         public Transform root { get { Transform t = this; while (t.parentField != null) t = t.parentField; return t; } }
         public int childCount => childList.Count;
         public Transform GetChild(int index) => childList[index];
-        public int GetSiblingIndex() => parentField == null ? 0 : parentField.childList.IndexOf(this);
-        public void SetSiblingIndex(int index)
-        {
-            if (parentField == null) return;
-            List<Transform> list = parentField.childList;
-            list.Remove(this);
-            list.Insert(Mathf.Clamp(index, 0, list.Count), this);
-        }
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
         public bool IsChildOf(Transform parent)
         {
             for (Transform t = this; t != null; t = t.parentField) if (t == parent) return true;
@@ -107,9 +83,7 @@ namespace UnityEngine
             }
             return t;
         }
-        public void DetachChildren() { foreach (Transform c in childList.ToList()) c.SetParent(null); }
         public IEnumerator GetEnumerator() => childList.ToList().GetEnumerator();
-        public bool hasChanged { get; set; }
 
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
@@ -158,7 +132,6 @@ namespace UnityEngine
 
     public class RectTransform : Transform
     {
-        public enum Axis { Horizontal, Vertical }
         public enum Edge { Left, Right, Top, Bottom }
         private float z;
         public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
@@ -166,7 +139,6 @@ namespace UnityEngine
         public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
         public Vector2 anchoredPosition { get; set; }
-        public Vector3 anchoredPosition3D { get => new Vector3(anchoredPosition.x, anchoredPosition.y, z); set { anchoredPosition = value; z = value.z; } }
         public Vector2 offsetMin
         {
             get => anchoredPosition - Vector2.Scale(sizeDelta, pivot);
@@ -221,24 +193,6 @@ namespace UnityEngine
             GetLocalCorners(fourCornersArray);
             Matrix4x4 m = localToWorldMatrix;
             for (int i = 0; i < 4; i++) fourCornersArray[i] = m.MultiplyPoint3x4(fourCornersArray[i]);
-        }
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            Vector2 parentSize = ParentRect().size;
-            Vector2 s = sizeDelta;
-            int i = (int)axis;
-            s[i] = size - parentSize[i] * (anchorMax[i] - anchorMin[i]);
-            sizeDelta = s;
-        }
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            int axis = edge == Edge.Top || edge == Edge.Bottom ? 1 : 0;
-            bool end = edge == Edge.Top || edge == Edge.Right;
-            Vector2 amin = anchorMin, amax = anchorMax, s = sizeDelta, p = anchoredPosition;
-            amin[axis] = amax[axis] = end ? 1f : 0f;
-            s[axis] = size;
-            p[axis] = end ? -inset - size * (1f - pivot[axis]) : inset + size * pivot[axis];
-            anchorMin = amin; anchorMax = amax; sizeDelta = s; anchoredPosition = p;
         }
     }
 }
