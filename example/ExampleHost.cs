@@ -18,7 +18,7 @@ public static class ExampleHost
 {
     static Harmony verifyAnswer;
 
-    /// <summary>Launches the game as a host (join == null) or as a guest joining "127.0.0.1:PORT", then lets the loader create the plugin.</summary>
+    /// <summary>Launches the game and lets the loader create the plugin, then hosts HomeScene (join == null) or joins "127.0.0.1:PORT" as a guest.</summary>
     public static Plugin Start(string root, ulong steamId, string join, int port, bool answerVerifyGame = true)
     {
         Paths.SetRoot(root);
@@ -33,8 +33,6 @@ public static class ExampleHost
         else if (!answerVerifyGame && verifyAnswer != null) { verifyAnswer.UnpatchSelf(); verifyAnswer = null; }
         GameBoot.CreateManagers();
         Plugin plugin = (Plugin)Chainloader.LoadPlugins(typeof(Plugin).Assembly)[0];
-        SceneManager.LoadScene("HomeScene");
-        EngineLoop.Step();
         GameObject net = new GameObject("NetworkManager");
         UnityEngine.Object.DontDestroyOnLoad(net);
         net.AddComponent<FizzySteamworks>();
@@ -42,6 +40,7 @@ public static class ExampleHost
         if (join == null)
         {
             manager.StartHost();
+            manager.ServerChangeScene("HomeScene");
             SaveManager.Instance.OpenSave("Run1");
         }
         else

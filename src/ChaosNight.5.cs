@@ -41,7 +41,7 @@ namespace ChaosNight
     static class WagerChargedPatch
     {
         /// <summary>
-        /// Only a failed debit is faked: a TRANSACTION with a negative amount while BlockNewWagers
+        /// Only a failed debit is faked: a GAMBLE with a negative amount while BlockNewWagers
         /// is set returns false without touching the balance; credits and other change types always
         /// run.
         /// </summary>

@@ -83,7 +83,7 @@ namespace ChaosNight {
             // The keypad counts only if its game still points back to this keypad. A stale keypad
             // left over from a game rebinding is skipped.
             bool bound = game != null && ReferenceEquals(game.Keypad, keypad);
-            // Refreshes happen only in CasinoScene during QuotaDay, with the manager, keypad and
+            // Refreshes happen only in CasinoScene during the Casino state, with the manager, keypad and
             // game all server-side and active.
             if (!BetDisplayPolicy.CanRefresh(true, true, scene.IsValid() && scene.isLoaded && scene.name == "CasinoScene", manager != null, manager != null && manager.isServer && manager.state == GameState.Casino, keypad.isServer && keypad.gameObject.activeInHierarchy && keypad.isActiveAndEnabled, game != null && game.isServer && game.gameObject.activeInHierarchy, bound)) return;
             Quote quote; if (!keypads.TryGetValue(keypad, out quote)) return;

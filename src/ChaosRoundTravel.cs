@@ -974,4 +974,55 @@ namespace ChaosNight
             }
         }
     }
+
+    [HarmonyPatch(typeof(PhoneBooth), "OnStartServer")]
+    internal static class RoundTravelPhonePatch
+    {
+        private static void Postfix(PhoneBooth __instance) { if (ChaosRoundTravel.Active != null) ChaosRoundTravel.Active.RegisterPhone(__instance); }
+    }
+
+    [HarmonyPatch(typeof(VehicleDoors), "OnStartServer")]
+    internal static class RoundTravelDoorPatch
+    {
+        private static void Postfix(VehicleDoors __instance) { if (ChaosRoundTravel.Active != null) ChaosRoundTravel.Active.RegisterDoor(__instance); }
+    }
+
+    [HarmonyPatch(typeof(NetworkManager), "OnServerSceneChanged")]
+    internal static class RoundTravelScenePatch
+    {
+        private static void Postfix() { if (ChaosRoundTravel.Active != null) ChaosRoundTravel.Active.SceneInitialized(); }
+    }
+
+    [HarmonyPatch(typeof(SkipUI), "OnHoldCompleted")]
+    internal static class RoundTravelHoldPatch
+    {
+        /// <summary>
+        /// Prefix, so the hold is recorded before the native call registers the host's own skip.
+        /// </summary>
+        private static void Prefix(SkipUI __instance) { if (ChaosRoundTravel.Active != null) ChaosRoundTravel.Active.HostHoldCompleted(__instance); }
+    }
+
+    [HarmonyPatch(typeof(SkipUI), "ServerRegisterSkipFromConnection")]
+    internal static class RoundTravelSkipPatch
+    {
+        private static void Postfix(SkipUI __instance, NetworkConnectionToClient __0) { if (ChaosRoundTravel.Active != null) ChaosRoundTravel.Active.NativeSkipAccepted(__instance, __0); }
+    }
+
+    [HarmonyPatch(typeof(SkipUI), "ServerSetSkippable")]
+    internal static class RoundTravelSummaryResetPatch
+    {
+        private static void Postfix(SkipUI __instance) { if (ChaosRoundTravel.Active != null) ChaosRoundTravel.Active.ResetSummary(__instance); }
+    }
+
+    [HarmonyPatch(typeof(AllPlayersTriggerZone), "CountdownRoutine")]
+    internal static class RoundTravelCountdownPatch
+    {
+        private static void Postfix(AllPlayersTriggerZone __instance, ref IEnumerator __result) { if (ChaosRoundTravel.Active != null) __result = ChaosRoundTravel.Active.WrapCountdown(__instance, __result); }
+    }
+
+    [HarmonyPatch(typeof(AllPlayersTriggerZone), "RpcUpdateCountdownText")]
+    internal static class RoundTravelCountdownTextPatch
+    {
+        private static void Postfix(AllPlayersTriggerZone __instance) { if (ChaosRoundTravel.Active != null) ChaosRoundTravel.Active.CountdownPresentation(__instance); }
+    }
 }

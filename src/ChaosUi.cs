@@ -735,7 +735,6 @@ namespace ChaosNight
                 {
                     int index = i;
                     Button button = MakeButton("Action_1_" + i, choices.Rect, list[i] ?? "", () => onAction(1, index));
-                    button.interactable = v.IsHost;
                     float height = TextHeight(list[i], 14, RowWidth - 16f) + 12f;
                     Place((RectTransform)button.transform, 0f, y, RowWidth, height);
                     y += height + Gap;
@@ -749,8 +748,8 @@ namespace ChaosNight
             {
                 rerollRows[i].Hidden = string.IsNullOrEmpty(hints[i]);
                 rerollHints[i].text = hints[i] ?? "";
-                // Rerolls are host actions; a guest sees them but cannot press them.
-                rerolls[i].interactable = v.IsHost && can[i];
+                // Second Draw is the host's; a guest presses the others where its view allows them.
+                rerolls[i].interactable = (v.IsHost || i < 2) && can[i];
             }
             rewards.text = v.RewardSummary ?? "";
             CashOverviewCopy cash = CashOverviewCopy.Parse(v.CashSummary);

@@ -176,15 +176,18 @@ private void Awake() {
     if(!compatible){holdReason="This game build has not been verified. Chaos gameplay is held.";Present();return;}
     network=new ChaosNetwork(ReceiveSnapshot,MakeSnapshot,m=>Logger.LogInfo(m));
     network.HostVote+=ReceiveVote;
+    network.HostAction+=ReceiveAction;
     network.CompletionReceived+=ReceiveCompletion;
     network.Initialize();
     InitializePoliceBail();
     InitializeStats();
     Logger.LogInfo("Network serializer self-test: "+ChaosNetwork.SelfTest());
+    Logger.LogInfo("Network completion handler self-test: "+ChaosNetwork.OfflineHandlerSelfTest());
     VerifySerialization();
     harmony=new Harmony(Guid);
     InitializeNativeFeatures();
     harmony.PatchAll(typeof(Plugin).Assembly);
+    Logger.LogInfo("Native Home scene-ready self-test: "+(NativeSessionReset.SceneReadySelfTest()?"PASS":"FAIL"));
     Logger.LogInfo("Chaos Night 0.6.4 loaded; game API verified. Tab controls / F9 HUD. Timed negative tasks are host controlled.");
     Present();
 }

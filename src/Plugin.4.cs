@@ -995,7 +995,9 @@ namespace ChaosNight
                 return;
             }
             // Vote, restart and repair actions bypass the server and suspension checks above.
-            // Engine actions do not.
+            // Engine actions do not; a guest's choice and rerolls go to the host.
+            if(!NetworkServer.active&&network!=null)
+                network.GuestSendAction(action,index);
             if(!NetworkServer.active||!compatible||daySuspended||
                 !string.IsNullOrEmpty(holdReason))
                 return;

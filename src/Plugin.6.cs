@@ -259,6 +259,15 @@ namespace ChaosNight
             CastVote(id, epoch, player, yes);
         }
 
+        void ReceiveAction(int action, int index, NetworkConnectionToClient connection)
+        {
+            ulong player;
+            // As with votes, only a guest whose connection proof resolves may act.
+            if (!SessionIdentity.TryResolve(SessionPlayerProof(connection), out player))
+                return;
+            OnAction(action, index);
+        }
+
         /// <summary>
         /// The roster is reconciled before every ballot so the ballot is judged against the players
         /// connected now, not those present when the vote began.

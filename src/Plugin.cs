@@ -216,6 +216,7 @@ namespace ChaosNight
                 ReadyNativeParty,
                 () => !HasPendingWagers && !AnyCasinoGameRunning(),
                 nativeLog);
+            Logger.LogInfo("Native round travel self-test: " + ChaosRoundTravel.SelfTest());
             npcCombat = new ChaosNpcCombat(NativeFeaturesAllowed, AwardNpcKill, nativeLog,
                 () => compatible, Changed);
             // The staged shop spend is captured when the gun merchant is entered, so the rollback
@@ -240,6 +241,7 @@ namespace ChaosNight
                 () => { stagedShopSpend = shopSpendBeforeGunCharge; },
                 () => compatible && !sessionResetActive && !NativeTransitioning,
                 ConfirmGunPurchase);
+            Logger.LogInfo("Native gun shop self-test: " + ChaosGunShop.SelfTest());
             gunReload = new ChaosGunReload(network,
                 () => compatible && !sessionResetActive && !PoliceBailBlocking && !NativeTransitioning && network.ReadyForChaos,
                 () => reducedMotion.Value,
@@ -248,7 +250,9 @@ namespace ChaosNight
                 Paths.ConfigPath,
                 nativeLog);
             bodyRepair = new ChaosBodyRepair(NativeFeaturesAllowed, ReadyNativeParty, nativeLog);
+            Logger.LogInfo("Native body repair self-test: " + ChaosBodyRepair.SelfTest());
             bedWake = new ChaosBedWake(LocalHomeFeaturesAllowed, nativeLog);
+            Logger.LogInfo("Native bed wake self-test: " + ChaosBedWake.SelfTest());
             wardrobe = new ChaosWardrobe(LocalHomeFeaturesAllowed, nativeLog);
             neckwear = new ChaosNeckwear(() => compatible, nativeLog);
             dayEndOverlay = new ChaosDayEndOverlay(() => compatible && !sessionResetActive && !NativeTransitioning, nativeLog);

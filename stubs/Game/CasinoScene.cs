@@ -113,26 +113,17 @@ public static class CasinoScene
         summary.skipUI = skip;
         summary.gameObject.SetActive(false);
         if (GameManager.Instance != null) GameManager.Instance.daySummaryUI = summary;
+        // The return limo by floor 0's arrival: everyone's skip of the summary opens its doors.
+        var limo = Limo(new Vector3(0, 0, -16));
+        skip.onAllSkipped.AddPersistentListener(summary.Hide);
+        skip.onAllSkipped.AddPersistentListener(limo.ServerOpenDoors);
     }
 
     private static void BuildHome()
     {
         Local();
         Block(null, "Ground", new Vector3(0, -.5f, 0), new Vector3(60, 1, 60), true);
-        var switcher = Networked("SceneSwitcher").AddComponent<SceneSwitcher>();
-        var doors = Networked("Limo").AddComponent<VehicleDoors>();
-        doors.transform.position = new Vector3(12, 0, 0);
-        var zone = Networked("LimoZone").AddComponent<AllPlayersTriggerZone>();
-        zone.transform.position = doors.transform.position;
-        zone.gameObject.AddComponent<BoxCollider>().size = new Vector3(4, 3, 6);
-        zone.GetComponent<BoxCollider>().isTrigger = true;
-        zone.GetComponent<BoxCollider>().center = new Vector3(0, 1.5f, 0);
-        var countdown = new GameObject("Countdown").AddComponent<TextMeshPro>();
-        countdown.transform.SetParent(zone.transform, false);
-        zone.countdownText = countdown;
-        zone.onCountDownEnd.AddPersistentListener(switcher.ServerProgressSceneWithoutInteraction);
-        zone.enabled = false;
-        doors.triggerZone = zone;
+        var doors = Limo(new Vector3(12, 0, 0));
         var phone = Networked("PhoneBooth").AddComponent<PhoneBooth>();
         phone.transform.position = new Vector3(8, 0, -4);
         phone.vehicleDoors = doors;
@@ -149,6 +140,26 @@ public static class CasinoScene
         var entries = new GameObject("Entries", typeof(RectTransform));
         entries.transform.SetParent(panel.transform, false);
         panel.AddComponent<UpgradeUI>().entryParent = entries.transform;
+    }
+
+    // A limo: its doors, the departure zone they open, and the scene switcher the zone's countdown calls.
+    private static VehicleDoors Limo(Vector3 at)
+    {
+        var switcher = Networked("SceneSwitcher").AddComponent<SceneSwitcher>();
+        var doors = Networked("Limo").AddComponent<VehicleDoors>();
+        doors.transform.position = at;
+        var zone = Networked("LimoZone").AddComponent<AllPlayersTriggerZone>();
+        zone.transform.position = doors.transform.position;
+        zone.gameObject.AddComponent<BoxCollider>().size = new Vector3(4, 3, 6);
+        zone.GetComponent<BoxCollider>().isTrigger = true;
+        zone.GetComponent<BoxCollider>().center = new Vector3(0, 1.5f, 0);
+        var countdown = new GameObject("Countdown").AddComponent<TextMeshPro>();
+        countdown.transform.SetParent(zone.transform, false);
+        zone.countdownText = countdown;
+        zone.onCountDownEnd.AddPersistentListener(switcher.ServerProgressSceneWithoutInteraction);
+        zone.enabled = false;
+        doors.triggerZone = zone;
+        return doors;
     }
 
     // The item truck: checkout button, Misfortune sign and the truck body the gun stand is placed by.

@@ -245,6 +245,7 @@ public static class GameBoot
         GameObject local = new GameObject("LocalSaveManager");
         local.AddComponent<LocalSaveManager>();
         Object.DontDestroyOnLoad(local);
+        Object.DontDestroyOnLoad(new GameObject("InputReader", typeof(InputReader)));
         CasinoScene.Install();
     }
 

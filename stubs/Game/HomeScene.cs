@@ -1,5 +1,6 @@
 // Stand-in for the host game's HomeScene content: built in code when HomeScene loads (the wardrobe and the beds).
 using System.Collections.Generic;
+using System.Linq;
 using Mirror;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -47,7 +48,8 @@ public static class HomeScene
         for (int row = 0; row < 4; row++)
             for (int column = 0; column < 3; column++)
             {
-                GameObject wall = new GameObject("Wall " + row + "-" + column);
+                GameObject wall = GameObject.CreatePrimitive(PrimitiveType.Quad);
+                wall.name = "Wall " + row + "-" + column;
                 wall.transform.SetParent(shelves, false);
                 wall.transform.localPosition = new Vector3(0f, 0.5f + row * 0.5f, (column - 1) * 0.6f);
                 wall.AddComponent<InteractableEventTrigger>();
@@ -58,8 +60,25 @@ public static class HomeScene
         wardrobe.spawnTransforms = spawns;
         var cosmetics = new List<CosmeticData>();
         for (int i = 0; i < 24; i++) cosmetics.Add(new CosmeticData { name = "Cosmetic " + (i + 1), type = (CosmeticType)(i % 3) });
+        foreach (CosmeticData cosmetic in cosmetics)
+            if (cosmetic.type != CosmeticType.Hat) cosmetic.prefab = Prefab(cosmetic.name, cosmetic.type == CosmeticType.Neck ? new Vector3(0.2f, 0.08f, 0.2f) : new Vector3(0.5f, 0.6f, 0.3f));
         wardrobe.SetCosmetics(cosmetics);
         if (NetworkServer.active) NetworkServer.Spawn(root);
         return wardrobe;
+    }
+
+    /// <summary>An inactive cosmetic prefab holding a box mesh of that size around its origin (a neck ring, a torso garment).</summary>
+    private static GameObject Prefab(string name, Vector3 size)
+    {
+        GameObject prefab = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        prefab.name = name;
+        prefab.SetActive(false);
+        MeshFilter filter = prefab.GetComponent<MeshFilter>();
+        Mesh mesh = Object.Instantiate(filter.sharedMesh);
+        mesh.name = name;
+        mesh.vertices = mesh.vertices.Select(vertex => Vector3.Scale(vertex, size)).ToArray();
+        mesh.RecalculateBounds();
+        filter.sharedMesh = mesh;
+        return prefab;
     }
 }

@@ -60,6 +60,7 @@ public class ItemManager : Extensions.NetworkSingleton<ItemManager>
         {
             if (spawnable == null || spawnable.prefab == null) continue;
             GameObject instance = Instantiate(spawnable.prefab, position, Quaternion.identity);
+            instance.SetActive(true);
             NetworkServer.Spawn(instance);
             ConsumableItem item = instance.GetComponent<ConsumableItem>();
             if (item != null) spawnedItemInstances.Add(item);
@@ -89,21 +90,24 @@ public class QuotaGun : ConsumableItem
         Transform view = local.mainCamera.transform;
         Ray ray = new Ray(view.position, view.forward);
         int count = Physics.RaycastNonAlloc(ray, _hits, raycastDistance, rayMask, QueryTriggerInteraction.Ignore);
-        CmdPlayShootEffects(ray.origin);
         int nearest = -1;
         for (int i = 0; i < count; i++)
             if (_hits[i].collider != null && (nearest < 0 || _hits[i].distance < _hits[nearest].distance)) nearest = i;
-        if (nearest < 0) return;
-        RaycastHit hit = _hits[nearest];
-        Rigidbody body = hit.collider.attachedRigidbody;
-        GameObject target = body != null ? body.gameObject : hit.collider.gameObject;
-        NPC npc = target.GetComponentInParent<NPC>();
-        PlayerController player = target.GetComponentInParent<PlayerController>();
-        Item item = target.GetComponentInParent<Item>();
-        if (npc != null) CmdShootNpc(npc, ray.direction, hit.point);
-        else if (player != null) CmdShootPlayer(player, ray.direction, hit.point);
-        else if (item != null) CmdShootItem(item, ray.direction, hit.point);
-        CmdPlayHitEffects(npc != null || player != null, hit.point);
+        if (nearest >= 0)
+        {
+            RaycastHit hit = _hits[nearest];
+            Rigidbody body = hit.collider.attachedRigidbody;
+            GameObject target = body != null ? body.gameObject : hit.collider.gameObject;
+            NPC npc = target.GetComponentInParent<NPC>();
+            PlayerController player = target.GetComponentInParent<PlayerController>();
+            Item item = target.GetComponentInParent<Item>();
+            if (npc != null) CmdShootNpc(npc, ray.direction, hit.point);
+            else if (player != null) CmdShootPlayer(player, ray.direction, hit.point);
+            else if (item != null) CmdShootItem(item, ray.direction, hit.point);
+            CmdPlayHitEffects(npc != null || player != null, hit.point);
+        }
+        // The muzzle effects go last: they close the shot.
+        CmdPlayShootEffects(ray.origin);
     }
 
     public void CmdShootNpc(NPC npc, Vector3 direction, Vector3 point) { GameRemote.Command(this, InvokeUserCode_CmdShootNpc__NPC__Vector3__Vector3, w => { GameRemote.Write(w, npc); GameRemote.Write(w, direction); GameRemote.Write(w, point); }); }
@@ -213,6 +217,8 @@ internal static class GameRemote
     internal static void Command(NetworkBehaviour target, System.Action<NetworkBehaviour, NetworkReader, NetworkConnectionToClient> invoker, System.Action<NetworkWriter> write)
     {
         if (!NetworkServer.active) return;
+        // What the host's client sent before this command is handled first, as on Mirror's one ordered channel.
+        NetworkServer.NetworkEarlyUpdate();
         var writer = new NetworkWriter();
         write(writer);
         invoker(target, new NetworkReader(writer.ToArray()), NetworkServer.localConnection);

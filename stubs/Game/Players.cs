@@ -38,6 +38,8 @@ public class PlayerController : NetworkBehaviour
     {
         _state = state;
         IsLocked = state == PlayerState.Bedded;
+        // A waking player gets up with movement disabled, then stands.
+        if (state == PlayerState.DisableMovement && _isWakingUp) StartCoroutine(DelayedWakeUp());
     }
 
     /// <summary>Puts the player in bed; input goes to the spawn layer.</summary>
@@ -67,7 +69,7 @@ public class PlayerController : NetworkBehaviour
     public void WakeUp()
     {
         _isWakingUp = true;
-        StartCoroutine(DelayedWakeUp());
+        SetPlayerState(PlayerState.DisableMovement);
     }
 
     private IEnumerator DelayedWakeUp()
@@ -175,16 +177,24 @@ public class PlayerCustomization : NetworkBehaviour
     public readonly Dictionary<CosmeticType, CosmeticData> equipped = new Dictionary<CosmeticType, CosmeticData>();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ApplyCosmetic(CosmeticData cosmetic) { if (cosmetic != null) equipped[cosmetic.type] = cosmetic; }
+    public void ApplyCosmetic(CosmeticData cosmetic) { if (cosmetic != null) { equipped[cosmetic.type] = cosmetic; Wear(cosmetic.type, cosmetic.prefab); } }
+
+    // The neck and clothing slots show the mesh of the cosmetic's prefab (none when cleared).
+    private void Wear(CosmeticType type, GameObject prefab)
+    {
+        MeshFilter slot = type == CosmeticType.Neck ? neckwear : type == CosmeticType.Clothing ? clothing : null;
+        MeshFilter source = prefab == null ? null : prefab.GetComponent<MeshFilter>();
+        if (slot != null) slot.sharedMesh = source == null ? null : source.sharedMesh;
+    }
 
     [ClientRpc]
     public void RpcClearCategory(CosmeticType type) { UserCode_RpcClearCategory__CosmeticType(type); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    protected void UserCode_RpcClearCategory__CosmeticType(CosmeticType type) { equipped.Remove(type); }
+    protected void UserCode_RpcClearCategory__CosmeticType(CosmeticType type) { equipped.Remove(type); Wear(type, null); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ClearAllCosmetics() { equipped.Clear(); }
+    public void ClearAllCosmetics() { equipped.Clear(); Wear(CosmeticType.Neck, null); Wear(CosmeticType.Clothing, null); }
 }
 
 /// <summary>The Home wardrobe: twelve preview slots (four shelves of three walls), paged through the cosmetics.</summary>
@@ -221,6 +231,7 @@ public class CosmeticWardrobe : NetworkBehaviour
     private void SpawnCosmetic(CosmeticData cosmetic, Transform spawn)
     {
         GameObject preview = cosmetic.prefab != null ? Instantiate(cosmetic.prefab, spawn) : new GameObject(cosmetic.name);
+        preview.SetActive(true);
         preview.transform.SetParent(spawn, false);
         spawnedCosmetics.Add(preview);
     }
@@ -355,6 +366,13 @@ public class PlayerInventory : NetworkBehaviour
 {
     public Item holdingItem;
     public Transform handTransform;
+    private bool _using;
+
+    /// <summary>Server: takes the item into the hand.</summary>
+    public void ServerPickUp(Item item) { holdingItem = item; item.NetworkHolder = this; item.transform.SetParent(handTransform, false); }
+
+    // The use-item input starts and ends the use of the held item.
+    private void Update() { if (isLocalPlayer && holdingItem != null && InputEvents.IsUseItemPressed != _using) holdingItem.OnUseItem(_using = InputEvents.IsUseItemPressed); }
 }
 
 /// <summary>The hover outline drawn around an object.</summary>
@@ -386,7 +404,11 @@ public static class Players
         PlayerProfile profile = player.AddComponent<PlayerProfile>();
         profile.steamId = steamId; profile.playerName = name; profile.hasSynced = true;
         player.AddComponent<PlayerCarry>();
-        player.AddComponent<PlayerCustomization>();
+        PlayerCustomization customization = player.AddComponent<PlayerCustomization>();
+        customization.clothing = Part(player.transform, "Clothing").AddComponent<MeshFilter>();
+        customization.clothing.transform.localPosition = new Vector3(0f, 1.2f, 0f);
+        customization.neckwear = Part(head.transform, "Neckwear").AddComponent<MeshFilter>();
+        customization.neckwear.transform.localPosition = new Vector3(0f, -0.2f, 0f);
         player.AddComponent<PlayerInteract>();
         player.AddComponent<PlayerInventory>().handTransform = Part(head.transform, "Hand").transform;
         PlayerController controller = player.AddComponent<PlayerController>();

@@ -44,6 +44,9 @@ public class ElevatorManager : NetworkBehaviour
                 if (connection.identity != null) connection.identity.transform.position = (floor.arrivalPoint != null ? floor.arrivalPoint : floor.transform).position;
         _currentFloorIndex = floorIndex;
         isTeleporting = false;
+        // After the day's time ran out the day summary opens on arrival; its skip opens the return limo.
+        GameManager manager = Extensions.NetworkSingleton<GameManager>.Instance;
+        if (manager != null && manager.HasDayStarted && manager.Network_timer >= manager.DayDuration && manager.daySummaryUI != null) manager.daySummaryUI.Show();
     }
 }
 
@@ -51,6 +54,9 @@ public class PhoneBooth : InteractableBase
 {
     [SerializeField] internal VehicleDoors vehicleDoors;
     private bool _isVehicleCalled;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void OnStartServer() { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void ServerOnInteract(PlayerInteract player) { if (!_isVehicleCalled) ServerFirstInteraction(); }
@@ -68,6 +74,9 @@ public class VehicleDoors : NetworkBehaviour
 {
     [SerializeField] internal AllPlayersTriggerZone triggerZone;
     private bool _doorsOpen;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void OnStartServer() { }
 
     public void ServerOpenDoors() { _doorsOpen = true; if (triggerZone != null) triggerZone.enabled = true; }
     public void ServerCloseDoors() { _doorsOpen = false; if (triggerZone != null) triggerZone.enabled = false; }
@@ -94,9 +103,9 @@ public class AllPlayersTriggerZone : NetworkBehaviour
             _countdownRoutine = StartCoroutine(CountdownRoutine());
             RpcUpdateCountdownText(true);
         }
-        else if (!all && _hasTriggered && _countdownRoutine != null)
+        else if (!all && _hasTriggered)
         {
-            StopCoroutine(_countdownRoutine);
+            if (_countdownRoutine != null) StopCoroutine(_countdownRoutine);
             _countdownRoutine = null; _hasTriggered = false;
             RpcUpdateCountdownText(false);
         }

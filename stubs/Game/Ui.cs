@@ -5,6 +5,7 @@ using Mirror;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Events;
+using UnityEngine.InputSystem;
 
 public class UpgradeUI : MonoBehaviour
 {
@@ -60,6 +61,9 @@ public class SkipUI : NetworkBehaviour
         _isSkippable = _isSkippableLocal = skippable;
         _hasSkipped = false; _holdTime = 0f; _skippedPlayers.Clear();
     }
+
+    // The local player holds Space to skip.
+    private void Update() { if (Keyboard.current != null && Keyboard.current[Key.Space].isPressed) Hold(Time.deltaTime); }
 
     // Called each frame the local player holds the skip key.
     public void Hold(float deltaTime)

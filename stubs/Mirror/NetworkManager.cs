@@ -47,6 +47,7 @@ namespace Mirror
             if (loadingSceneAsync == null || !loadingSceneAsync.isDone) return;
             loadingSceneAsync = null;
             NetworkServer.isLoadingScene = NetworkClient.isLoadingScene = false;
+            if (NetworkServer.active) OnServerSceneChanged(SceneManager.GetActiveScene().name);
             if (NetworkClient.isConnected) OnClientSceneChanged();
         }
 
@@ -115,6 +116,8 @@ namespace Mirror
 
         public virtual void OnStartServer() { }
         public virtual void OnStopServer() { }
+        /// <summary>Server: the scene it changed to has finished loading.</summary>
+        public virtual void OnServerSceneChanged(string sceneName) { }
         public virtual void OnStartClient() { }
         public virtual void OnStopClient() { }
         public virtual void OnServerDisconnect(NetworkConnectionToClient conn) { NetworkServer.DestroyPlayerForConnection(conn); }

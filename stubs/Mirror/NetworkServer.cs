@@ -56,6 +56,9 @@ namespace Mirror
             // No authenticator: every connection counts as authenticated at once.
             conn.isAuthenticated = true;
             conn.Send(new TimeMessage { serverTime = NetworkTime.localTime });
+            // A joining client first loads the scene the server is in.
+            string scene = UnityEngine.SceneManagement.SceneManager.GetActiveScene().name;
+            if (!(conn is LocalConnectionToClient) && !string.IsNullOrEmpty(scene)) conn.Send(new SceneMessage { sceneName = scene });
         }
 
         internal static void SetLocalConnection(LocalConnectionToClient conn)
