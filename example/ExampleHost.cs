@@ -103,7 +103,7 @@ public static class ExampleHost
                 return "pressed " + name;
             case "click":
                 foreach (UnityEngine.UI.Button button in UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Button>(FindObjectsInactive.Include, FindObjectsSortMode.None))
-                    if (button.name == name) { button.onClick.Invoke(); return "clicked " + name; }
+                    if (button.name == name) { if (!button.interactable) return "not interactable " + name; button.onClick.Invoke(); return "clicked " + name; }
                 return "no button " + name;
             case "type":
                 foreach (UnityEngine.UI.InputField field in UnityEngine.Object.FindObjectsByType<UnityEngine.UI.InputField>(FindObjectsInactive.Include, FindObjectsSortMode.None))

@@ -514,6 +514,7 @@ namespace ChaosNight
                 // Match the native button's SaveManager identity reset,
                 // not only its visible cash/day values.
                 NewStatsRun();
+                if(GameManager.Instance!=null){RestoreDuration(GameManager.Instance);RestoreNativeTarget(GameManager.Instance);}
                 ResetRun();
                 Changed();
             }

@@ -430,7 +430,7 @@ namespace ChaosNight
 
         internal void BindNativeChallenge(ChallengeManager manager)
         {
-            if (ui == null || manager == null) return;
+            if (ui == null || manager == null || nativeFeatureFaulted) return;
             FieldInfo field = NativeChallengeParent;
             if (field != null)
             {

@@ -1,55 +1,56 @@
-using System.IO;
+using System.Collections.Generic;
 using System.Linq;
-using ChaosNight;
-using HarmonyLib;
-using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
 
 public class Job08Tests
 {
-    readonly ITestOutputHelper o;
-    public Job08Tests(ITestOutputHelper o) { this.o = o; }
+    static string[] Draft() => Enumerable.Range(0, 3).Select(i => ExampleHost.OverlayText("Action_1_" + i + "_Label")).TakeWhile(l => l != null).Select(l => l.Split('\n')[0]).ToArray();
 
-    static void Day(TestHost host, bool end = true)
+    static string Shown() => ExampleHost.OverlayText("Hud_Modifiers") + "|" + ExampleHost.OverlayText("Goal_Text") + "|" + string.Join(",", Draft());
+
+    /// <summary>Presses a reroll that its hint offers: what it rerolls changes once, and not again this chapter.</summary>
+    static void Reroll(TestHost host, int action, HashSet<int> applied)
     {
-        GameManager.Instance.ServerSetScene(GameState.Casino);
-        for (int f = 0; f < 600 && !GameManager.Instance.HasDayStarted; f++) host.Frames(1);
-        host.Frames(20);
-        if (!end) return;
-        MoneyManager.Instance.ServerSetBalance(GameManager.Instance.currentQuota * 2);
-        GameManager.Instance.ProgressGame();
-        host.Frames(40);
+        if (!ExampleHost.OverlayText("Action_" + action + "_Hint").StartsWith("Ready")) return;
+        string before = Shown();
+        ExampleHost.Command("click Action_" + action); host.Frames(30);
+        string after = Shown();
+        Assert.NotEqual(before, after);
+        Assert.StartsWith("Used this chapter", ExampleHost.OverlayText("Action_" + action + "_Hint"));
+        ExampleHost.Command("click Action_" + action); host.Frames(30);
+        Assert.Equal(after, Shown());
+        applied.Add(action);
     }
 
     [Fact]
-    public void Explore()
+    public void ChapterDraftsChoicesAndTheThreeRerollsApplyFromTheHostOverlay()
     {
         using (var host = new TestHost())
         {
             host.Frames(40);
             ExampleHost.Command("press Tab");
-            string[] want = { "Second Draw", "Wildcard", "Second Opinion" };
-            for (int day = 1; day <= 12; day++)
+            var applied = new HashSet<int>();
+            string[] wanted = { "Second Draw", "Second Opinion", "Wildcard" };
+            // Casino days with the target met; every fourth ends a chapter with a perk draft, taken
+            // by preference or first redrawn with Second Draw when it offers none of them.
+            for (int day = 1; day <= 16 && applied.Count < 4; day++)
             {
-                Day(host);
-                string[] labels = Enumerable.Range(0, 3).Select(i => ExampleHost.OverlayText("Action_1_" + i + "_Label")).ToArray();
-                if (labels[0] == null) continue;
-                o.WriteLine("day " + day + " draft: " + string.Join(", ", labels) + " | hint4 " + ExampleHost.OverlayText("Action_4_Hint"));
-                int pick = System.Array.FindIndex(labels, l => want.Contains(l));
-                if (pick < 0 && ExampleHost.OverlayText("Action_4_Hint").StartsWith("Ready"))
-                {
-                    o.WriteLine(ExampleHost.Command("click Action_4")); host.Frames(30);
-                    labels = Enumerable.Range(0, 3).Select(i => ExampleHost.OverlayText("Action_1_" + i + "_Label")).ToArray();
-                    o.WriteLine("  redrawn: " + string.Join(", ", labels));
-                    pick = System.Array.FindIndex(labels, l => want.Contains(l));
-                }
-                if (pick < 0) pick = System.Array.FindIndex(labels, l => l != "Negotiator");
-                o.WriteLine(ExampleHost.Command("click Action_1_" + pick)); host.Frames(30);
-                o.WriteLine("  perks: " + ExampleHost.OverlayText("Perks_Text").Replace("\n", " / "));
+                host.Casino(20);
+                Reroll(host, 2, applied);
+                Reroll(host, 3, applied);
+                MoneyManager.Instance.ServerSetBalance(GameManager.Instance.currentQuota * 2);
+                GameManager.Instance.ProgressGame();
+                host.Frames(40);
+                if (Draft().Length == 0) continue;
+                if (!Draft().Any(wanted.Contains)) Reroll(host, 4, applied);
+                int pick = System.Math.Max(0, wanted.Select(w => System.Array.IndexOf(Draft(), w)).FirstOrDefault(i => i >= 0, -1));
+                string name = Draft()[pick];
+                ExampleHost.Command("click Action_1_" + pick); host.Frames(30);
+                Assert.DoesNotContain(name, Draft());
+                Assert.Contains(name, ExampleHost.OverlayText("Perks_Text"));
+                applied.Add(1);
             }
-            Day(host, false);
-            o.WriteLine("hints: " + ExampleHost.OverlayText("Action_2_Hint") + " | " + ExampleHost.OverlayText("Action_3_Hint") + " | " + ExampleHost.OverlayText("Action_4_Hint"));
+            Assert.Equal(new[] { 1, 2, 3, 4 }, applied.OrderBy(a => a));
         }
     }
 }

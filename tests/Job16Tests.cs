@@ -1,44 +1,37 @@
-using System;
 using System.Linq;
 using HarmonyLib;
+using Mirror;
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
 
 public class Job16Tests
 {
-    readonly ITestOutputHelper output;
-    public Job16Tests(ITestOutputHelper output) { this.output = output; }
-
-    static string Label(Keypad k) { var t = Traverse.Create(k).Field("minMaxBetText").GetValue<TMPro.TextMeshPro>(); return t == null ? "null" : t.text; }
+    static string Label(Keypad keypad) { return Traverse.Create(keypad).Field("minMaxBetText").GetValue<TMPro.TextMeshPro>().text; }
 
     [Fact]
-    public void Explore()
+    public void BetItAllOffersTheWholeCrewBankOnceThatDay()
     {
         using (var host = new TestHost())
         {
-            for (int i = 0; i < 200 && !(ExampleHost.NetworkStatus(host.Plugin) ?? "").StartsWith("Chaos Night ready"); i++) { host.Frames(1); System.Threading.Thread.Sleep(10); }
-            Traverse.Create(host.Plugin).Field("excluded").Property("Value").SetValue(string.Join(",", ChaosNight.Core.Engine.Modifiers.Select(d => d.Id).Where(id => id != "bet_it_all")));
+            host.WaitReady();
+            // Only BET IT ALL may be drawn (the host's DisabledModifiers setting).
+            host.OnlyModifier("bet_it_all");
             MoneyManager.Instance.ServerSetBalance(new BigNumber(5, 6));
             GameManager.Instance.ServerSetScene(GameState.Casino);
-            host.Frames(60);
-            output.WriteLine(host.Log);
-            foreach (var k in UnityEngine.Object.FindObjectsByType<Keypad>(FindObjectsInactive.Include, FindObjectsSortMode.None))
-                output.WriteLine(k.name + " " + k.casinoGame + " " + Label(k));
-            var keypads = UnityEngine.Object.FindObjectsByType<Keypad>(FindObjectsInactive.Include, FindObjectsSortMode.None);
-            var player = Mirror.NetworkServer.localConnection.identity.GetComponent<PlayerProfile>();
-            var kp = keypads.First(k => k.casinoGame is Blackjack);
-            kp.SetBetAll();
-            output.WriteLine("bet " + kp.casinoGame.currentBet + " start " + kp.casinoGame.TryStartGame(player) + " bal " + MoneyManager.Instance.balance + " err " + kp.Network_errorMessage);
+            for (int i = 0; i < 600 && !host.Log.Contains("Chaos day started"); i++) host.Frames(1);
             host.Frames(5);
-            foreach (var k in keypads) output.WriteLine(k.name + " " + k.casinoGame + " " + Label(k));
-            kp.casinoGame.Payout(new BigNumber(1, 7));
+            Keypad keypad = Object.FindObjectsByType<Keypad>(FindObjectsSortMode.None).First(k => k.casinoGame is Blackjack);
+            Assert.Equal("MIN $1\nBET IT ALL: $5M", Label(keypad));
+
+            keypad.SetBetAll();
+            Assert.True(keypad.casinoGame.TryStartGame(NetworkServer.localConnection.identity.GetComponent<PlayerProfile>()));
+            Assert.Equal(BigNumber.Zero, MoneyManager.Instance.balance);
+            keypad.casinoGame.Payout(new BigNumber(1, 7));
             host.Frames(5);
-            output.WriteLine("bal " + MoneyManager.Instance.balance);
-            foreach (var k in keypads) output.WriteLine(k.name + " " + k.casinoGame + " " + Label(k));
-            kp.SetBetAll();
-            output.WriteLine("bet " + kp.casinoGame.currentBet + " start " + kp.casinoGame.TryStartGame(player) + " bal " + MoneyManager.Instance.balance + " err " + kp.Network_errorMessage);
-            output.WriteLine(host.Log);
+            // Used up: the table's own limit again, even with a bank above it.
+            Assert.Equal("MIN $1\nMAX $1M", Label(keypad));
+            keypad.SetBetAll();
+            Assert.Equal(new BigNumber(1, 6), keypad.casinoGame.currentBet);
         }
     }
 }

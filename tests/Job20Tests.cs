@@ -1,6 +1,4 @@
-using System.IO;
 using System.Linq;
-using HarmonyLib;
 using Mirror;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -8,27 +6,29 @@ using Xunit;
 
 public class Job20Tests
 {
-    static void Press(TestHost host, Key key) { Keyboard.current[key].Press(); host.Frames(1); Keyboard.current[key].Release(); host.Frames(1); }
-
     [Fact]
-    public void Probe()
+    public void NeckCosmeticOverClothingIsPushedOutOfTheClothing()
     {
         using (var host = new TestHost())
         {
             host.Frames(10);
-            Press(host, Key.Space);
-            PlayerInteract actor = NetworkClient.localPlayer.GetComponent<PlayerInteract>();
+            host.Press(Key.Space);
             PlayerCustomization wear = NetworkClient.localPlayer.GetComponent<PlayerCustomization>();
-            string s = "";
-            foreach (string slot in new[] { "Chaos Wardrobe slot 3", "Chaos Wardrobe slot 8" })
+            host.Interact("Chaos Wardrobe slot 3");   // Cosmetic 3: clothing
+            host.Interact("Chaos Wardrobe slot 8");   // Cosmetic 8: neckwear
+            host.Frames(2);
+            Assert.Equal(new[] { "Cosmetic 3", "Cosmetic 8" }, wear.equipped.Values.Select(c => c.name).OrderBy(n => n));
+            Mesh source = wear.equipped[CosmeticType.Neck].prefab.GetComponent<MeshFilter>().sharedMesh;
+            Assert.Equal("Chaos fitted neckwear", wear.neckwear.sharedMesh.name);
+            Vector3[] before = source.vertices, after = wear.neckwear.sharedMesh.vertices;
+            // The 0.2 wide ring sat inside the 0.5 x 0.3 torso; every vertex now lies outside it.
+            for (int i = 0; i < after.Length; i++)
             {
-                actor.hovered = GameObject.Find(slot).GetComponent<IInteractable>();
-                Press(host, Key.E);
-                s += slot + " -> " + string.Join(",", wear.equipped.Values.Select(c => c.name)) + "\n";
+                Assert.True(Mathf.Abs(after[i].z) > 0.15f && Mathf.Abs(after[i].x) > Mathf.Abs(before[i].x));
+                Assert.Equal(before[i].y, after[i].y);
             }
-            host.Frames(40);
-            s += "neck mesh=" + wear.neckwear.sharedMesh?.name + " verts=" + string.Join(" ", wear.neckwear.sharedMesh.vertices.Select(v => v.ToString())) + "\n";
-            File.WriteAllText("/tmp/home/j20.txt", s + host.Log);
+            host.Interact("Wall 0-0");   // Reset
+            Assert.Null(wear.neckwear.sharedMesh);
         }
     }
 }

@@ -1,22 +1,29 @@
-using System.IO;
 using System.Linq;
-using HarmonyLib;
 using Mirror;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using Xunit;
 
 public class Job21Tests
 {
     [Fact]
-    public void Probe()
+    public void HomeWardrobeShowsResetAndNineteenCosmeticsAndEquipsFromNewSlots()
     {
         using (var host = new TestHost())
         {
             host.Frames(10);
-            CosmeticWardrobe w = Object.FindObjectOfType<CosmeticWardrobe>();
-            string s = "wardrobe=" + (w != null) + " netId=" + (w == null ? 0 : w.netIdentity.netId) + " perPage=" + (w == null ? 0 : w.itemsPerPage) + " slots=" + (w == null ? 0 : w.spawnTransforms.Length) + "\n";
-            foreach (IInteractable i in Object.FindObjectsOfType<MonoBehaviour>().OfType<IInteractable>()) s += ((Component)i).name + " : " + i.InteractableName + "\n";
-            File.WriteAllText("/tmp/home/j21.txt", s + host.Log);
+            Assert.Contains("Reset plus 19 cosmetics per page", host.Log);
+            string[] names = Object.FindObjectsOfType<MonoBehaviour>().OfType<IInteractable>().Select(i => i.InteractableName).ToArray();
+            Assert.Single(names, "Reset");
+            Assert.Equal(Enumerable.Range(1, 19).Select(i => "Cosmetic " + i).OrderBy(n => n), names.Where(n => n.StartsWith("Cosmetic")).OrderBy(n => n));
+            host.Press(Key.Space);
+            PlayerCustomization wear = NetworkClient.localPlayer.GetComponent<PlayerCustomization>();
+            host.Interact("Chaos Wardrobe slot 1");
+            Assert.Equal("Cosmetic 1", wear.equipped[CosmeticType.Hat].name);
+            host.Interact("Chaos Wardrobe slot 18");
+            Assert.Equal("Cosmetic 18", wear.equipped[CosmeticType.Clothing].name);
+            host.Interact("Wall 3-2");   // a native wall, now the page's last slot
+            Assert.Equal("Cosmetic 19", wear.equipped[CosmeticType.Hat].name);
         }
     }
 }

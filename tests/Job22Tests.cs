@@ -1,14 +1,10 @@
-using System.IO;
-using System.Linq;
-using HarmonyLib;
-using Mirror;
 using UnityEngine;
 using Xunit;
 
 public class Job22Tests
 {
     [Fact]
-    public void Probe()
+    public void OverlayLeftVisibleAfterTheDayEndFadeIsCleared()
     {
         using (var host = new TestHost())
         {
@@ -16,16 +12,19 @@ public class Job22Tests
             GameManager game = GameManager.Instance;
             game.ServerSetScene(GameState.Casino);
             host.Frames(30);
-            string s = "scene=" + UnityEngine.SceneManagement.SceneManager.GetActiveScene().name + " state=" + game.state + " started=" + game.HasDayStarted + " dur=" + game.DayDuration + "\n";
-            game.Network_dayDuration = 2f;
+            Assert.True(game.HasDayStarted);
+            game.Network_dayDuration = game.Network_timer + 1f;
             CanvasGroup overlay = game.dayEndFb.GetComponentInChildren<CanvasGroup>();
-            for (int i = 0; i < 60 * 20; i++)
-            {
-                host.Frames(1);
-                if (i % 30 == 0) s += i + ": timer=" + game.Network_timer + " alpha=" + overlay.alpha + " playing=" + game.dayEndFb.IsPlaying + " plays=" + game.dayEndFb.PlayCount + " scene=" + UnityEngine.SceneManagement.SceneManager.GetActiveScene().name + " state=" + game.state + "\n";
-                if (i == 300) overlay.alpha = 1f;
-            }
-            File.WriteAllText("/tmp/home/j22.txt", s + host.Log);
+            for (int i = 0; i < 600 && game.dayEndFb.PlayCount == 0; i++) host.Frames(1);
+            for (int i = 0; i < 600 && game.dayEndFb.IsPlaying; i++) host.Frames(1);
+            Assert.Equal(1, game.dayEndFb.PlayCount);
+            // The stale alpha the game's completed fade leaves behind.
+            overlay.alpha = 1f;
+            host.Frames(5 * 60);
+            Assert.Equal(1f, overlay.alpha);
+            host.Frames(7 * 60);
+            Assert.Equal(0f, overlay.alpha);
+            Assert.Contains("Cleared the exact native day-end overlay", host.Log);
         }
     }
 }

@@ -1,5 +1,6 @@
 using Mirror;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 using Xunit;
 
@@ -11,7 +12,7 @@ public class Job28Tests
         using (var host = new TestHost())
         {
             host.Frames(40);
-            Job27Tests.Walk(Job27Tests.Zone().transform.position + Vector3.up);
+            TestHost.WalkEveryone(TestHost.LimoZone().transform.position + Vector3.up);
             GameManager game = GameManager.Instance;
             for (int f = 0; f < 600 && !game.HasDayStarted; f++) host.Frames(1);
             game.Network_timer = game.DayDuration - .1f;
@@ -19,10 +20,10 @@ public class Job28Tests
             Assert.Contains("Expired timer at floor 0: continuing the native elevator and return-limo sequence.", host.Log);
             Assert.Equal(new Vector3(0, 0, -10), NetworkServer.localConnection.identity.transform.position);
             Assert.True(game.daySummaryUI.gameObject.activeSelf);
-            Job27Tests.HoldSkip(host);
-            AllPlayersTriggerZone limo = Job27Tests.Zone();
-            Assert.True(Job27Tests.Open(limo));
-            Job27Tests.Walk(limo.transform.position + Vector3.up);
+            host.Press(Key.Space, 70, 2);   // held: skips the round summary
+            AllPlayersTriggerZone limo = TestHost.LimoZone();
+            Assert.True(limo.enabled);
+            TestHost.WalkEveryone(limo.transform.position + Vector3.up);
             host.Frames(150);
             Assert.Equal("HomeScene", SceneManager.GetActiveScene().name);
             Assert.Equal(1, game.daysPassed);

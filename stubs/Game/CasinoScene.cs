@@ -12,6 +12,7 @@ public static class CasinoScene
     public const uint GunAssetId = 0x6A11;
     private static readonly List<NetworkIdentity> sceneObjects = new List<NetworkIdentity>();
     private static readonly List<NetworkIdentity> managers = new List<NetworkIdentity>();
+    private static Transform itemGuy;
 
     // Builds again whatever an engine reset destroyed or cleared.
     public static void Install()
@@ -68,6 +69,8 @@ public static class CasinoScene
         if (!NetworkServer.active) return;
         SpawnManagers();
         foreach (NetworkIdentity identity in sceneObjects) if (identity != null) NetworkServer.Spawn(identity.gameObject);
+        // The item guy by floor 0's elevator hands out the items the crew owns.
+        if (scene.name == "CasinoScene" && Extensions.NetworkSingleton<ItemManager>.Instance != null) Extensions.NetworkSingleton<ItemManager>.Instance.ServerSpawnItems(itemGuy.position);
     }
 
     /// <summary>Server: gives the lasting managers their net ids.</summary>
@@ -79,13 +82,16 @@ public static class CasinoScene
     private static void BuildCasino()
     {
         Local();
+        GameHud();
+        NavMesh.ClearWalkableAreas();
         var elevator = Networked("Elevator").AddComponent<ElevatorManager>();
         for (int index = 0; index < 2; index++)
         {
             var floor = new GameObject("Floor " + index).AddComponent<CasinoFloor>();
-            floor.floorIndex = index;
+            floor.floorIndex = index + 1;
             floor.transform.position = new Vector3(0, index * 20f, 0);
             Block(floor.transform, "Ground", new Vector3(0, -.5f, 0), new Vector3(40, 1, 40), true);
+            NavMesh.AddWalkableArea(new Bounds(floor.transform.position, new Vector3(40, .5f, 40)));
             floor.arrivalPoint = new GameObject("Arrival").transform;
             floor.arrivalPoint.SetParent(floor.transform, false);
             floor.arrivalPoint.localPosition = new Vector3(0, 0, -10);
@@ -95,18 +101,15 @@ public static class CasinoScene
             Table<Poker>(floor, CasinoGameType.Poker, new Vector3(2, 0, 4));
             Table<Plinko>(floor, CasinoGameType.Plinko, new Vector3(6, 0, 4));
         }
+        itemGuy = Child(elevator.floors[0].transform, "ItemGuy", new Vector3(3, 0, -10));
         new GameObject("NPCController").AddComponent<NPCController>();
         var spawner = Networked("NPCSpawner").AddComponent<NPCSpawner>();
         spawner.npcPrefab = NpcTemplate();
-        var holders = new List<NPCHolder>();
-        for (int index = 0; index < 4; index++)
-        {
-            var holder = new GameObject("NPCHolder " + index).AddComponent<NPCHolder>();
-            holder.transform.SetParent(elevator.floors[0].transform, false);
-            holder.transform.localPosition = new Vector3(-6 + index * 4, 0, 8);
-            holders.Add(holder);
-        }
-        if (NetworkServer.active) spawner.ServerSpawnNPCs(holders);
+        // The floor's guests stand in one holder.
+        var holder = new GameObject("NPCHolder").AddComponent<NPCHolder>();
+        holder.transform.SetParent(elevator.floors[0].transform, false);
+        holder.transform.localPosition = new Vector3(0, 0, 8);
+        if (NetworkServer.active) spawner.ServerSpawnNPCs(holder, new[] { new Vector3(-6, 0, 0), new Vector3(-2, 0, 0), new Vector3(2, 0, 0), new Vector3(6, 0, 0) });
         var summary = Canvas("DaySummary").AddComponent<DaySummaryUI>();
         var skip = Networked("Skip").AddComponent<SkipUI>();
         skip.transform.SetParent(summary.transform, false);
@@ -130,16 +133,31 @@ public static class CasinoScene
         ItemShop();
         Networked("BodyShreddingMachine").AddComponent<BodyShreddingMachine>().transform.position = new Vector3(-8, 0, -6);
         new GameObject("SpawnBox").AddComponent<SpawnBoxPlayerRagdollTrigger>().transform.position = new Vector3(-8, 0, 6);
-        GameObject ui = Canvas("HomeUI");
-        var list = new GameObject("ChallengeList", typeof(RectTransform));
-        list.transform.SetParent(ui.transform, false);
+        GameHud();
+    }
+
+    // The game's HUD in both scenes: the active challenge list top left, the upgrade panel below it.
+    private static void GameHud()
+    {
+        GameObject ui = Canvas("GameHUD");
+        RectTransform list = Panel(ui.transform, "ChallengeList", 20f, 200f);
         ChallengeManager challenges = Extensions.NetworkSingleton<ChallengeManager>.Instance;
-        if (challenges != null) challenges.activeChallengeListParent = list.transform;
-        var panel = new GameObject("UpgradePanel", typeof(RectTransform));
-        panel.transform.SetParent(ui.transform, false);
-        var entries = new GameObject("Entries", typeof(RectTransform));
-        entries.transform.SetParent(panel.transform, false);
-        panel.AddComponent<UpgradeUI>().entryParent = entries.transform;
+        if (challenges != null) challenges.activeChallengeListParent = list;
+        RectTransform panel = Panel(ui.transform, "UpgradePanel", 230f, 200f);
+        var entries = (RectTransform)new GameObject("Entries", typeof(RectTransform)).transform;
+        entries.SetParent(panel, false);
+        entries.anchorMin = Vector2.zero; entries.anchorMax = Vector2.one; entries.sizeDelta = Vector2.zero;
+        panel.gameObject.AddComponent<UpgradeUI>().entryParent = entries;
+    }
+
+    private static RectTransform Panel(Transform canvas, string name, float top, float height)
+    {
+        var panel = (RectTransform)new GameObject(name, typeof(RectTransform)).transform;
+        panel.SetParent(canvas, false);
+        panel.anchorMin = panel.anchorMax = panel.pivot = new Vector2(0f, 1f);
+        panel.anchoredPosition = new Vector2(20f, -top);
+        panel.sizeDelta = new Vector2(300f, height);
+        return panel;
     }
 
     // A limo: its doors, the departure zone they open, and the scene switcher the zone's countdown calls.
@@ -189,7 +207,7 @@ public static class CasinoScene
         Block(table.transform, "Top", new Vector3(0, .45f, 0), new Vector3(2, .9f, 1.2f), true);
         T game = table.AddComponent<T>();
         game.GameType = type;
-        game.casinoLevel = floor.floorIndex + 1;
+        game.casinoLevel = floor.floorIndex;
         var keypad = new GameObject("Keypad").AddComponent<Keypad>();
         keypad.transform.SetParent(table.transform, false);
         keypad.transform.localPosition = new Vector3(0, 1, -.7f);

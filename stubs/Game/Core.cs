@@ -99,7 +99,7 @@ public class GameManager : Extensions.NetworkSingleton<GameManager>
         }
     }
 
-    /// <summary>Server: puts cash and tickets back to the day start and replays the casino day.</summary>
+    /// <summary>Server: puts cash and tickets back to the day start and replays the day from Home.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ServerRetrySameDay()
     {
@@ -111,7 +111,7 @@ public class GameManager : Extensions.NetworkSingleton<GameManager>
         }
         HasDayStarted = false;
         _isTimeOver = false;
-        ServerSetScene(GameState.Casino);
+        ServerSetScene(GameState.Home);
     }
 
     /// <summary>Server: switches to the scene of the given state; the party reports ready again there.</summary>
@@ -246,6 +246,7 @@ public static class GameBoot
         local.AddComponent<LocalSaveManager>();
         Object.DontDestroyOnLoad(local);
         Object.DontDestroyOnLoad(new GameObject("InputReader", typeof(InputReader)));
+        Object.DontDestroyOnLoad(new GameObject("UICursor", typeof(UICursorSimple)));
         CasinoScene.Install();
     }
 

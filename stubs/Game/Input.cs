@@ -36,10 +36,11 @@ public static class InputEvents
     public static void UpdateEmoteWheel(bool pressed) { IsEmoteWheelPressed = pressed; }
 }
 
-/// <summary>Hands the keyboard to InputEvents (E interacts, Space jumps); Escape opens and closes the pause menu.</summary>
+/// <summary>Hands the keyboard to InputEvents (WASD moves, E interacts, Space jumps); Escape opens and closes the pause menu.</summary>
 public class InputReader : MonoBehaviour
 {
     public bool escapeMenuOpen;
+    private Vector2 move;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnEscapeMenu() { escapeMenuOpen = !escapeMenuOpen; }
@@ -48,7 +49,9 @@ public class InputReader : MonoBehaviour
     {
         Keyboard keyboard = Keyboard.current;
         if (keyboard.escapeKey.wasPressedThisFrame) OnEscapeMenu();
-        if (InputEvents.ActiveLayer == InputLayer.UI_INPUT) return;
+        if (InputEvents.ActiveLayer == InputLayer.UI_INPUT) { move = Vector2.zero; return; }
+        Vector2 now = new Vector2((keyboard[Key.D].isPressed ? 1f : 0f) - (keyboard[Key.A].isPressed ? 1f : 0f), (keyboard[Key.W].isPressed ? 1f : 0f) - (keyboard[Key.S].isPressed ? 1f : 0f));
+        if (now != move) { move = now; if (InputEvents.OnMoveEvent != null) InputEvents.OnMoveEvent(now); }
         if (keyboard[Key.E].isPressed != InputEvents.IsInteractPressed) InputEvents.UpdateInteract(keyboard[Key.E].isPressed);
         if (keyboard.spaceKey.isPressed != InputEvents.IsJumpPressed) InputEvents.UpdateJump(keyboard.spaceKey.isPressed);
     }

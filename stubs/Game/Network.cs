@@ -41,6 +41,13 @@ public class CustomNetworkManager : NetworkManager
 
     public override void OnStartServer() { base.OnStartServer(); GameBoot.SpawnManagers(); CasinoScene.SpawnManagers(); }
 
+    // A guest's own player is built as the host builds it, with this Steam user's profile.
+    public override GameObject OnClientSpawnLocalPlayer(SpawnMessage message)
+    {
+        ulong steamId = SteamUser.GetSteamID().m_SteamID;
+        return message.isLocalPlayer ? Players.CreatePlayerObject(steamId, "Player " + steamId) : base.OnClientSpawnLocalPlayer(message);
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void OnStopServer() { base.OnStopServer(); }
 }

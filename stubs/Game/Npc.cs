@@ -110,12 +110,12 @@ public class NPCSpawner : NetworkBehaviour
 
     private void Awake() { _instance = this; }
 
-    // Places one guest in each holder and registers it with the controller.
-    public void ServerSpawnNPCs(IEnumerable<NPCHolder> holders)
+    // Places a guest at each local position in the holder and registers it with the controller.
+    public void ServerSpawnNPCs(NPCHolder holder, IEnumerable<Vector3> positions)
     {
-        foreach (NPCHolder holder in holders)
+        foreach (Vector3 position in positions)
         {
-            NPC npc = Instantiate(npcPrefab, holder.transform.position, holder.transform.rotation, holder.transform);
+            NPC npc = Instantiate(npcPrefab, holder.transform.TransformPoint(position), holder.transform.rotation, holder.transform);
             npc.gameObject.SetActive(true);
             NetworkServer.Spawn(npc.gameObject);
             NPCs.Add(npc);

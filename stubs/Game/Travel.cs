@@ -9,7 +9,7 @@ using UnityEngine.Events;
 
 public class CasinoFloor : MonoBehaviour
 {
-    public int floorIndex;
+    public int floorIndex; // the physical floor, 1 up (the elevator counts its floors list from 0)
     public Transform arrivalPoint;
 }
 
@@ -38,7 +38,7 @@ public class ElevatorManager : NetworkBehaviour
     {
         isTeleporting = true;
         yield return new WaitForSeconds(travelSeconds);
-        CasinoFloor floor = floors.Find(candidate => candidate != null && candidate.floorIndex == floorIndex);
+        CasinoFloor floor = floorIndex >= 0 && floorIndex < floors.Count ? floors[floorIndex] : null;
         if (floor != null)
             foreach (NetworkConnectionToClient connection in NetworkServer.connections.Values)
                 if (connection.identity != null) connection.identity.transform.position = (floor.arrivalPoint != null ? floor.arrivalPoint : floor.transform).position;

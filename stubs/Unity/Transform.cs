@@ -159,7 +159,8 @@ namespace UnityEngine
         {
             get
             {
-                Vector2 size = Vector2.Scale(ParentRect().size, anchorMax - anchorMin) + sizeDelta;
+                // A root canvas is sized to the screen, whatever its anchors say.
+                Vector2 size = GetComponent<Canvas>() != null && !(parentField is RectTransform) ? ParentRect().size : Vector2.Scale(ParentRect().size, anchorMax - anchorMin) + sizeDelta;
                 return new Rect(-pivot.x * size.x, -pivot.y * size.y, size.x, size.y);
             }
         }

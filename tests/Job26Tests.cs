@@ -1,0 +1,39 @@
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+public class Job26Tests
+{
+    [Fact]
+    public void HostApprovedKillLeavesCorpsePaysOnceAndPanicsGuestsRepeatAndForgedPayNothing()
+    {
+        using (var host = new TestHost())
+        {
+            QuotaGun gun = GunPlay.CasinoWithGun(host.Frames);
+            NPC[] npcs = Object.FindObjectsOfType<NPC>().OrderBy(n => n.transform.position.x).ToArray();
+            MoneyManager money = MoneyManager.Instance;
+            double before = money.balance.ToDouble();
+            GunPlay.Aim(npcs[2]);
+            GunPlay.Fire(host.Frames);
+            Assert.Equal(NPC.NPCState.Dead, npcs[2].State);
+            Assert.False(npcs[2].GetComponent<Animator>().enabled);
+            double paid = money.balance.ToDouble() - before;
+            Assert.Equal(GameManager.Instance.currentQuota.ToDouble() * .01, paid, 2);
+            Assert.Contains("Chaos cash paid: NPC eliminated", host.Log);
+            // The player looks from guest to guest while they flee; a panic lasts 12 s.
+            NPC[] alive = npcs.Where(n => n != npcs[2]).ToArray();
+            bool bubble = false;
+            for (int f = 0; f < 720 && !bubble; f++) { GunPlay.Look(alive[f % alive.Length]); host.Frames(1); bubble = GUI.DrawnThisFrame.Any(d => d.Kind == "Box" && !string.IsNullOrEmpty(d.Text)); }
+            Assert.True(bubble);
+            Assert.Contains(npcs, n => n.State == NPC.NPCState.Walking);
+            host.Frames(120);
+            Assert.Equal(NPC.NPCState.Dead, npcs[2].State);
+            GunPlay.Look(npcs[2]);
+            GunPlay.Fire(host.Frames);
+            gun.CmdShootNpc(npcs[0], Vector3.forward, npcs[0].transform.position + Vector3.up);
+            host.Frames(5);
+            Assert.Equal(before + paid, money.balance.ToDouble(), 6);
+            Assert.NotEqual(NPC.NPCState.Dead, npcs[0].State);
+        }
+    }
+}

@@ -1,0 +1,42 @@
+using System;
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+
+public class Job30Tests
+{
+    static bool faulted;
+    static void Fault() { if (!faulted) { faulted = true; throw new InvalidOperationException("integration fault"); } }
+
+    [Fact]
+    public void HudSitsBelowTheGamePanelsAndLeavesTheChallengeListAfterAFault()
+    {
+        using (var host = new TestHost())
+        {
+            host.Frames(5);
+            host.Casino(40);
+            RectTransform hud = TestHost.Find<RectTransform>("Hud");
+            Assert.Equal(-328.32f, hud.anchoredPosition.y, 2);
+            Challenge challenge = ScriptableObject.CreateInstance<Challenge>();
+            Extensions.NetworkSingleton<ChallengeManager>.Instance.ServerActivateChallenge(challenge);
+            Extensions.NetworkSingleton<UpgradeManager>.Instance.ServerSetUpgrade(TestHost.HostId, UpgradeType.Luck, 2);
+            host.Frames(40);
+            Assert.StartsWith("Chaos goal: ", ExampleHost.OverlayText("ChaosNight_ChallengeEntry"));
+            Assert.Same(TestHost.Find<RectTransform>("ChallengeList"), TestHost.Find<RectTransform>("ChaosNight_ChallengeEntry").parent);
+            // The upgrade panel reaches 430 units down the 1080-high canvas: the HUD starts 8 below it.
+            Assert.Equal(-438f, hud.anchoredPosition.y, 2);
+            Assert.True(hud.gameObject.activeSelf);
+
+            var harmony = new Harmony("test.job30");
+            faulted = false;
+            harmony.Patch(AccessTools.Method(typeof(ChaosNight.Plugin).Assembly.GetType("ChaosNight.ChaosRoundTravel"), "Tick"), new HarmonyMethod(typeof(Job30Tests), nameof(Fault)));
+            try { host.Frames(40); } finally { harmony.UnpatchSelf(); }
+            Assert.Contains("Native additions held after an integration error: integration fault", host.Log);
+            Assert.Null(TestHost.Find<RectTransform>("ChaosNight_ChallengeEntry"));
+            // The game redraws its list later in the session: the entry stays away.
+            Extensions.NetworkSingleton<ChallengeManager>.Instance.ServerActivateChallenge(challenge);
+            host.Frames(40);
+            Assert.Null(TestHost.Find<RectTransform>("ChaosNight_ChallengeEntry"));
+        }
+    }
+}
