@@ -181,25 +181,10 @@ public class MerchantBuyButton : InteractableBase
 
 public class BodyShreddingMachine : NetworkBehaviour
 {
-    public float processSeconds = 3f;
     private bool _isProcessing;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void OnStartClient() { }
-
-    public void ServerShred(GameObject body)
-    {
-        if (_isProcessing || body == null) return;
-        _isProcessing = true;
-        StartCoroutine(Process(body));
-    }
-
-    private System.Collections.IEnumerator Process(GameObject body)
-    {
-        yield return new WaitForSeconds(processSeconds);
-        if (body != null) NetworkServer.Destroy(body);
-        _isProcessing = false;
-    }
 }
 
 public class SpawnBoxPlayerRagdollTrigger : MonoBehaviour

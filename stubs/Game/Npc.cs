@@ -50,7 +50,6 @@ public class NPC : NetworkBehaviour
 
 public abstract class NPCSocketAction : ScriptableObject
 {
-    public virtual void OnEnter(NPC npc, NPCSocket socket) { }
     public virtual void OnExit(NPC npc, NPCSocket socket) { }
 }
 
@@ -59,7 +58,6 @@ public class NPCSocket : MonoBehaviour
     public NPCSocketAction Action;
     public NPC occupant;
 
-    public bool TryOccupy(NPC npc) { if (occupant != null) return false; occupant = npc; return true; }
     public void Release() { occupant = null; }
 }
 
@@ -88,18 +86,6 @@ public class NPCController : MonoBehaviour
     }
 
     public NPCBehaviorState GetNPCState(NPC npc) { NPCBehaviorState state; return npc != null && _states.TryGetValue(npc, out state) ? state : null; }
-
-    // Seats a registered guest: walks it to the socket and runs the socket's action.
-    public bool ServerSendToSocket(NPC npc, NPCSocket socket)
-    {
-        NPCBehaviorState state = GetNPCState(npc);
-        if (state == null || socket == null || !socket.TryOccupy(npc)) return false;
-        if (state.currentSocket != null) state.currentSocket.Release();
-        state.currentSocket = socket; state.hasEnteredSocket = true;
-        npc.transform.position = socket.transform.position;
-        if (socket.Action != null) socket.Action.OnEnter(npc, socket);
-        return true;
-    }
 }
 
 public class NPCSpawner : NetworkBehaviour

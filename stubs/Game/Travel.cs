@@ -79,7 +79,6 @@ public class VehicleDoors : NetworkBehaviour
     public override void OnStartServer() { }
 
     public void ServerOpenDoors() { _doorsOpen = true; if (triggerZone != null) triggerZone.enabled = true; }
-    public void ServerCloseDoors() { _doorsOpen = false; if (triggerZone != null) triggerZone.enabled = false; }
 }
 
 // Counts down once every connected player stands inside its collider, then fires onCountDownEnd.

@@ -149,10 +149,6 @@ namespace UnityEngine
             JsonConvert.PopulateObject(json, target, settings);
             return target;
         }
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            if (!string.IsNullOrEmpty(json)) JsonConvert.PopulateObject(json, objectToOverwrite, settings);
-        }
     }
 
     public struct LayerMask
@@ -165,8 +161,6 @@ namespace UnityEngine
         public int value { get => mask; set => mask = value; }
         public static implicit operator int(LayerMask m) => m.mask;
         public static implicit operator LayerMask(int intVal) => new LayerMask { mask = intVal };
-        /// <summary>Stand-in only: names a layer for NameToLayer.</summary>
-        public static void DefineLayer(int layer, string name) => layers[name] = layer;
         public static int NameToLayer(string layerName) => layerName != null && layers.TryGetValue(layerName, out int l) ? l : -1;
     }
 

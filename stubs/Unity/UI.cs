@@ -170,7 +170,6 @@ namespace UnityEngine.UI
         public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
         public Graphic graphic { get; set; }
         public bool isOn { get => on; set => Set(value, true); }
-        public void SetIsOnWithoutNotify(bool value) => Set(value, false);
         private void Set(bool value, bool notify)
         {
             if (on == value) return;
@@ -194,7 +193,6 @@ namespace UnityEngine.UI
         public float maxValue { get => max; set { max = value; Set(current, true); } }
         public bool wholeNumbers { get => whole; set { whole = value; Set(current, true); } }
         public float value { get => whole ? Mathf.Round(current) : current; set => Set(value, true); }
-        public void SetValueWithoutNotify(float input) => Set(input, false);
         private void Set(float input, bool notify)
         {
             float v = Mathf.Clamp(input, Mathf.Min(min, max), Mathf.Max(min, max));
@@ -221,10 +219,8 @@ namespace UnityEngine.UI
     {
         public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
         public class OnChangeEvent : UnityEvent<string> { }
-        public class EndEditEvent : UnityEvent<string> { }
         private string textField = "";
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
-        public EndEditEvent onEndEdit { get; set; } = new EndEditEvent();
         public Text textComponent { get; set; }
         public Graphic placeholder { get; set; }
         public int characterLimit { get; set; }
