@@ -12,8 +12,8 @@ public class Job13Tests
             ExampleHost.Command("press Tab");
             ExampleHost.Command("click Tab_1");
             ExampleHost.Command("type FreshRun_Day 0");
-            ExampleHost.Command("click FreshRun_Start");
-            Assert.Equal("Enter a whole day from 1 to 9999.", ExampleHost.OverlayText("FreshRun_Hint"));
+            // The party is checked before the input: a guest still loading its scene holds the form for a moment.
+            Assert.True(guest.InRealTime(() => ExampleHost.Command("click FreshRun_Start") != null && ExampleHost.OverlayText("FreshRun_Hint") == "Enter a whole day from 1 to 9999."));
             ExampleHost.Command("type FreshRun_Day 12");
             ExampleHost.Command("type FreshRun_Cash 1,5K");
             ExampleHost.Command("click FreshRun_Start");
