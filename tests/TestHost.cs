@@ -138,7 +138,11 @@ public sealed class Guest : IDisposable
     public bool Joined()
     {
         if (WaitFor("Network status: Chaos Night synchronized") == null) return false;
-        return InRealTime(() => ExampleHost.NetworkStatus(host.Plugin) == "Chaos Night ready (1 compatible guests)");
+        Func<bool> ready = () => ExampleHost.NetworkStatus(host.Plugin) == "Chaos Night ready (1 compatible guests)";
+        // The party can drop out of ready for a moment while the new guest settles; it has joined once it stays ready.
+        if (!InRealTime(ready)) return false;
+        Frames(60);
+        return InRealTime(ready);
     }
 
     /// <summary>Steps the host until the guest prints a line starting with text after the last line read here; that line, or null after 60 s.</summary>
