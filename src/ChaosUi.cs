@@ -51,7 +51,9 @@ namespace ChaosNight
         private RectTransform hud;
         private Text hudTitle, hudModifiers, hudGoal, hudRisk, hudNegatives, hudHint;
         private Bar hudBar;
-        private string hudKey;
+        private bool hudShown;
+        private ChaosPresentation.HudBounds hudBounds;
+        private readonly Vector3[] upgradeCorners = new Vector3[4];
 
         private GameObject overlay;
         private RectTransform panel;
@@ -346,9 +348,8 @@ namespace ChaosNight
         {
             RectTransform list = upgradeParent as RectTransform;
             if (list == null || !list.gameObject.activeInHierarchy || list.childCount == 0 || rootRect.rect.height <= 1f) return -1d;
-            Vector3[] corners = new Vector3[4];
-            list.GetWorldCorners(corners);
-            Vector3 bottom = rootRect.InverseTransformPoint(corners[0]);
+            list.GetWorldCorners(upgradeCorners);
+            Vector3 bottom = rootRect.InverseTransformPoint(upgradeCorners[0]);
             return Math.Max(0d, rootRect.rect.yMax - bottom.y);
         }
 
@@ -359,9 +360,9 @@ namespace ChaosNight
             Vector2 size = CanvasSize();
             ChaosPresentation.HudBounds b = ChaosPresentation.GetCompactHudBounds(size.x, size.y, UpgradeBottom());
             bool show = hudVisible && view != null && b.Visible;
-            string key = show + "|" + b.X + "|" + b.Y + "|" + b.Width + "|" + b.MaximumHeight;
-            if (!force && key == hudKey) return;
-            hudKey = key;
+            // Compared field by field, so an unchanged HUD costs nothing per frame.
+            if (!force && show == hudShown && b.X == hudBounds.X && b.Y == hudBounds.Y && b.Width == hudBounds.Width && b.MaximumHeight == hudBounds.MaximumHeight) return;
+            hudShown = show; hudBounds = b;
             if (hud.gameObject.activeSelf != show) hud.gameObject.SetActive(show);
             if (!show) return;
             float width = (float)b.Width, inner = width - 16f, limit = (float)b.MaximumHeight - 8f, y = 8f;
