@@ -24,10 +24,11 @@ namespace ChaosNight
     {
         private UiState BuildView()
         {
-            // A guest never builds its own view. It shows the snapshot the host sent and only
-            // works out locally whether this player may vote.
-            if (NetworkClient.active && !NetworkServer.active && guestView != null)
+            // A guest never builds its own view. It shows the snapshot the host sent (a blank one
+            // until the first arrives) and only works out locally whether this player may vote.
+            if (NetworkClient.active && !NetworkServer.active)
             {
+                if (guestView == null) guestView = new UiState();
                 guestView.IsHost = false;
                 guestView.ReducedMotion = reducedMotion.Value;
                 guestView.Status = network == null ? "Waiting for Chaos host" : network.Status;
@@ -259,7 +260,7 @@ namespace ChaosNight
             {
                 ViewEnvelope e = ChaosJson.Read<ViewEnvelope>(json);
                 // Any schema problem throws. The catch below then drops the guest view, so the
-                // guest falls back to the host-side path until a valid snapshot arrives.
+                // guest shows a blank, paused view until a valid snapshot arrives.
                 if (e == null || e.View == null || e.View.Choices == null || e.View.Choices.Length > 3 || e.Revision < 0 || string.IsNullOrEmpty(e.Session)) throw new InvalidDataException("Invalid Chaos snapshot schema.");
                 ValidateVoteView(e.View);
                 ValidatePoliceBailView(e.View);

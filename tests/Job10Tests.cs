@@ -19,6 +19,9 @@ public class Job10Tests
                 Assert.True(guest.Until(() => ExampleHost.OverlayText("Overlay_Status") == "Paused until next day. Check everyone's mod version."), "[" + ExampleHost.OverlayText("Overlay_Status") + "]\n" + host.Log);
                 Assert.Equal("Paused. Everyone needs the same Chaos Night version.", guest.Text("Today_Task_0_Title"));
                 Assert.Contains("Network status: Chaos Night disabled: Install the same Chaos Night version and content as the host", other.Output);
+                Assert.True(other.Until(() => other.Text("Overlay_Status") == "Chaos Night disabled: Install the same Chaos Night version and content as the host"), other.Output);
+                Assert.Equal("Paused. Everyone needs the same Chaos Night version.", other.Text("Today_Task_0_Title"));
+                Assert.Equal("Bonuses paused", other.Text("Hud_Modifiers"));
             }
         }
     }
