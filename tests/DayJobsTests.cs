@@ -116,12 +116,12 @@ public class DayJobsTests
             Assert.Equal(9, MoneyManager.Instance.ticketBalance);
             host.Casino(20);
             Assert.StartsWith("Shop: 1 ticket/3 tickets", ExampleHost.OverlayText("Today_Task_0_Details"));
-            // A merchant open during the day.
-            GameObject merchant = new GameObject("Merchant");
-            merchant.AddComponent<NetworkIdentity>();
-            merchant.AddComponent<MerchantBuyButton>().spawnable = Resources.Load<SpawnableSettings>("SpawnableSettings").spawnables[0];
-            NetworkServer.Spawn(merchant);
+            // The casino's merchant during the day; with no tickets left it refuses.
             Buy(host);
+            Assert.StartsWith("Shop: 2 tickets/3 tickets", ExampleHost.OverlayText("Today_Task_0_Details"));
+            MoneyManager.Instance.NetworkticketBalance = 0;
+            Buy(host);
+            Assert.Equal(0, MoneyManager.Instance.ticketBalance);
             Assert.StartsWith("Shop: 2 tickets/3 tickets", ExampleHost.OverlayText("Today_Task_0_Details"));
         }
     }

@@ -102,6 +102,7 @@ public static class CasinoScene
             Table<Plinko>(floor, CasinoGameType.Plinko, new Vector3(6, 0, 4));
         }
         itemGuy = Child(elevator.floors[0].transform, "ItemGuy", new Vector3(3, 0, -10));
+        ItemShop();
         new GameObject("NPCController").AddComponent<NPCController>();
         var spawner = Networked("NPCSpawner").AddComponent<NPCSpawner>();
         spawner.npcPrefab = NpcTemplate();
