@@ -221,7 +221,8 @@ private void Update(){
         TickPoliceBail();
         TickDailyNegatives();
         TickNativeFeatures();
-        string status=network==null?"Compatibility hold":network.Status;
+        // The session holds also read the party's readiness, which no Changed() reports, so they rebuild the view too.
+        string status=(network==null?"Compatibility hold":network.Status)+SessionControlHold(true)+SessionControlHold(false);
         if(status!=lastNetworkStatus){lastNetworkStatus=status;Present();}
         if(NetworkServer.active&&inDay&&!daySuspended){
             // A day in progress is suspended when the network is neither ready nor still waiting

@@ -1,3 +1,5 @@
+using System.Linq;
+using Mirror;
 using Xunit;
 
 public class Job13Tests
@@ -9,11 +11,18 @@ public class Job13Tests
         using (var guest = new Guest(host))
         {
             Assert.True(guest.Joined());
+            // A casino day with the guest first: the day's end holds the form while the party loads Home, and a second after everyone is ready it is usable.
+            GameManager.Instance.ServerSetScene(GameState.Casino);
+            Assert.True(guest.Until(() => GameManager.Instance.HasDayStarted), host.Log);
+            guest.Frames(30);
+            GameManager.Instance.ProgressGame();
+            Assert.True(guest.Until(() => NetworkServer.connections.Values.All(c => c.isReady && c.identity != null)));
+            guest.Frames(60);
             ExampleHost.Command("press Tab");
             ExampleHost.Command("click Tab_1");
             ExampleHost.Command("type FreshRun_Day 0");
-            // The party is checked before the input: a guest still loading its scene holds the form for a moment.
-            Assert.True(guest.InRealTime(() => ExampleHost.Command("click FreshRun_Start") != null && ExampleHost.OverlayText("FreshRun_Hint") == "Enter a whole day from 1 to 9999."));
+            Assert.Equal("clicked FreshRun_Start", ExampleHost.Command("click FreshRun_Start"));
+            Assert.Equal("Enter a whole day from 1 to 9999.", ExampleHost.OverlayText("FreshRun_Hint"));
             ExampleHost.Command("type FreshRun_Day 12");
             ExampleHost.Command("type FreshRun_Cash 1,5K");
             ExampleHost.Command("click FreshRun_Start");
