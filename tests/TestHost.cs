@@ -79,7 +79,7 @@ public sealed class TestHost : IDisposable
 /// <summary>
 /// A guest: the example started as a second process joining the test's host; it reads the guest's
 /// output and steps the host while it waits. A version makes the guest's plugin say that version in
-/// its hello (through StartupHook below).
+/// its hello; Call runs a test method inside the guest process (both through StartupHook below).
 /// </summary>
 public sealed class Guest : IDisposable
 {
@@ -97,11 +97,8 @@ public sealed class Guest : IDisposable
         var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
         foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "ChaosNight.Example.dll"), "--root", Root, "--steam-id", steamId.ToString(), "--join", "127.0.0.1:" + FizzySteamworks.Port })
             start.ArgumentList.Add(arg);
-        if (version != null)
-        {
-            start.Environment["DOTNET_STARTUP_HOOKS"] = typeof(Guest).Assembly.Location;
-            start.Environment["CHAOSNIGHT_TEST_VERSION"] = version;
-        }
+        start.Environment["DOTNET_STARTUP_HOOKS"] = typeof(Guest).Assembly.Location;
+        if (version != null) start.Environment["CHAOSNIGHT_TEST_VERSION"] = version;
         process = Process.Start(start);
         process.OutputDataReceived += (sender, e) => { if (e.Data != null) lock (output) { output.AppendLine(e.Data); lines.Add(e.Data); } };
         process.BeginOutputReadLine();
@@ -161,7 +158,7 @@ public sealed class Guest : IDisposable
         string name = command.Split(' ')[1];
         lock (output) read = lines.Count;
         Send(command);
-        return WaitFor(line => line.StartsWith("text " + name + ": ") || Array.Exists(new[] { "pressed ", "clicked ", "typed ", "not interactable ", "no button ", "no field " }, reply => line == reply + name), milliseconds);
+        return WaitFor(line => line.StartsWith("text " + name + ": ") || line.StartsWith("called " + name + ": ") || Array.Exists(new[] { "pressed ", "clicked ", "typed ", "not interactable ", "no button ", "no field " }, reply => line == reply + name), milliseconds);
     }
 
     /// <summary>The first line of the guest's overlay text with that name.</summary>
@@ -170,6 +167,16 @@ public sealed class Guest : IDisposable
         string line = Reply("text " + name);
         return line == null ? null : line.Substring(("text " + name + ": ").Length);
     }
+
+    /// <summary>Runs the static method ("Class.Method", no arguments) of these tests in the guest's frame loop and returns what it returned (null when it does not answer in time).</summary>
+    public string Call(string method)
+    {
+        string line = Reply("call " + method, 60000);
+        return line == null ? null : line.Substring(("called " + method + ": ").Length);
+    }
+
+    /// <summary>Steps the host until the guest's method returns expected (at most 60 s); whether it did.</summary>
+    public bool CallUntil(string method, string expected) { var clock = Stopwatch.StartNew(); while (Call(method) != expected) if (clock.ElapsedMilliseconds > 60000) return false; return true; }
 
     /// <summary>Plays an example command on the guest and returns its reply, waiting up to 60 s ("text NAME" gives the whole text).</summary>
     public string Command(string command)
@@ -192,13 +199,26 @@ public sealed class Guest : IDisposable
     }
 }
 
-/// <summary>Runs in a guest process started with a version (DOTNET_STARTUP_HOOKS): patches the plugin's hello to carry that version.</summary>
+/// <summary>Runs in a guest process (DOTNET_STARTUP_HOOKS): adds the example command "call Class.Method"; with a version, patches the plugin's hello to carry it.</summary>
 internal static class StartupHook
 {
     public static void Initialize()
     {
+        var harmony = new Harmony("tests.guest");
+        harmony.Patch(AccessTools.Method(typeof(ExampleHost), "Command"), new HarmonyMethod(typeof(StartupHook), nameof(Call)));
         if (Environment.GetEnvironmentVariable("CHAOSNIGHT_TEST_VERSION") != null)
-            new Harmony("tests.guest").Patch(AccessTools.Method(typeof(Plugin).Assembly.GetType("ChaosNight.ChaosNetwork"), "WriteHello"), new HarmonyMethod(typeof(StartupHook), nameof(OtherVersion)));
+            harmony.Patch(AccessTools.Method(typeof(Plugin).Assembly.GetType("ChaosNight.ChaosNetwork"), "WriteHello"), new HarmonyMethod(typeof(StartupHook), nameof(OtherVersion)));
+    }
+
+    static bool Call(string line, ref string __result)
+    {
+        if (!line.StartsWith("call ")) return true;
+        string method = line.Substring(5).Trim();
+        int dot = method.LastIndexOf('.');
+        try { __result = "called " + method + ": " + typeof(StartupHook).Assembly.GetType(method.Substring(0, dot)).GetMethod(method.Substring(dot + 1), System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).Invoke(null, null); }
+        catch (Exception error) { __result = "called " + method + ": " + error.GetBaseException().Message; }
+        __result = __result.Replace("\n", "\\n");
+        return false;
     }
 
     static void OtherVersion(object[] __args)

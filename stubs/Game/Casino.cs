@@ -160,10 +160,14 @@ public class Keypad : NetworkBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ServerUpdateMinMaxBetText(BigNumber min, BigNumber max) { RpcSyncMinMaxBetLabels(min.Mantissa, min.Exponent, max.Mantissa, max.Exponent); }
 
+    [ClientRpc]
     public void RpcSyncMinMaxBetLabels(double minMantissa, long minExponent, double maxMantissa, long maxExponent)
     {
-        UserCode_RpcSyncMinMaxBetLabels__Double__Int64__Double__Int64(minMantissa, minExponent, maxMantissa, maxExponent);
+        GameRemote.Rpc(this, InvokeUserCode_RpcSyncMinMaxBetLabels__Double__Int64__Double__Int64, writer => { writer.WriteDouble(minMantissa); writer.WriteLong(minExponent); writer.WriteDouble(maxMantissa); writer.WriteLong(maxExponent); });
     }
+
+    protected static void InvokeUserCode_RpcSyncMinMaxBetLabels__Double__Int64__Double__Int64(NetworkBehaviour obj, NetworkReader reader, NetworkConnectionToClient senderConnection)
+    { ((Keypad)obj).UserCode_RpcSyncMinMaxBetLabels__Double__Int64__Double__Int64(reader.ReadDouble(), reader.ReadLong(), reader.ReadDouble(), reader.ReadLong()); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected void UserCode_RpcSyncMinMaxBetLabels__Double__Int64__Double__Int64(double minMantissa, long minExponent, double maxMantissa, long maxExponent)

@@ -50,11 +50,18 @@ public class ChallengeManager : Extensions.NetworkSingleton<ChallengeManager>
         GameManager game = Extensions.NetworkSingleton<GameManager>.Instance;
         var progress = new ChallengeProgress { challenge = challenge, quotaAtActivation = game == null ? BigNumber.Zero : game.currentQuota };
         _active.Add(progress);
-        UpdateActiveChallengesUI();
+        RpcUpdateActiveChallengesUI();
         return progress;
     }
 
-    public void ServerResetAllChallenges() { _active.Clear(); UpdateActiveChallengesUI(); }
+    public void ServerResetAllChallenges() { _active.Clear(); RpcUpdateActiveChallengesUI(); }
+
+    // Every client redraws its list when the active challenges change.
+    [ClientRpc]
+    public void RpcUpdateActiveChallengesUI() { GameRemote.Rpc(this, InvokeUserCode_RpcUpdateActiveChallengesUI, writer => { }); }
+
+    protected static void InvokeUserCode_RpcUpdateActiveChallengesUI(NetworkBehaviour obj, NetworkReader reader, NetworkConnectionToClient senderConnection)
+    { ((ChallengeManager)obj).UpdateActiveChallengesUI(); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void OnStartClient() { UpdateActiveChallengesUI(); }

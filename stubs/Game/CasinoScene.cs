@@ -9,7 +9,7 @@ using UnityEngine.SceneManagement;
 /// <summary>Stand-in only: call Install() at boot (again after an engine reset); each load of HomeScene or CasinoScene then gets its objects.</summary>
 public static class CasinoScene
 {
-    public const uint GunAssetId = 0x6A11;
+    public const uint GunAssetId = 0x6A11, NpcAssetId = 0x6A12;
     private static readonly List<NetworkIdentity> sceneObjects = new List<NetworkIdentity>();
     private static readonly List<NetworkIdentity> managers = new List<NetworkIdentity>();
     private static Transform itemGuy;
@@ -40,7 +40,9 @@ public static class CasinoScene
     private static void Lasting<T>(string name) where T : Component
     {
         GameObject holder = new GameObject(name);
-        managers.Add(holder.AddComponent<NetworkIdentity>());
+        NetworkIdentity identity = holder.AddComponent<NetworkIdentity>();
+        identity.sceneId = GameBoot.SceneId(name);
+        managers.Add(identity);
         holder.AddComponent<T>();
         Object.DontDestroyOnLoad(holder);
     }
@@ -110,6 +112,8 @@ public static class CasinoScene
         var holder = new GameObject("NPCHolder").AddComponent<NPCHolder>();
         holder.transform.SetParent(elevator.floors[0].transform, false);
         holder.transform.localPosition = new Vector3(0, 0, 8);
+        // A guest makes the host's guests in its own holder.
+        NetworkClient.RegisterPrefab(spawner.npcPrefab.gameObject, NpcAssetId, message => Object.Instantiate(spawner.npcPrefab, holder.transform).gameObject, Object.Destroy);
         if (NetworkServer.active) spawner.ServerSpawnNPCs(holder, new[] { new Vector3(-6, 0, 0), new Vector3(-2, 0, 0), new Vector3(2, 0, 0), new Vector3(6, 0, 0) });
         var summary = Canvas("DaySummary").AddComponent<DaySummaryUI>();
         var skip = Networked("Skip").AddComponent<SkipUI>();
@@ -245,6 +249,8 @@ public static class CasinoScene
     {
         GameObject go = new GameObject(name);
         sceneObjects.Add(go.AddComponent<NetworkIdentity>());
+        // Built in the same order in every process, so the scene's name and the build index identify it.
+        go.GetComponent<NetworkIdentity>().sceneId = GameBoot.SceneId(SceneManager.GetActiveScene().name + "/" + sceneObjects.Count);
         return go;
     }
 

@@ -127,20 +127,33 @@ public class GameManager : Extensions.NetworkSingleton<GameManager>
     public static string SceneOf(GameState target) { return target == GameState.Home ? "HomeScene" : "CasinoScene"; }
 
     [ClientRpc]
-    public void RpcResetSummaryAndGameOverUI()
+    public void RpcResetSummaryAndGameOverUI() { GameRemote.Rpc(this, InvokeUserCode_RpcResetSummaryAndGameOverUI, writer => { }); }
+
+    protected void UserCode_RpcResetSummaryAndGameOverUI()
     {
         if (daySummaryUI != null) daySummaryUI.gameObject.SetActive(false);
     }
 
+    protected static void InvokeUserCode_RpcResetSummaryAndGameOverUI(NetworkBehaviour obj, NetworkReader reader, NetworkConnectionToClient senderConnection)
+    { ((GameManager)obj).UserCode_RpcResetSummaryAndGameOverUI(); }
+
     /// <summary>1 holds world input behind the UI layer, 0 gives it back.</summary>
     [ClientRpc]
-    public void RpcToggleInputs(int blocked)
+    public void RpcToggleInputs(int blocked) { GameRemote.Rpc(this, InvokeUserCode_RpcToggleInputs__Int32, writer => writer.WriteInt(blocked)); }
+
+    protected void UserCode_RpcToggleInputs__Int32(int blocked)
     {
         InputEvents.ActiveLayer = blocked != 0 ? InputLayer.UI_INPUT : InputLayer.Unbound;
     }
 
+    protected static void InvokeUserCode_RpcToggleInputs__Int32(NetworkBehaviour obj, NetworkReader reader, NetworkConnectionToClient senderConnection)
+    { ((GameManager)obj).UserCode_RpcToggleInputs__Int32(reader.ReadInt()); }
+
     [ClientRpc]
-    public void RpcPlayDayEndFeedback() { UserCode_RpcPlayDayEndFeedback(); }
+    public void RpcPlayDayEndFeedback() { GameRemote.Rpc(this, InvokeUserCode_RpcPlayDayEndFeedback, writer => { }); }
+
+    protected static void InvokeUserCode_RpcPlayDayEndFeedback(NetworkBehaviour obj, NetworkReader reader, NetworkConnectionToClient senderConnection)
+    { ((GameManager)obj).UserCode_RpcPlayDayEndFeedback(); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected void UserCode_RpcPlayDayEndFeedback()
@@ -172,6 +185,8 @@ public class GameManager : Extensions.NetworkSingleton<GameManager>
     /// <summary>Server: a loaded scene ends the transition; the party reports ready again in it.</summary>
     private void OnSceneLoaded(Scene scene, LoadSceneMode mode)
     {
+        // A guest loads while not ready, so the host's RpcToggleInputs(0) below does not reach it: its loaded scene gives input back itself.
+        if (!NetworkServer.active && NetworkClient.active) InputEvents.ActiveLayer = InputLayer.Unbound;
         if (!NetworkServer.active || scene.name != SceneOf(state)) return;
         _isTransitioning = false;
         _scenePlayReady.Clear();
@@ -260,11 +275,19 @@ public static class GameBoot
     private static T Add<T>(string name) where T : Component
     {
         GameObject holder = new GameObject(name);
-        holder.AddComponent<NetworkIdentity>();
+        holder.AddComponent<NetworkIdentity>().sceneId = SceneId(name);
         T manager = holder.AddComponent<T>();
         Object.DontDestroyOnLoad(holder);
         managers.Add(holder);
         return manager;
+    }
+
+    /// <summary>The id of an object built the same way in every process (the editor assigns these in the game): a 64-bit FNV-1a hash of its key.</summary>
+    public static ulong SceneId(string key)
+    {
+        ulong hash = 14695981039346656037UL;
+        foreach (char c in key) hash = (hash ^ c) * 1099511628211UL;
+        return hash;
     }
 
     /// <summary>The day-end overlay: a canvas group faded in, then out again.</summary>

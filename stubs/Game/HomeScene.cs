@@ -40,7 +40,7 @@ public static class HomeScene
     private static CosmeticWardrobe BuildWardrobe()
     {
         GameObject root = new GameObject("Wardrobe");
-        root.AddComponent<NetworkIdentity>();
+        root.AddComponent<NetworkIdentity>().sceneId = GameBoot.SceneId("HomeScene/Wardrobe");
         CosmeticWardrobe wardrobe = root.AddComponent<CosmeticWardrobe>();
         Transform shelves = new GameObject("Shelves").transform;
         shelves.SetParent(root.transform, false);

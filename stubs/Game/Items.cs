@@ -20,8 +20,11 @@ public class Item : NetworkBehaviour
 {
     public SpawnableSO spawnableSo;
     public bool isInPocket;
-    public PlayerInventory Holder;
+    [SyncVar(hook = nameof(OnHolderChanged))] public PlayerInventory Holder;
     public PlayerInventory NetworkHolder { get { return Holder; } set { Holder = value; } }
+
+    // A client puts the item in its new holder's hand.
+    private void OnHolderChanged(PlayerInventory oldHolder, PlayerInventory newHolder) { if (newHolder != null) transform.SetParent(newHolder.handTransform, false); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void OnStartServer() { }
@@ -195,18 +198,42 @@ public class SpawnBoxPlayerRagdollTrigger : MonoBehaviour
     public void AssignPlayer(PlayerController player) { assignedPlayer = player; }
 }
 
-// Host-side command routing shared by the stand-in's commands: arguments are written as Mirror
-// would and handed to the weaver-named invoker with the sending connection.
+// The stand-in's commands and rpcs, as Mirror's weaver writes them: arguments are written as Mirror
+// would and handed to the weaver-named invoker, here or in the process that runs the call.
 internal static class GameRemote
 {
+    /// <summary>Command: on the host it runs at once with the host's connection as sender; a guest sends it to the host.</summary>
     internal static void Command(NetworkBehaviour target, System.Action<NetworkBehaviour, NetworkReader, NetworkConnectionToClient> invoker, System.Action<NetworkWriter> write)
     {
-        if (!NetworkServer.active) return;
-        // What the host's client sent before this command is handled first, as on Mirror's one ordered channel.
-        NetworkServer.NetworkEarlyUpdate();
         var writer = new NetworkWriter();
         write(writer);
+        if (!NetworkServer.active)
+        {
+            if (NetworkClient.isConnected) target.SendCommandInternal(invoker.Method.Name, writer);
+            return;
+        }
+        // What the host's client sent before this command is handled first, as on Mirror's one ordered channel.
+        NetworkServer.NetworkEarlyUpdate();
         invoker(target, new NetworkReader(writer.ToArray()), NetworkServer.localConnection);
+    }
+
+    /// <summary>ClientRpc: runs here (the host's own client) and in every ready guest.</summary>
+    internal static void Rpc(NetworkBehaviour target, System.Action<NetworkBehaviour, NetworkReader, NetworkConnectionToClient> invoker, System.Action<NetworkWriter> write)
+    {
+        var writer = new NetworkWriter();
+        write(writer);
+        if (NetworkServer.active) target.SendRPCInternal(invoker.Method.Name, writer);
+        invoker(target, new NetworkReader(writer.ToArray()), null);
+    }
+
+    /// <summary>TargetRpc: runs only in the process of the target connection.</summary>
+    internal static void TargetRpc(NetworkBehaviour target, NetworkConnection connection, System.Action<NetworkBehaviour, NetworkReader, NetworkConnectionToClient> invoker, System.Action<NetworkWriter> write)
+    {
+        var writer = new NetworkWriter();
+        write(writer);
+        if (connection == null) return;
+        if (NetworkServer.active && !(connection is LocalConnectionToClient)) target.SendTargetRPCInternal(connection, invoker.Method.Name, writer);
+        else invoker(target, new NetworkReader(writer.ToArray()), null);
     }
 
     internal static void Write(NetworkWriter writer, Vector3 value) { writer.WriteFloat(value.x); writer.WriteFloat(value.y); writer.WriteFloat(value.z); }
@@ -217,6 +244,6 @@ internal static class GameRemote
     {
         NetworkIdentity identity;
         uint id = reader.ReadUInt();
-        return id != 0 && NetworkServer.spawned.TryGetValue(id, out identity) ? identity.GetComponent<T>() : null;
+        return id != 0 && (NetworkServer.active ? NetworkServer.spawned : NetworkClient.spawned).TryGetValue(id, out identity) && identity != null ? identity.GetComponent<T>() : null;
     }
 }

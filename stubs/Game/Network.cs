@@ -17,6 +17,8 @@ public class CustomNetworkManager : NetworkManager
         else if (!ulong.TryParse(conn.address, out steamId)) return;
         GameObject player = Players.CreatePlayerObject(steamId, "Player " + steamId);
         NetworkServer.AddPlayerForConnection(conn, player);
+        // At Home a new player starts in bed.
+        HomeScene.Bed(player.GetComponent<PlayerController>());
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -41,11 +43,11 @@ public class CustomNetworkManager : NetworkManager
 
     public override void OnStartServer() { base.OnStartServer(); GameBoot.SpawnManagers(); CasinoScene.SpawnManagers(); }
 
-    // A guest's own player is built as the host builds it, with this Steam user's profile.
+    // On a guest every player is built as the host builds it; its profile comes with the spawn's state.
     public override GameObject OnClientSpawnLocalPlayer(SpawnMessage message)
     {
-        ulong steamId = SteamUser.GetSteamID().m_SteamID;
-        return message.isLocalPlayer ? Players.CreatePlayerObject(steamId, "Player " + steamId) : base.OnClientSpawnLocalPlayer(message);
+        ulong steamId = message.isLocalPlayer ? SteamUser.GetSteamID().m_SteamID : 0;
+        return Players.CreatePlayerObject(steamId, "Player " + steamId);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

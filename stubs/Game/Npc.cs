@@ -13,7 +13,7 @@ public class NPC : NetworkBehaviour
 
     public MMF_Player npcSfx;
     public float ragdollSeconds = 4f;
-    private NPCState _state;
+    [SyncVar] private NPCState _state;
     private Coroutine _ragdollRoutine;
 
     public NPCState State { get { return _state; } [MethodImpl(MethodImplOptions.NoInlining)] set { _state = value; } }

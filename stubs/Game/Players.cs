@@ -42,14 +42,24 @@ public class PlayerController : NetworkBehaviour
         if (state == PlayerState.DisableMovement && _isWakingUp) StartCoroutine(DelayedWakeUp());
     }
 
-    /// <summary>Puts the player in bed; input goes to the spawn layer.</summary>
+    /// <summary>Puts the player in bed; the owner's input goes to the spawn layer.</summary>
     public void ServerBed()
     {
         State = PlayerState.Bedded;
-        if (isLocalPlayer || (connectionToClient != null && ReferenceEquals(connectionToClient, NetworkServer.localConnection))) InputEvents.ActiveLayer = InputLayer.Spawn;
+        TargetBed(connectionToClient);
     }
 
-    public override void OnStartServer() { HomeScene.Bed(this); }
+    [TargetRpc]
+    public void TargetBed(NetworkConnection target) { GameRemote.TargetRpc(this, target, InvokeUserCode_TargetBed__NetworkConnection, writer => { }); }
+
+    protected void UserCode_TargetBed__NetworkConnection(NetworkConnection target)
+    {
+        State = PlayerState.Bedded;
+        InputEvents.ActiveLayer = InputLayer.Spawn;
+    }
+
+    protected static void InvokeUserCode_TargetBed__NetworkConnection(NetworkBehaviour obj, NetworkReader reader, NetworkConnectionToClient senderConnection)
+    { ((PlayerController)obj).UserCode_TargetBed__NetworkConnection(NetworkClient.connection); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ServerLock(bool locked) { IsLocked = locked; }
@@ -59,10 +69,20 @@ public class PlayerController : NetworkBehaviour
     public void ServerWakeUp() { TargetWakeUp(connectionToClient); }
 
     [TargetRpc]
-    public void TargetWakeUp(NetworkConnection target) { UserCode_TargetWakeUp__NetworkConnection(target); }
+    public void TargetWakeUp(NetworkConnection target) { GameRemote.TargetRpc(this, target, InvokeUserCode_TargetWakeUp__NetworkConnection, writer => { }); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected void UserCode_TargetWakeUp__NetworkConnection(NetworkConnection target) { WakeUp(); }
+
+    protected static void InvokeUserCode_TargetWakeUp__NetworkConnection(NetworkBehaviour obj, NetworkReader reader, NetworkConnectionToClient senderConnection)
+    { ((PlayerController)obj).UserCode_TargetWakeUp__NetworkConnection(NetworkClient.connection); }
+
+    /// <summary>The owner asks the server to get it out of bed.</summary>
+    [Command]
+    public void CmdWakeUp() { GameRemote.Command(this, InvokeUserCode_CmdWakeUp, writer => { }); }
+
+    protected static void InvokeUserCode_CmdWakeUp(NetworkBehaviour obj, NetworkReader reader, NetworkConnectionToClient senderConnection)
+    { ((PlayerController)obj).ServerWakeUp(); }
 
     /// <summary>Gets out of bed after a short delay.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -83,7 +103,7 @@ public class PlayerController : NetworkBehaviour
     private void Update()
     {
         // In bed, jump gets the local player up.
-        if (isLocalPlayer && _state == PlayerState.Bedded && !_isWakingUp && InputEvents.IsJumpPressed && isServer) ServerWakeUp();
+        if (isLocalPlayer && _state == PlayerState.Bedded && !_isWakingUp && InputEvents.IsJumpPressed) CmdWakeUp();
     }
 }
 
@@ -188,13 +208,36 @@ public class PlayerCustomization : NetworkBehaviour
     }
 
     [ClientRpc]
-    public void RpcClearCategory(CosmeticType type) { UserCode_RpcClearCategory__CosmeticType(type); }
+    public void RpcClearCategory(CosmeticType type) { GameRemote.Rpc(this, InvokeUserCode_RpcClearCategory__CosmeticType, writer => writer.WriteInt((int)type)); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected void UserCode_RpcClearCategory__CosmeticType(CosmeticType type) { equipped.Remove(type); Wear(type, null); }
 
+    protected static void InvokeUserCode_RpcClearCategory__CosmeticType(NetworkBehaviour obj, NetworkReader reader, NetworkConnectionToClient senderConnection)
+    { ((PlayerCustomization)obj).UserCode_RpcClearCategory__CosmeticType((CosmeticType)reader.ReadInt()); }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ClearAllCosmetics() { equipped.Clear(); Wear(CosmeticType.Neck, null); Wear(CosmeticType.Clothing, null); }
+
+    /// <summary>The owner asks the server to wear the wardrobe's cosmetic of that index (-1 clears all); every client then shows it.</summary>
+    [Command]
+    public void CmdEquipCosmetic(int index) { GameRemote.Command(this, InvokeUserCode_CmdEquipCosmetic__Int32, writer => writer.WriteInt(index)); }
+
+    protected static void InvokeUserCode_CmdEquipCosmetic__Int32(NetworkBehaviour obj, NetworkReader reader, NetworkConnectionToClient senderConnection)
+    { ((PlayerCustomization)obj).RpcEquipCosmetic(reader.ReadInt()); }
+
+    [ClientRpc]
+    public void RpcEquipCosmetic(int index) { GameRemote.Rpc(this, InvokeUserCode_RpcEquipCosmetic__Int32, writer => writer.WriteInt(index)); }
+
+    protected void UserCode_RpcEquipCosmetic__Int32(int index)
+    {
+        CosmeticWardrobe wardrobe = FindObjectOfType<CosmeticWardrobe>();
+        if (index < 0) ClearAllCosmetics();
+        else if (wardrobe != null) ApplyCosmetic(wardrobe.Cosmetic(index));
+    }
+
+    protected static void InvokeUserCode_RpcEquipCosmetic__Int32(NetworkBehaviour obj, NetworkReader reader, NetworkConnectionToClient senderConnection)
+    { ((PlayerCustomization)obj).UserCode_RpcEquipCosmetic__Int32(reader.ReadInt()); }
 }
 
 /// <summary>The Home wardrobe: twelve preview slots (four shelves of three walls), paged through the cosmetics.</summary>
@@ -250,17 +293,19 @@ public class CosmeticWardrobe : NetworkBehaviour
         spawnedCosmetics.Clear();
     }
 
-    /// <summary>Equips the cosmetic of that slot of the current page on the local player (slot 0 clears).</summary>
+    /// <summary>Equips the cosmetic of that slot of the current page on the local player (slot 0 clears), through the server so every client shows it.</summary>
     public void TryEquipCosmetic(int slot)
     {
         PlayerCustomization player = NetworkClient.localPlayer == null ? null : NetworkClient.localPlayer.GetComponent<PlayerCustomization>();
         if (player == null) return;
-        if (slot == 0) { player.ClearAllCosmetics(); return; }
+        if (slot == 0) { player.CmdEquipCosmetic(-1); return; }
         int index = currentPage * Math.Max(1, itemsPerPage - 1) + slot - 1;
-        if (index >= 0 && index < currentCategoryCosmetics.Count) player.ApplyCosmetic(currentCategoryCosmetics[index]);
+        if (index >= 0 && index < currentCategoryCosmetics.Count) player.CmdEquipCosmetic(index);
     }
 
     public void SetCosmetics(List<CosmeticData> cosmetics) { currentCategoryCosmetics = cosmetics; currentPage = 0; }
+
+    public CosmeticData Cosmetic(int index) { return index >= 0 && index < currentCategoryCosmetics.Count ? currentCategoryCosmetics[index] : null; }
 }
 
 public interface IInteractable
@@ -364,7 +409,7 @@ public class PlayerInteract : NetworkBehaviour
 
 public class PlayerInventory : NetworkBehaviour
 {
-    public Item holdingItem;
+    [SyncVar] public Item holdingItem;
     public Transform handTransform;
     private bool _using;
 

@@ -128,8 +128,14 @@ public class AllPlayersTriggerZone : NetworkBehaviour
         onCountDownEnd.Invoke();
     }
 
+    [ClientRpc]
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void RpcUpdateCountdownText(bool show)
+    private void RpcUpdateCountdownText(bool show) { GameRemote.Rpc(this, InvokeUserCode_RpcUpdateCountdownText__Boolean, writer => writer.WriteBool(show)); }
+
+    protected static void InvokeUserCode_RpcUpdateCountdownText__Boolean(NetworkBehaviour obj, NetworkReader reader, NetworkConnectionToClient senderConnection)
+    { ((AllPlayersTriggerZone)obj).UserCode_RpcUpdateCountdownText__Boolean(reader.ReadBool()); }
+
+    protected void UserCode_RpcUpdateCountdownText__Boolean(bool show)
     {
         if (_countdownTextRoutine != null) { StopCoroutine(_countdownTextRoutine); _countdownTextRoutine = null; }
         if (countdownText == null) return;

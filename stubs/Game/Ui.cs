@@ -58,9 +58,24 @@ public class SkipUI : NetworkBehaviour
 
     public void ServerSetSkippable(bool skippable)
     {
-        _isSkippable = _isSkippableLocal = skippable;
-        _hasSkipped = false; _holdTime = 0f; _skippedPlayers.Clear();
+        _isSkippable = skippable;
+        _skippedPlayers.Clear();
+        RpcSetSkippable(skippable);
     }
+
+    // Every client shows or hides its summary with the skip prompt.
+    [ClientRpc]
+    public void RpcSetSkippable(bool skippable) { GameRemote.Rpc(this, InvokeUserCode_RpcSetSkippable__Boolean, writer => writer.WriteBool(skippable)); }
+
+    protected void UserCode_RpcSetSkippable__Boolean(bool skippable)
+    {
+        _isSkippableLocal = skippable;
+        _hasSkipped = false; _holdTime = 0f;
+        if (transform.parent != null) transform.parent.gameObject.SetActive(skippable);
+    }
+
+    protected static void InvokeUserCode_RpcSetSkippable__Boolean(NetworkBehaviour obj, NetworkReader reader, NetworkConnectionToClient senderConnection)
+    { ((SkipUI)obj).UserCode_RpcSetSkippable__Boolean(reader.ReadBool()); }
 
     // The local player holds Space to skip.
     private void Update() { if (Keyboard.current != null && Keyboard.current[Key.Space].isPressed) Hold(Time.deltaTime); }

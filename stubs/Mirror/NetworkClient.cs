@@ -30,6 +30,8 @@ namespace Mirror
             NetworkMessages.RegisterBuiltIns();
             RegisterHandler<SpawnMessage>(OnSpawn);
             RegisterHandler<ObjectDestroyMessage>(OnObjectDestroy);
+            RegisterHandler<EntityStateMessage>(m => { NetworkIdentity identity; if (!host && spawned.TryGetValue(m.netId, out identity) && identity != null) identity.DeserializeState(m.payload); });
+            RegisterHandler<RpcMessage>(m => { NetworkIdentity identity; if (!host && spawned.TryGetValue(m.netId, out identity)) NetworkBehaviour.Invoke(identity, m.componentIndex, m.functionName, m.payload, null); });
             RegisterHandler<SceneMessage>(m => { if (!host && NetworkManager.singleton != null) NetworkManager.singleton.ClientChangeScene(m.sceneName); });
             RegisterHandler<TimeMessage>(m => { if (!host) NetworkTime.offset = m.serverTime - NetworkTime.localTime; });
             active = true;
@@ -140,6 +142,15 @@ namespace Mirror
             return true;
         }
 
+        /// <summary>Objects of that asset id are made and removed by the handlers instead of from the prefab.</summary>
+        public static void RegisterPrefab(GameObject prefab, uint newAssetId, SpawnHandlerDelegate spawnHandler, UnSpawnDelegate unspawnHandler)
+        {
+            RegisterPrefab(prefab, newAssetId);
+            prefabs.Remove(newAssetId);
+            spawnHandlers[newAssetId] = spawnHandler;
+            unspawnHandlers[newAssetId] = unspawnHandler;
+        }
+
         public static void RegisterPrefab(GameObject prefab, uint newAssetId)
         {
             var identity = prefab.GetComponent<NetworkIdentity>();
@@ -165,7 +176,10 @@ namespace Mirror
                 GameObject obj = null;
                 SpawnHandlerDelegate handler;
                 GameObject prefab;
-                if (spawnHandlers.TryGetValue(message.assetId, out handler)) obj = handler(message);
+                // A scene object is this client's own copy in its loaded scene; before that scene is loaded
+                // there is none, and the server sends it again once this client reports ready there.
+                if (message.sceneId != 0) { obj = SceneObject(message.sceneId); if (obj == null) return; }
+                else if (spawnHandlers.TryGetValue(message.assetId, out handler)) obj = handler(message);
                 else if (message.assetId != 0 && prefabs.TryGetValue(message.assetId, out prefab)) obj = UnityEngine.Object.Instantiate(prefab);
                 else if (NetworkManager.singleton != null) obj = NetworkManager.singleton.OnClientSpawnLocalPlayer(message);
                 if (obj == null) { Log.Error("No way to spawn netId " + message.netId + " (assetId " + message.assetId + ")"); return; }
@@ -175,10 +189,19 @@ namespace Mirror
                 identity.assetId = message.assetId;
                 spawned[message.netId] = identity;
             }
+            if (!host && !identity.gameObject.activeSelf) identity.gameObject.SetActive(true);
+            if (!host && message.payload != null) identity.DeserializeState(message.payload);
             if (message.isLocalPlayer) localPlayer = identity;
             if (identity.isClient) return;
             identity.isClient = true;
             identity.StartBehaviours(false);
+        }
+
+        static GameObject SceneObject(ulong sceneId)
+        {
+            foreach (var identity in UnityEngine.Object.FindObjectsByType<NetworkIdentity>(FindObjectsInactive.Include, FindObjectsSortMode.None))
+                if (identity.sceneId == sceneId && identity.netId == 0) return identity.gameObject;
+            return null;
         }
 
         static void OnObjectDestroy(ObjectDestroyMessage message)

@@ -51,6 +51,9 @@ namespace Mirror
             if (NetworkClient.isConnected) OnClientSceneChanged();
         }
 
+        /// <summary>Sends the state of spawned objects that changed this frame to the guests.</summary>
+        public virtual void LateUpdate() { NetworkServer.NetworkLateUpdate(); }
+
         /// <summary>Server: every client turns not ready and loads the scene; each reports ready again when it has loaded.</summary>
         public virtual void ServerChangeScene(string newSceneName)
         {

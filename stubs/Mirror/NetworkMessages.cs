@@ -86,8 +86,14 @@ namespace Mirror
             Reader<ReadyMessage>.read = r => new ReadyMessage();
             Writer<AddPlayerMessage>.write = delegate { };
             Reader<AddPlayerMessage>.read = r => new AddPlayerMessage();
-            Writer<SpawnMessage>.write = (w, m) => { w.WriteUInt(m.netId); w.WriteBool(m.isLocalPlayer); w.WriteUInt(m.assetId); w.WriteULong(m.sceneId); };
-            Reader<SpawnMessage>.read = r => new SpawnMessage { netId = r.ReadUInt(), isLocalPlayer = r.ReadBool(), assetId = r.ReadUInt(), sceneId = r.ReadULong() };
+            Writer<SpawnMessage>.write = (w, m) => { w.WriteUInt(m.netId); w.WriteBool(m.isLocalPlayer); w.WriteUInt(m.assetId); w.WriteULong(m.sceneId); w.WriteBytesAndSize(m.payload); };
+            Reader<SpawnMessage>.read = r => new SpawnMessage { netId = r.ReadUInt(), isLocalPlayer = r.ReadBool(), assetId = r.ReadUInt(), sceneId = r.ReadULong(), payload = r.ReadBytesAndSize() };
+            Writer<EntityStateMessage>.write = (w, m) => { w.WriteUInt(m.netId); w.WriteBytesAndSize(m.payload); };
+            Reader<EntityStateMessage>.read = r => new EntityStateMessage { netId = r.ReadUInt(), payload = r.ReadBytesAndSize() };
+            Writer<CommandMessage>.write = (w, m) => { w.WriteUInt(m.netId); w.WriteByte(m.componentIndex); w.WriteString(m.functionName); w.WriteBytesAndSize(m.payload); };
+            Reader<CommandMessage>.read = r => new CommandMessage { netId = r.ReadUInt(), componentIndex = r.ReadByte(), functionName = r.ReadString(), payload = r.ReadBytesAndSize() };
+            Writer<RpcMessage>.write = (w, m) => { w.WriteUInt(m.netId); w.WriteByte(m.componentIndex); w.WriteString(m.functionName); w.WriteBytesAndSize(m.payload); };
+            Reader<RpcMessage>.read = r => new RpcMessage { netId = r.ReadUInt(), componentIndex = r.ReadByte(), functionName = r.ReadString(), payload = r.ReadBytesAndSize() };
             Writer<ObjectDestroyMessage>.write = (w, m) => w.WriteUInt(m.netId);
             Reader<ObjectDestroyMessage>.read = r => new ObjectDestroyMessage { netId = r.ReadUInt() };
             Writer<SceneMessage>.write = (w, m) => w.WriteString(m.sceneName);
@@ -99,7 +105,14 @@ namespace Mirror
 
     public struct ReadyMessage : NetworkMessage { }
     public struct AddPlayerMessage : NetworkMessage { }
-    public struct SpawnMessage : NetworkMessage { public uint netId; public bool isLocalPlayer; public uint assetId; public ulong sceneId; }
+    /// <summary>The payload is the object's state (NetworkIdentity.SerializeState).</summary>
+    public struct SpawnMessage : NetworkMessage { public uint netId; public bool isLocalPlayer; public uint assetId; public ulong sceneId; public byte[] payload; }
+    /// <summary>The server's current state of a spawned object, sent when it changed.</summary>
+    public struct EntityStateMessage : NetworkMessage { public uint netId; public byte[] payload; }
+    /// <summary>A command called on a client, run on the server by the named invoker of that behaviour.</summary>
+    public struct CommandMessage : NetworkMessage { public uint netId; public byte componentIndex; public string functionName; public byte[] payload; }
+    /// <summary>A ClientRpc or TargetRpc called on the server, run on a client by the named invoker of that behaviour.</summary>
+    public struct RpcMessage : NetworkMessage { public uint netId; public byte componentIndex; public string functionName; public byte[] payload; }
     public struct ObjectDestroyMessage : NetworkMessage { public uint netId; }
     public struct SceneMessage : NetworkMessage { public string sceneName; }
     /// <summary>The server's clock, sent to each client on connect.</summary>

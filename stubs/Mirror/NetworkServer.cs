@@ -24,6 +24,7 @@ namespace Mirror
             NetworkMessages.RegisterBuiltIns();
             RegisterHandler<ReadyMessage>((conn, msg) => SetClientReady(conn));
             RegisterHandler<AddPlayerMessage>(OnAddPlayer);
+            RegisterHandler<CommandMessage>((conn, msg) => { NetworkIdentity identity; if (spawned.TryGetValue(msg.netId, out identity)) NetworkBehaviour.Invoke(identity, msg.componentIndex, msg.functionName, msg.payload, conn); });
             var transport = Transport.active;
             if (transport == null) return;
             transport.OnServerConnected = OnTransportConnected;
@@ -103,7 +104,38 @@ namespace Mirror
             return any;
         }
 
-        public static void SetClientReady(NetworkConnectionToClient conn) { conn.isReady = true; }
+        /// <summary>A guest that turns ready is sent every spawned object, then each one's state again, so references between them resolve.</summary>
+        public static void SetClientReady(NetworkConnectionToClient conn)
+        {
+            if (conn.isReady) return;
+            conn.isReady = true;
+            if (conn is LocalConnectionToClient) return;
+            foreach (var identity in spawned.Values) if (identity != null) SendSpawn(conn, identity);
+            foreach (var identity in spawned.Values) if (identity != null) conn.Send(new EntityStateMessage { netId = identity.netId, payload = identity.SerializeState() });
+        }
+
+        static void SendSpawn(NetworkConnectionToClient conn, NetworkIdentity identity)
+        {
+            conn.Send(new SpawnMessage { netId = identity.netId, isLocalPlayer = ReferenceEquals(conn.identity, identity), assetId = identity.assetId, sceneId = identity.sceneId, payload = identity.SerializeState() });
+        }
+
+        /// <summary>Sends each spawned object's state to the ready guests when it changed since the last send; the frame loop calls this through NetworkManager.</summary>
+        public static void NetworkLateUpdate()
+        {
+            if (!active) return;
+            var guests = new List<NetworkConnectionToClient>();
+            foreach (var conn in connections.Values) if (conn.isReady && !(conn is LocalConnectionToClient)) guests.Add(conn);
+            foreach (var identity in spawned.Values)
+            {
+                if (identity == null) continue;
+                // With no guest to tell, everything is sent afresh once one is ready.
+                if (guests.Count == 0) { identity.lastState = null; continue; }
+                byte[] state = identity.SerializeState();
+                if (identity.lastState != null && state.AsSpan().SequenceEqual(identity.lastState)) continue;
+                identity.lastState = state;
+                foreach (var conn in guests) conn.Send(new EntityStateMessage { netId = identity.netId, payload = state });
+            }
+        }
 
         static void OnAddPlayer(NetworkConnectionToClient conn, AddPlayerMessage message)
         {
@@ -122,7 +154,7 @@ namespace Mirror
             return true;
         }
 
-        /// <summary>Registers the object under a new netId; its owner, if any, is told about it.</summary>
+        /// <summary>Registers the object under a new netId; its owner and every ready guest are told about it.</summary>
         public static void Spawn(GameObject obj, NetworkConnectionToClient ownerConnection = null)
         {
             if (!active) { Log.Error("Spawn of " + obj.name + " while the server is not active"); return; }
@@ -140,8 +172,8 @@ namespace Mirror
                 NetworkClient.spawned[identity.netId] = identity;
                 identity.StartBehaviours(false);
             }
-            if (ownerConnection != null)
-                ownerConnection.Send(new SpawnMessage { netId = identity.netId, isLocalPlayer = ReferenceEquals(ownerConnection.identity, identity), assetId = identity.assetId, sceneId = identity.sceneId });
+            foreach (var conn in connections.Values)
+                if (ReferenceEquals(conn, ownerConnection) || (conn.isReady && !(conn is LocalConnectionToClient))) SendSpawn(conn, identity);
         }
 
         public static void Destroy(GameObject obj)
@@ -158,11 +190,9 @@ namespace Mirror
             spawned.Remove(identity.netId);
             if (ReferenceEquals(NetworkClient.spawned.TryGetValue(identity.netId, out live) ? live : null, identity)) NetworkClient.spawned.Remove(identity.netId);
             var owner = identity.connectionToClient;
-            if (owner != null)
-            {
-                if (ReferenceEquals(owner.identity, identity)) owner.identity = null;
-                if (!ReferenceEquals(owner, localConnection)) owner.Send(new ObjectDestroyMessage { netId = identity.netId });
-            }
+            if (owner != null && ReferenceEquals(owner.identity, identity)) owner.identity = null;
+            foreach (var conn in connections.Values)
+                if (!(conn is LocalConnectionToClient)) conn.Send(new ObjectDestroyMessage { netId = identity.netId });
             if (ReferenceEquals(NetworkClient.localPlayer, identity)) NetworkClient.localPlayer = null;
             identity.isServer = identity.isClient = false;
         }
