@@ -8,12 +8,16 @@ public class Job16Tests
 {
     static string Label(Keypad keypad) { return Traverse.Create(keypad).Field("minMaxBetText").GetValue<TMPro.TextMeshPro>().text; }
 
+    /// <summary>In the guest: the label of its Blackjack keypad.</summary>
+    static string GuestLabel() { return Label(Object.FindObjectsByType<Keypad>(FindObjectsSortMode.None).First(k => k.casinoGame is Blackjack)); }
+
     [Fact]
     public void BetItAllOffersTheWholeCrewBankOnceThatDay()
     {
         using (var host = new TestHost())
+        using (var guest = new Guest(host))
         {
-            host.WaitReady();
+            Assert.True(guest.Joined());
             // Only BET IT ALL may be drawn (the host's DisabledModifiers setting).
             host.OnlyModifier("bet_it_all");
             MoneyManager.Instance.ServerSetBalance(new BigNumber(5, 6));
@@ -22,6 +26,8 @@ public class Job16Tests
             host.Frames(5);
             Keypad keypad = Object.FindObjectsByType<Keypad>(FindObjectsSortMode.None).First(k => k.casinoGame is Blackjack);
             Assert.Equal("MIN $1\nBET IT ALL: $5M", Label(keypad));
+            // The guest's keypads take the host's labels and offer the same bank.
+            Assert.True(guest.CallUntil("Job16Tests.GuestLabel", "MIN $1\\nBET IT ALL: $5M"));
 
             keypad.SetBetAll();
             Assert.True(keypad.casinoGame.TryStartGame(NetworkServer.localConnection.identity.GetComponent<PlayerProfile>()));
@@ -30,6 +36,7 @@ public class Job16Tests
             host.Frames(5);
             // Used up: the table's own limit again, even with a bank above it.
             Assert.Equal("MIN $1\nMAX $1M", Label(keypad));
+            Assert.True(guest.CallUntil("Job16Tests.GuestLabel", "MIN $1\\nMAX $1M"));
             keypad.SetBetAll();
             Assert.Equal(new BigNumber(1, 6), keypad.casinoGame.currentBet);
         }

@@ -4,6 +4,9 @@ using Xunit;
 
 public class Job19Tests
 {
+    /// <summary>In the guest: its own player's state and the input layer.</summary>
+    static string GuestBed() { return NetworkClient.localPlayer.GetComponent<PlayerController>().State + " " + InputEvents.ActiveLayer; }
+
     [Fact]
     public void SpaceInTheHomeBedStandsThePlayerAtOnceWithInputLive()
     {
@@ -21,6 +24,18 @@ public class Job19Tests
             Assert.Equal(lying, player.transform.position);
             host.Frames(90);
             Assert.Equal(PlayerController.PlayerState.Default, player.State);
+
+            // A guest's own player, bedded by the host, stands at once in its process too.
+            using (var guest = new Guest(host))
+            {
+                Assert.True(guest.Joined());
+                Assert.True(guest.CallUntil("Job19Tests.GuestBed", "Bedded Spawn"));
+                guest.Command("press Space");
+                string woke = "Bedded Spawn";
+                for (int call = 0; call < 300 && woke == "Bedded Spawn"; call++) woke = guest.Call("Job19Tests.GuestBed");
+                // The game's own wake keeps the spawn layer through its delay.
+                Assert.EndsWith(" Unbound", woke);
+            }
         }
     }
 }

@@ -6,13 +6,20 @@ using Xunit;
 
 public class Job21Tests
 {
+    /// <summary>The names on the wardrobe's slots, sorted.</summary>
+    static string SlotNames() { return string.Join(",", Object.FindObjectsOfType<MonoBehaviour>().OfType<IInteractable>().Select(i => i.InteractableName).Where(n => n == "Reset" || n.StartsWith("Cosmetic")).OrderBy(n => n)); }
+
     [Fact]
     public void HomeWardrobeShowsResetAndNineteenCosmeticsAndEquipsFromNewSlots()
     {
         using (var host = new TestHost())
+        using (var guest = new Guest(host))
         {
-            host.Frames(10);
+            Assert.True(guest.Joined());
             Assert.Contains("Reset plus 19 cosmetics per page", host.Log);
+            // The guest's own wardrobe is expanded the same way.
+            Assert.True(guest.Until(() => guest.Output.Contains("Reset plus 19 cosmetics per page")));
+            Assert.Equal(SlotNames(), guest.Call("Job21Tests.SlotNames"));
             string[] names = Object.FindObjectsOfType<MonoBehaviour>().OfType<IInteractable>().Select(i => i.InteractableName).ToArray();
             Assert.Single(names, "Reset");
             Assert.Equal(Enumerable.Range(1, 19).Select(i => "Cosmetic " + i).OrderBy(n => n), names.Where(n => n.StartsWith("Cosmetic")).OrderBy(n => n));

@@ -4,12 +4,25 @@ using Xunit;
 
 public class Job26Tests
 {
+    static int look;
+
+    /// <summary>In the guest: whether a panic bubble was drawn last frame; its player then looks at the next live guest.</summary>
+    static string GuestBubble()
+    {
+        bool drawn = GUI.DrawnThisFrame.Any(d => d.Kind == "Box" && !string.IsNullOrEmpty(d.Text));
+        NPC[] alive = Object.FindObjectsOfType<NPC>().Where(n => n.State != NPC.NPCState.Dead).ToArray();
+        if (alive.Length > 0) GunPlay.Look(alive[look++ % alive.Length]);
+        return drawn.ToString();
+    }
+
     [Fact]
     public void HostApprovedKillLeavesCorpsePaysOnceAndPanicsGuestsRepeatAndForgedPayNothing()
     {
         using (var host = new TestHost())
+        using (var guest = new Guest(host))
         {
-            QuotaGun gun = GunPlay.CasinoWithGun(host.Frames);
+            Assert.True(guest.Joined());
+            QuotaGun gun = GunPlay.CasinoWithGun(guest.Frames);
             NPC[] npcs = Object.FindObjectsOfType<NPC>().OrderBy(n => n.transform.position.x).ToArray();
             MoneyManager money = MoneyManager.Instance;
             double before = money.balance.ToDouble();
@@ -20,6 +33,8 @@ public class Job26Tests
             double paid = money.balance.ToDouble() - before;
             Assert.Equal(GameManager.Instance.currentQuota.ToDouble() * .01, paid, 2);
             Assert.Contains("Chaos cash paid: NPC eliminated", host.Log);
+            // The guests flee in the guest's process too, with their bubbles drawn there.
+            Assert.True(guest.CallUntil("Job26Tests.GuestBubble", "True"));
             // The player looks from guest to guest while they flee; a panic lasts 12 s.
             NPC[] alive = npcs.Where(n => n != npcs[2]).ToArray();
             bool bubble = false;

@@ -8,6 +8,12 @@ using Xunit;
 
 public class Job27Tests
 {
+    /// <summary>In the guest: whether its round summary shows.</summary>
+    static string GuestSummary() { return GameManager.Instance.daySummaryUI.gameObject.activeSelf.ToString(); }
+
+    /// <summary>In the guest: the departure countdown over its limo.</summary>
+    static string GuestCountdown() { return Traverse.Create(TestHost.LimoZone()).Field("countdownText").GetValue<TMPro.TMP_Text>().text; }
+
     [Fact]
     public void LimoCalledAtHomeDepartureGuardedAndHostSkipSkipsForEveryone()
     {
@@ -16,16 +22,19 @@ public class Job27Tests
         {
             Assert.True(guest.Synchronized(), guest.Output);
             AllPlayersTriggerZone limo = TestHost.LimoZone();
-            Assert.True(guest.Until(() => limo.enabled));
-            Assert.Equal(1f, Traverse.Create(limo).Field("delayBeforeEvent").GetValue<float>());
+            // Called at Home, with the departure delay shortened to 1 s on the plugin's next tick.
+            Assert.True(guest.Until(() => limo.enabled && Traverse.Create(limo).Field("delayBeforeEvent").GetValue<float>() == 1f));
             TestHost.WalkEveryone(limo.transform.position + Vector3.up);
+            Assert.True(guest.CallUntil("Job27Tests.GuestCountdown", "5"));
             GameManager game = GameManager.Instance;
             Assert.True(guest.Until(() => game.HasDayStarted && NetworkServer.connections.Count == 2));
             game.Network_timer = game.DayDuration - .1f;
             Assert.True(guest.Until(() => game.daySummaryUI.gameObject.activeSelf));
+            Assert.True(guest.CallUntil("Job27Tests.GuestSummary", "True"));
             host.Press(Key.Space, 70, 2);   // held: skips the round summary
             Assert.Contains("Host readied the native round-summary party (2 players).", host.Log);
             Assert.False(game.daySummaryUI.gameObject.activeSelf);
+            Assert.True(guest.CallUntil("Job27Tests.GuestSummary", "False"));
             AllPlayersTriggerZone back = TestHost.LimoZone();
             Assert.True(back.enabled);
             // A casino game still running holds the departure.

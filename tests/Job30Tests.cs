@@ -12,9 +12,12 @@ public class Job30Tests
     public void HudSitsBelowTheGamePanelsAndLeavesTheChallengeListAfterAFault()
     {
         using (var host = new TestHost())
+        using (var guest = new Guest(host))
         {
-            host.Frames(5);
-            host.Casino(40);
+            Assert.True(guest.Joined());
+            GameManager.Instance.ServerSetScene(GameState.Casino);
+            Assert.True(guest.Until(() => GameManager.Instance.HasDayStarted));
+            host.Frames(40);
             RectTransform hud = TestHost.Find<RectTransform>("Hud");
             Assert.Equal(-328.32f, hud.anchoredPosition.y, 2);
             Challenge challenge = ScriptableObject.CreateInstance<Challenge>();
@@ -23,6 +26,8 @@ public class Job30Tests
             host.Frames(40);
             Assert.StartsWith("Chaos goal: ", ExampleHost.OverlayText("ChaosNight_ChallengeEntry"));
             Assert.Same(TestHost.Find<RectTransform>("ChallengeList"), TestHost.Find<RectTransform>("ChaosNight_ChallengeEntry").parent);
+            // The guest's own list gets the entry when the host's challenges change.
+            Assert.True(guest.Until(() => (guest.Text("ChaosNight_ChallengeEntry") ?? "").StartsWith("Chaos goal: ")));
             // The upgrade panel reaches 430 units down the 1080-high canvas: the HUD starts 8 below it.
             Assert.Equal(-438f, hud.anchoredPosition.y, 2);
             Assert.True(hud.gameObject.activeSelf);

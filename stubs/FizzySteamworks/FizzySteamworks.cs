@@ -135,10 +135,11 @@ namespace Mirror.FizzySteam
             });
         }
 
+        /// <summary>While disabled (a scene loading) the events wait in the queue.</summary>
         public override void ClientEarlyUpdate()
         {
             Event e;
-            while (clientEvents.TryDequeue(out e))
+            while (enabled && clientEvents.TryDequeue(out e))
             {
                 if (!ReferenceEquals(e.Peer, client)) continue;
                 if (e.Kind == Kind.Connected) { if (OnClientConnected != null) OnClientConnected(); }

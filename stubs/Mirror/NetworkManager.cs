@@ -47,6 +47,7 @@ namespace Mirror
             if (loadingSceneAsync == null || !loadingSceneAsync.isDone) return;
             loadingSceneAsync = null;
             NetworkServer.isLoadingScene = NetworkClient.isLoadingScene = false;
+            if (Transport.active != null) Transport.active.enabled = true;
             if (NetworkServer.active) OnServerSceneChanged(SceneManager.GetActiveScene().name);
             if (NetworkClient.isConnected) OnClientSceneChanged();
         }
@@ -67,9 +68,11 @@ namespace Mirror
             loadingSceneAsync = SceneManager.LoadSceneAsync(newSceneName);
         }
 
+        /// <summary>Guest: loads the server's scene; what arrives meanwhile waits in the transport until it has loaded.</summary>
         internal void ClientChangeScene(string newSceneName)
         {
             NetworkClient.isLoadingScene = true;
+            if (Transport.active != null) Transport.active.enabled = false;
             NetworkClient.NotReady();
             loadingSceneAsync = SceneManager.LoadSceneAsync(newSceneName);
         }

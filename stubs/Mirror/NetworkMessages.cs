@@ -115,7 +115,7 @@ namespace Mirror
     public struct RpcMessage : NetworkMessage { public uint netId; public byte componentIndex; public string functionName; public byte[] payload; }
     public struct ObjectDestroyMessage : NetworkMessage { public uint netId; }
     public struct SceneMessage : NetworkMessage { public string sceneName; }
-    /// <summary>The server's clock, sent to each client on connect.</summary>
+    /// <summary>The server's clock, sent to each client on connect and to the ready guests every frame.</summary>
     public struct TimeMessage : NetworkMessage { public double serverTime; }
 
     static class Log

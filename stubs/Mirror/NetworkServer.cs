@@ -119,12 +119,13 @@ namespace Mirror
             conn.Send(new SpawnMessage { netId = identity.netId, isLocalPlayer = ReferenceEquals(conn.identity, identity), assetId = identity.assetId, sceneId = identity.sceneId, payload = identity.SerializeState() });
         }
 
-        /// <summary>Sends each spawned object's state to the ready guests when it changed since the last send; the frame loop calls this through NetworkManager.</summary>
+        /// <summary>Sends the server's clock and each spawned object's state, when it changed since the last send, to the ready guests; the frame loop calls this through NetworkManager.</summary>
         public static void NetworkLateUpdate()
         {
             if (!active) return;
             var guests = new List<NetworkConnectionToClient>();
             foreach (var conn in connections.Values) if (conn.isReady && !(conn is LocalConnectionToClient)) guests.Add(conn);
+            foreach (var conn in guests) conn.Send(new TimeMessage { serverTime = NetworkTime.localTime });
             foreach (var identity in spawned.Values)
             {
                 if (identity == null) continue;
