@@ -9,6 +9,17 @@ public class Job21Tests
     /// <summary>The names on the wardrobe's slots, sorted.</summary>
     static string SlotNames() { return string.Join(",", Object.FindObjectsOfType<MonoBehaviour>().OfType<IInteractable>().Select(i => i.InteractableName).Where(n => n == "Reset" || n.StartsWith("Cosmetic")).OrderBy(n => n)); }
 
+    /// <summary>In the guest: its player interacts with the named wardrobe slot; then what its player wears.</summary>
+    static string GuestEquip(string slot)
+    {
+        NetworkClient.localPlayer.GetComponent<PlayerInteract>().Interact(GameObject.Find(slot).GetComponent<IInteractable>());
+        return "interacted";
+    }
+
+    static string Worn(ulong steamId) { return string.Join(",", TestHost.Player(steamId).GetComponent<PlayerCustomization>().equipped.Values.Select(c => c.name).OrderBy(n => n)); }
+
+    static string GuestWorn() { return Worn(TestHost.GuestId); }
+
     [Fact]
     public void HomeWardrobeShowsResetAndNineteenCosmeticsAndEquipsFromNewSlots()
     {
@@ -31,6 +42,11 @@ public class Job21Tests
             Assert.Equal("Cosmetic 18", wear.equipped[CosmeticType.Clothing].name);
             host.Interact("Wall 3-2");   // a native wall, now the page's last slot
             Assert.Equal("Cosmetic 19", wear.equipped[CosmeticType.Hat].name);
+            // The guest equips from a new slot in its own wardrobe: its player wears it in both processes.
+            guest.Command("press Space");
+            guest.Call("Job21Tests.GuestEquip", "Chaos Wardrobe slot 16");
+            Assert.True(guest.Until(() => Worn(TestHost.GuestId) == "Cosmetic 16"));
+            Assert.True(guest.CallUntil("Job21Tests.GuestWorn", "Cosmetic 16"));
         }
     }
 }

@@ -41,6 +41,38 @@ internal static class GunPlay
     }
 
     internal static string Hud() { return string.Join(" | ", GUI.DrawnThisFrame.Where(d => d.Kind != "DrawTexture").Select(d => d.Text)); }
+
+    /// <summary>Takes the party to the casino in step with the guest and hands the guest's player a gun from the elevator.</summary>
+    internal static void CasinoWithGuestGun(Guest guest)
+    {
+        CasinoWithGun(guest.Frames);
+        // The crew owns a second gun; the item guy hands out both again.
+        ItemManager items = Extensions.NetworkSingleton<ItemManager>.Instance;
+        items.ServerAddItem(Resources.Load<SpawnableSettings>("SpawnableSettings").spawnables[0]);
+        items.ServerSpawnItems(new Vector3(3, 0, -10));
+        TestHost.Player(TestHost.GuestId).GetComponent<PlayerInventory>().ServerPickUp(items.spawnedItemInstances.OfType<QuotaGun>().Last());
+    }
+
+    /// <summary>Host: stands the guest's player 8 m in front of the NPC.</summary>
+    internal static void PlaceGuest(NPC npc) { TestHost.Player(TestHost.GuestId).transform.position = npc.transform.position + new Vector3(0, 0, -8); }
+
+    /// <summary>In the guest: its gun HUD.</summary>
+    static string GuestHud() { return Hud(); }
+
+    /// <summary>In the guest: pulls the trigger for a frame.</summary>
+    static string GuestFire()
+    {
+        InputEvents.UpdateUseItem(true); EngineLoop.Step(); InputEvents.UpdateUseItem(false);
+        return "fired";
+    }
+
+    /// <summary>In the guest: looks at the NPC of that netId and fires once.</summary>
+    static string GuestShoot(string npc)
+    {
+        Look(NetworkClient.spawned[uint.Parse(npc)].GetComponent<NPC>());
+        EngineLoop.Step();
+        return GuestFire();
+    }
 }
 
 public class Job24Tests
@@ -52,9 +84,11 @@ public class Job24Tests
     {
         string root;
         using (var host = new TestHost())
+        using (var guest = new Guest(host))
         {
             root = host.Root;
-            GunPlay.CasinoWithGun(host.Frames);
+            Assert.True(guest.Joined());
+            GunPlay.CasinoWithGuestGun(guest);
             Assert.Contains("AMMO  10 / 10 | F  Reload", GunPlay.Hud());
             for (int shot = 0; shot < 10; shot++) GunPlay.Fire(host.Frames);
             Assert.Contains("AMMO  0 / 10", GunPlay.Hud());
@@ -73,6 +107,15 @@ public class Job24Tests
             Assert.Contains("AMMO  10 / 10", GunPlay.Hud());
             GunPlay.Fire(host.Frames); GunPlay.Fire(host.Frames);
             Assert.Contains("\"Ammo\":8", Journal(root));
+
+            // The guest's gun: its HUD in the guest's process, its rounds counted and kept by the host, F reloads it.
+            Assert.True(guest.Until(() => guest.Call("GunPlay.GuestHud").Contains("AMMO  10 / 10 | F  Reload")));
+            for (int shot = 0; shot < 3; shot++) { guest.Call("GunPlay.GuestFire"); guest.Frames(40); }
+            Assert.True(guest.Until(() => guest.Call("GunPlay.GuestHud").Contains("AMMO  7 / 10")));
+            Assert.Contains("\"Ammo\":7", Journal(root));
+            guest.Command("press F");
+            Assert.True(guest.Until(() => guest.Call("GunPlay.GuestHud").Contains("AMMO  10 / 10 | F  Reload")));
+            Assert.DoesNotContain("\"Ammo\":7", Journal(root));
         }
         ExampleHost.Start(root, 76561190000000001, null, 0);
         try

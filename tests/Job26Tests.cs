@@ -1,4 +1,5 @@
 using System.Linq;
+using Mirror;
 using UnityEngine;
 using Xunit;
 
@@ -22,7 +23,8 @@ public class Job26Tests
         using (var guest = new Guest(host))
         {
             Assert.True(guest.Joined());
-            QuotaGun gun = GunPlay.CasinoWithGun(guest.Frames);
+            GunPlay.CasinoWithGuestGun(guest);
+            QuotaGun gun = (QuotaGun)NetworkClient.localPlayer.GetComponent<PlayerInventory>().holdingItem;
             NPC[] npcs = Object.FindObjectsOfType<NPC>().OrderBy(n => n.transform.position.x).ToArray();
             MoneyManager money = MoneyManager.Instance;
             double before = money.balance.ToDouble();
@@ -49,6 +51,17 @@ public class Job26Tests
             host.Frames(5);
             Assert.Equal(before + paid, money.balance.ToDouble(), 6);
             Assert.NotEqual(NPC.NPCState.Dead, npcs[0].State);
+
+            // A guest's shot: approved by the host, paid once; its second shot at the corpse pays nothing.
+            GunPlay.PlaceGuest(npcs[0]);
+            guest.Frames(30);
+            guest.Call("GunPlay.GuestShoot", npcs[0].netId.ToString());
+            Assert.True(guest.Until(() => npcs[0].State == NPC.NPCState.Dead));
+            Assert.True(guest.Until(() => money.balance.ToDouble() > before + paid));
+            Assert.Equal(before + 2 * paid, money.balance.ToDouble(), 6);
+            guest.Call("GunPlay.GuestShoot", npcs[0].netId.ToString());
+            guest.Frames(30);
+            Assert.Equal(before + 2 * paid, money.balance.ToDouble(), 6);
         }
     }
 }

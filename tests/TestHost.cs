@@ -168,10 +168,10 @@ public sealed class Guest : IDisposable
         return line == null ? null : line.Substring(("text " + name + ": ").Length);
     }
 
-    /// <summary>Runs the static method ("Class.Method", no arguments) of these tests in the guest's frame loop and returns what it returned (null when it does not answer in time).</summary>
-    public string Call(string method)
+    /// <summary>Runs the static method ("Class.Method", with no argument or one string) of these tests in the guest's frame loop and returns what it returned (null when it does not answer in time).</summary>
+    public string Call(string method, string argument = null)
     {
-        string line = Reply("call " + method, 60000);
+        string line = Reply("call " + method + (argument == null ? "" : " " + argument), 60000);
         return line == null ? null : line.Substring(("called " + method + ": ").Length);
     }
 
@@ -213,9 +213,10 @@ internal static class StartupHook
     static bool Call(string line, ref string __result)
     {
         if (!line.StartsWith("call ")) return true;
-        string method = line.Substring(5).Trim();
+        string[] words = line.Split(' ', 3);
+        string method = words[1];
         int dot = method.LastIndexOf('.');
-        try { __result = "called " + method + ": " + typeof(StartupHook).Assembly.GetType(method.Substring(0, dot)).GetMethod(method.Substring(dot + 1), System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).Invoke(null, null); }
+        try { __result = "called " + method + ": " + typeof(StartupHook).Assembly.GetType(method.Substring(0, dot)).GetMethod(method.Substring(dot + 1), System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).Invoke(null, words.Length > 2 ? new object[] { words[2] } : null); }
         catch (Exception error) { __result = "called " + method + ": " + error.GetBaseException().Message; }
         __result = __result.Replace("\n", "\\n");
         return false;

@@ -155,6 +155,23 @@ public class Keypad : NetworkBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetBetAll() { if (casinoGame != null) casinoGame.currentBet = GetPercentageBet(1M, true); }
 
+    /// <summary>A player's ALL button: the server's keypad takes the bet.</summary>
+    [Command(requiresAuthority = false)]
+    public void CmdSetBetAll() { GameRemote.Command(this, InvokeUserCode_CmdSetBetAll, writer => { }); }
+
+    protected static void InvokeUserCode_CmdSetBetAll(NetworkBehaviour obj, NetworkReader reader, NetworkConnectionToClient senderConnection)
+    { ((Keypad)obj).SetBetAll(); }
+
+    /// <summary>A player's start button: the server's table starts the round for the sender's player.</summary>
+    [Command(requiresAuthority = false)]
+    public void CmdStartGame() { GameRemote.Command(this, InvokeUserCode_CmdStartGame, writer => { }); }
+
+    protected static void InvokeUserCode_CmdStartGame(NetworkBehaviour obj, NetworkReader reader, NetworkConnectionToClient senderConnection)
+    {
+        Keypad keypad = (Keypad)obj;
+        if (keypad.casinoGame != null && senderConnection.identity != null) keypad.casinoGame.TryStartGame(senderConnection.identity.GetComponent<PlayerProfile>());
+    }
+
     public void ServerInvalidBetAmountFb() { Network_errorMessage = "INVALID BET"; RequestRender(); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

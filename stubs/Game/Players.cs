@@ -64,9 +64,9 @@ public class PlayerController : NetworkBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ServerLock(bool locked) { IsLocked = locked; }
 
-    /// <summary>Server: tells the owner to get out of bed.</summary>
+    /// <summary>Server: tells the owner to get out of bed; the server's copy of a guest's player gets up too.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ServerWakeUp() { TargetWakeUp(connectionToClient); }
+    public void ServerWakeUp() { if (!isLocalPlayer) WakeUp(); TargetWakeUp(connectionToClient); }
 
     [TargetRpc]
     public void TargetWakeUp(NetworkConnection target) { GameRemote.TargetRpc(this, target, InvokeUserCode_TargetWakeUp__NetworkConnection, writer => { }); }
