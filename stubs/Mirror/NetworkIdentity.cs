@@ -196,8 +196,10 @@ namespace Mirror
         }
     }
 
-    /// <summary>Markers: SyncVar fields travel in NetworkIdentity's state; commands and rpcs are sent by the Send*Internal calls.</summary>
-    /// <summary>hook: the name of a method (old value, new value) a client runs when the server's value changes it.</summary>
+    /// <summary>
+    /// Markers: SyncVar fields travel in NetworkIdentity's state (hook: a method (old value, new value)
+    /// a client runs when the server's value changes it); commands and rpcs are sent by the Send*Internal calls.
+    /// </summary>
     [AttributeUsage(AttributeTargets.Field)]
     public class SyncVarAttribute : Attribute { public string hook; }
     [AttributeUsage(AttributeTargets.Method)]
