@@ -14,7 +14,7 @@ public class Job16Tests
     static Keypad GuestKeypad() { return Object.FindObjectsByType<Keypad>(FindObjectsSortMode.None).First(k => k.casinoGame is Blackjack); }
 
     /// <summary>In the guest: presses ALL and starts the game at its Blackjack keypad.</summary>
-    static string GuestAllIn() { GuestKeypad().CmdSetBetAll(); GuestKeypad().CmdStartGame(); return "sent"; }
+    static string GuestAllIn() { Keypad keypad = GuestKeypad(); keypad.CmdSetBetAll(); keypad.CmdStartGame(); return "sent"; }
 
     [Fact]
     public void BetItAllOffersTheWholeCrewBankOnceThatDay()

@@ -5,15 +5,21 @@ using Xunit;
 
 public class Job25Tests
 {
-    /// <summary>In the guest: puts a collider on its own hand in the line of sight to the NPC of that netId.</summary>
-    static string GuestHandInSight(string npc)
+    /// <summary>The local player's own hand, with a collider, in the line of sight half a metre in front of the camera.</summary>
+    static string HandInSight()
     {
-        GunPlay.Look(NetworkClient.spawned[uint.Parse(npc)].GetComponent<NPC>());
         Transform head = NetworkClient.localPlayer.GetComponent<PlayerController>().head;
         Transform hand = NetworkClient.localPlayer.GetComponent<PlayerInventory>().handTransform;
         hand.position = head.position + head.forward * .5f;
         hand.gameObject.AddComponent<BoxCollider>().size = new Vector3(.2f, .2f, .2f);
         return "in sight";
+    }
+
+    /// <summary>In the guest: looks at the NPC of that netId with its own hand in the line of sight.</summary>
+    static string GuestHandInSight(string npc)
+    {
+        GunPlay.Look(NetworkClient.spawned[uint.Parse(npc)].GetComponent<NPC>());
+        return HandInSight();
     }
 
     [Fact]
@@ -36,11 +42,7 @@ public class Job25Tests
 
             // The host's own shot.
             GunPlay.Aim(npc);
-            // The shooter's own hand sits in the line of sight, half a metre in front of the camera.
-            Transform head = NetworkClient.localPlayer.GetComponent<PlayerController>().head;
-            Transform hand = NetworkClient.localPlayer.GetComponent<PlayerInventory>().handTransform;
-            hand.position = head.position + head.forward * .5f;
-            hand.gameObject.AddComponent<BoxCollider>().size = new Vector3(.2f, .2f, .2f);
+            HandInSight();
             GunPlay.Fire(host.Frames);
             Assert.Equal(NPC.NPCState.Dead, npc.State);
         }
