@@ -993,6 +993,13 @@ namespace ChaosNight
         private static void Postfix() { if (ChaosRoundTravel.Active != null) ChaosRoundTravel.Active.SceneInitialized(); }
     }
 
+    // A guest owns the departure delay of its own copies of the doors once its scene has loaded.
+    [HarmonyPatch(typeof(CustomNetworkManager), "OnClientSceneChanged")]
+    internal static class RoundTravelClientScenePatch
+    {
+        private static void Postfix() { if (ChaosRoundTravel.Active != null && !NetworkServer.active) ChaosRoundTravel.Active.SceneInitialized(); }
+    }
+
     [HarmonyPatch(typeof(SkipUI), "OnHoldCompleted")]
     internal static class RoundTravelHoldPatch
     {

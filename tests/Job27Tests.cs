@@ -25,7 +25,7 @@ public class Job27Tests
             // Called at Home, with the departure delay shortened to 1 s on the plugin's next tick.
             Assert.True(guest.Until(() => limo.enabled && Traverse.Create(limo).Field("delayBeforeEvent").GetValue<float>() == 1f));
             TestHost.WalkEveryone(limo.transform.position + Vector3.up);
-            Assert.True(guest.CallUntil("Job27Tests.GuestCountdown", "5"));
+            Assert.True(guest.CallUntil("Job27Tests.GuestCountdown", "1"));
             GameManager game = GameManager.Instance;
             Assert.True(guest.Until(() => game.HasDayStarted && NetworkServer.connections.Count == 2));
             game.Network_timer = game.DayDuration - .1f;
