@@ -20,6 +20,8 @@ public class Job21Tests
 
     static string GuestWorn() { return Worn(TestHost.GuestId); }
 
+    static string GuestNeck() { Mesh mesh = TestHost.Player(TestHost.GuestId).GetComponent<PlayerCustomization>().neckwear.sharedMesh; return mesh == null ? "none" : mesh.name; }
+
     [Fact]
     public void HomeWardrobeShowsResetAndNineteenCosmeticsAndEquipsFromNewSlots()
     {
@@ -42,11 +44,15 @@ public class Job21Tests
             Assert.Equal("Cosmetic 18", wear.equipped[CosmeticType.Clothing].name);
             host.Interact("Wall 3-2");   // a native wall, now the page's last slot
             Assert.Equal("Cosmetic 19", wear.equipped[CosmeticType.Hat].name);
-            // The guest equips from a new slot in its own wardrobe: its player wears it in both processes.
+            // The guest equips from a new slot in its own wardrobe, then from a native wall, whose event runs in the
+            // guest's own process as the game's ClientRpc does: its player wears both in both processes, the neckwear fitted.
             guest.Command("press Space");
-            guest.Call("Job21Tests.GuestEquip", "Chaos Wardrobe slot 16");
-            Assert.True(guest.Until(() => Worn(TestHost.GuestId) == "Cosmetic 16"));
-            Assert.True(guest.CallUntil("Job21Tests.GuestWorn", "Cosmetic 16"));
+            guest.Call("Job21Tests.GuestEquip", "Chaos Wardrobe slot 18");
+            Assert.True(guest.Until(() => Worn(TestHost.GuestId) == "Cosmetic 18"));
+            guest.Call("Job21Tests.GuestEquip", "Wall 3-1");   // Cosmetic 17: neckwear
+            Assert.True(guest.Until(() => Worn(TestHost.GuestId) == "Cosmetic 17,Cosmetic 18"));
+            Assert.True(guest.CallUntil("Job21Tests.GuestWorn", "Cosmetic 17,Cosmetic 18"));
+            Assert.True(guest.CallUntil("Job21Tests.GuestNeck", "Chaos fitted neckwear"));
         }
     }
 }

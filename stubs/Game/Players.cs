@@ -360,7 +360,13 @@ public class InteractableBase : NetworkBehaviour, IInteractable
     public virtual void ServerOnHold(PlayerInteract actor) { }
     public virtual void ServerOnHoldExit(PlayerInteract actor) { }
     public virtual void ServerOnInteract(PlayerInteract actor) { RpcOnInteract(actor); }
-    public virtual void RpcOnInteract(PlayerInteract actor) { }
+    [ClientRpc]
+    public virtual void RpcOnInteract(PlayerInteract actor) { GameRemote.Rpc(this, InvokeUserCode_RpcOnInteract__PlayerInteract, writer => GameRemote.Write(writer, actor)); }
+
+    protected virtual void UserCode_RpcOnInteract__PlayerInteract(PlayerInteract actor) { }
+
+    protected static void InvokeUserCode_RpcOnInteract__PlayerInteract(NetworkBehaviour obj, NetworkReader reader, NetworkConnectionToClient senderConnection)
+    { ((InteractableBase)obj).UserCode_RpcOnInteract__PlayerInteract(GameRemote.Read<PlayerInteract>(reader)); }
 
     [Command(requiresAuthority = false)]
     public void CmdOnInteract(PlayerInteract actor)
@@ -385,7 +391,7 @@ public class InteractableEventTrigger : InteractableBase
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void ServerOnInteract(PlayerInteract actor) { base.ServerOnInteract(actor); }
 
-    public override void RpcOnInteract(PlayerInteract actor) { if (onInteractEvent != null) onInteractEvent.Invoke(actor); }
+    protected override void UserCode_RpcOnInteract__PlayerInteract(PlayerInteract actor) { if (onInteractEvent != null) onInteractEvent.Invoke(actor); }
 }
 
 /// <summary>Interacts with what the player looks at (set by the stand-in scene in place of a raycast).</summary>
