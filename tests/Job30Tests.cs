@@ -8,6 +8,9 @@ public class Job30Tests
     static bool faulted;
     static void Fault() { if (!faulted) { faulted = true; throw new InvalidOperationException("integration fault"); } }
 
+    /// <summary>In the guest: its HUD's height and the rows of its upgrade panel.</summary>
+    static string GuestPanel() { return TestHost.Find<RectTransform>("Hud").anchoredPosition.y.ToString("0") + " " + TestHost.Find<RectTransform>("UpgradePanel").GetChild(0).childCount; }
+
     [Fact]
     public void HudSitsBelowTheGamePanelsAndLeavesTheChallengeListAfterAFault()
     {
@@ -31,6 +34,13 @@ public class Job30Tests
             // The upgrade panel reaches 430 units down the 1080-high canvas: the HUD starts 8 below it.
             Assert.Equal(-438f, hud.anchoredPosition.y, 2);
             Assert.True(hud.gameObject.activeSelf);
+            // The guest's upgrades fill its own panel and its HUD moves below it; a reset clears the panel there.
+            Assert.Equal("-328 0", guest.Call("Job30Tests.GuestPanel"));
+            Extensions.NetworkSingleton<UpgradeManager>.Instance.ServerSetUpgrade(TestHost.GuestId, UpgradeType.MoveSpeed, 2);
+            Extensions.NetworkSingleton<UpgradeManager>.Instance.ServerSetUpgrade(TestHost.GuestId, UpgradeType.Interest, 1);
+            Assert.True(guest.CallUntil("Job30Tests.GuestPanel", "-438 2"), guest.Call("Job30Tests.GuestPanel"));
+            Extensions.NetworkSingleton<UpgradeManager>.Instance.ServerResetAllUpgradesToDefaults();
+            Assert.True(guest.CallUntil("Job30Tests.GuestPanel", "-328 0"), guest.Call("Job30Tests.GuestPanel"));
 
             var harmony = new Harmony("test.job30");
             faulted = false;

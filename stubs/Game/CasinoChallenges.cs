@@ -103,13 +103,21 @@ public class UpgradeManager : Extensions.NetworkSingleton<UpgradeManager>
 
     public void ServerSetUpgrade(ulong steamId, UpgradeType type, int value)
     {
-        GetUpgradeData(steamId).Upgrades[type] = value;
+        GameRemote.Rpc(this, InvokeUserCode_RpcSetUpgrade, writer => { writer.WriteULong(steamId); writer.WriteInt((int)type); writer.WriteInt(value); });
+    }
+
+    public void ServerResetAllUpgradesToDefaults() { GameRemote.Rpc(this, InvokeUserCode_RpcResetAllUpgrades, writer => { }); }
+
+    // Every client keeps the upgrade data and refreshes or clears its own panel.
+    protected static void InvokeUserCode_RpcSetUpgrade(NetworkBehaviour obj, NetworkReader reader, NetworkConnectionToClient senderConnection)
+    {
+        ((UpgradeManager)obj).GetUpgradeData(reader.ReadULong()).Upgrades[(UpgradeType)reader.ReadInt()] = reader.ReadInt();
         if (UpgradeUI._instance != null) UpgradeUI._instance.UpdateUpgradeUI();
     }
 
-    public void ServerResetAllUpgradesToDefaults()
+    protected static void InvokeUserCode_RpcResetAllUpgrades(NetworkBehaviour obj, NetworkReader reader, NetworkConnectionToClient senderConnection)
     {
-        _data.Clear();
+        ((UpgradeManager)obj)._data.Clear();
         if (UpgradeUI._instance != null) UpgradeUI._instance.ClearUpgradeUI();
     }
 }
