@@ -11,8 +11,8 @@ public class Job27Tests
     /// <summary>In the guest: whether its round summary shows.</summary>
     static string GuestSummary() { return GameManager.Instance.daySummaryUI.gameObject.activeSelf.ToString(); }
 
-    /// <summary>In the guest: the departure countdown over its limo.</summary>
-    static string GuestCountdown() { return Traverse.Create(TestHost.LimoZone()).Field("countdownText").GetValue<TMPro.TMP_Text>().text; }
+    /// <summary>In the guest: the departure countdown over its limo, and the delay it counts.</summary>
+    static string GuestCountdown() { var zone = Traverse.Create(TestHost.LimoZone()); return zone.Field("countdownText").GetValue<TMPro.TMP_Text>().text + " " + zone.Field("delayBeforeEvent").GetValue<float>(); }
 
     [Fact]
     public void LimoCalledAtHomeDepartureGuardedAndHostSkipSkipsForEveryone()
@@ -24,8 +24,9 @@ public class Job27Tests
             AllPlayersTriggerZone limo = TestHost.LimoZone();
             // Called at Home, with the departure delay shortened to 1 s on the plugin's next tick.
             Assert.True(guest.Until(() => limo.enabled && Traverse.Create(limo).Field("delayBeforeEvent").GetValue<float>() == 1f));
+            // The guest's own countdown shows the plugin's 1 s too.
+            Assert.True(guest.CallUntil("Job27Tests.GuestCountdown", "1.0 1"));
             TestHost.WalkEveryone(limo.transform.position + Vector3.up);
-            Assert.True(guest.CallUntil("Job27Tests.GuestCountdown", "1"));
             GameManager game = GameManager.Instance;
             Assert.True(guest.Until(() => game.HasDayStarted && NetworkServer.connections.Count == 2));
             game.Network_timer = game.DayDuration - .1f;
