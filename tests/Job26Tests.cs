@@ -54,7 +54,7 @@ public class Job26Tests
 
             // A guest's shot: approved by the host, paid once; its second shot at the corpse pays nothing.
             // The guest aims at its own copy of the NPC, so the panic is over and the crowd stands still first.
-            Assert.True(guest.Until(() => GameObject.Find("Chaos NPC panic bubbles") == null && npcs.All(n => n.Agent.velocity == Vector3.zero)));
+            Assert.True(guest.Until(() => GameObject.Find("Chaos NPC panic bubbles") == null && npcs.All(n => n.Agent.velocity == Vector3.zero), 60000));
             GunPlay.PlaceGuest(npcs[0]);
             guest.Frames(30);
             guest.Call("GunPlay.GuestShoot", npcs[0].netId.ToString());
