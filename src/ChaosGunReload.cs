@@ -64,9 +64,13 @@ public sealed class ChaosGunReload : System.IDisposable
         current = this;
         network.GunRequested += Request;
         network.GunStateReceived += Receive;
-        if (NativeCooldown == null) throw new System.InvalidOperationException("Native gun cooldown unavailable.");
-        reloadHarmony = new Harmony(HarmonyOwner);
-        InitializePatches();
+        try
+        {
+            if (NativeCooldown == null) throw new System.InvalidOperationException("Native gun cooldown unavailable.");
+            reloadHarmony = new Harmony(HarmonyOwner);
+            InitializePatches();
+        }
+        catch { Dispose(); throw; }
     }
 
     bool Enabled { get { return !disposed && !faulted && allowed(); } }
