@@ -1,392 +1,485 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
-using Mirror;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using HarmonyLib;
 using Newtonsoft.Json;
+using UnityEngine;
 
-namespace ChaosNight
-{
-    /// <summary>
-    /// Persists one owner's statistics as a checksummed JSON envelope, keeping the prior good file
-    /// as a ".previous" checkpoint for recovery.
-    /// </summary>
-    public sealed class StatsStore
-    {
-        public const int MaximumFileBytes = 2 * 1024 * 1024;
-        public const int MaximumPayloadCharacters = 1024 * 1024;
-        /// <summary>
-        /// Strict UTF-8 without a byte order mark: invalid byte sequences throw on read instead of
-        /// being silently replaced, so corruption fails the load.
-        /// </summary>
-        private static readonly System.Text.UTF8Encoding Utf8 = new System.Text.UTF8Encoding(false, true);
-        /// <summary>
-        /// Type names are never honoured, so the file cannot choose which types get built; depth is
-        /// capped at 32 and trailing content after the root object is rejected.
-        /// </summary>
-        private static readonly Newtonsoft.Json.JsonSerializerSettings Settings = new Newtonsoft.Json.JsonSerializerSettings
-        {
-            TypeNameHandling = Newtonsoft.Json.TypeNameHandling.None, MaxDepth = 32, CheckAdditionalContent = true,
-            MissingMemberHandling = Newtonsoft.Json.MissingMemberHandling.Ignore
-        };
-        private readonly string path;
-        public StatsStore(string absolutePath)
-        {
-            if (string.IsNullOrWhiteSpace(absolutePath) || !System.IO.Path.IsPathRooted(absolutePath)) throw new ArgumentException("Statistics store needs an absolute file path.");
-            path = System.IO.Path.GetFullPath(absolutePath);
-            // A rooted path ending in a separator has no file name, and a bare root has no
-            // directory; both are refused because the store writes sibling files beside it.
-            if (string.IsNullOrEmpty(System.IO.Path.GetFileName(path)) || string.IsNullOrEmpty(System.IO.Path.GetDirectoryName(path))) throw new ArgumentException("Statistics store needs a file, not a directory.");
-        }
+namespace ChaosNight {
+	/// <summary>
+	/// A normalized amount is either zero with exponent 0, or a mantissa in [1, 10) in absolute
+	/// value with the exponent bounded by MaximumExponent. Every operation except IsValid requires
+	/// this form.
+	/// </summary>
+	[Serializable]
+	public struct StatsAmount {
+		public const long MaximumExponent = 1000000064L;
+		private const double PrecisionScale = 100000000000000.0;
+		public static readonly StatsAmount Zero = new StatsAmount(0.0, 0L);
 
-        public string FilePath { get { return path; } }
+		public double Mantissa;
+		public long Exponent;
 
-        /// <summary>
-        /// Tries the main file, then the checkpoint; returns null only when neither exists, and
-        /// throws when a file exists but neither one validates.
-        /// </summary>
-        public StatsState Load(out string reason)
-        {
-            StatsState state;
-            string first;
-            if (TryLoad(path, out state, out first)) { reason = "Statistics loaded."; return state; }
-            string second;
-            if (TryLoad(path + ".previous", out state, out second))
-            {
-                // The checkpoint is the file that the last Replace displaced, so it can lag the
-                // main file by one commit.
-                reason = "Recovered the previous statistics checkpoint; the newest uncommitted settlements may be absent.";
-                return state;
-            }
-            if (!System.IO.File.Exists(path) && !System.IO.File.Exists(path + ".previous")) { reason = "No recorded statistics yet."; return null; }
-            reason = "Statistics could not be recovered: " + first + " / " + second;
-            throw new System.IO.InvalidDataException(reason);
-        }
+		public StatsAmount(double mantissa, long exponent) {
+			if(double.IsNaN(mantissa) || double.IsInfinity(mantissa) || exponent < -MaximumExponent || exponent > MaximumExponent) {
+				throw new ArgumentException("Invalid statistics cash amount.");
+			}
+			// Zero always uses exponent 0, so IsValid and Compare treat every zero the same way.
+			if(mantissa == 0) { Mantissa = 0; Exponent = 0; return; }
+			// This normalizes the mantissa into [1, 10) and shifts the exponent to match. For
+			// example, 12345 at exponent 0 becomes 1.2345 at exponent 4.
+			while(Math.Abs(mantissa) >= 10.0) { mantissa /= 10.0; exponent++; }
+			while(Math.Abs(mantissa) < 1.0) { mantissa *= 10.0; exponent--; }
+			// Rounding keeps 14 fraction digits. It can carry to 10, for example 9.999999999999999
+			// becomes 10, so one more shift is done.
+			mantissa = Math.Round(mantissa * PrecisionScale) / PrecisionScale;
+			if(Math.Abs(mantissa) >= 10.0) { mantissa /= 10.0; exponent++; }
+			// The bound is checked again after normalization, because the shifts can push an
+			// exponent that was in range past the limit.
+			if(exponent < -MaximumExponent || exponent > MaximumExponent) {
+				throw new OverflowException("Statistics cash exponent is outside its bound.");
+			}
+			Mantissa = mantissa;
+			Exponent = exponent;
+		}
 
-        public void Write(StatsState state)
-        {
-            StatsLedger.Validate(state);
-            var payload = Newtonsoft.Json.JsonConvert.SerializeObject(state, Newtonsoft.Json.Formatting.None, Settings);
-            // Both bounds are checked before anything touches disk, so an oversized state fails
-            // with the store unchanged.
-            if (payload.Length > MaximumPayloadCharacters) throw new System.IO.InvalidDataException("Statistics payload bound reached.");
-            var envelope = new StatsFileEnvelope { Payload = payload, Sha256 = Hash(payload) };
-            var text = Newtonsoft.Json.JsonConvert.SerializeObject(envelope, Newtonsoft.Json.Formatting.None, Settings);
-            var bytes = Utf8.GetBytes(text); if (bytes.Length > MaximumFileBytes) throw new System.IO.InvalidDataException("Statistics file bound reached.");
-            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
-            // A random suffix with CreateNew means two writers never share a temp file; if the
-            // name already exists, the open throws instead of overwriting.
-            var token = Guid.NewGuid().ToString("N"); var temp = path + ".pending-" + token;
-            var backup = path + ".previous";
-            try
-            {
-                using (var stream = new System.IO.FileStream(temp, System.IO.FileMode.CreateNew, System.IO.FileAccess.Write, System.IO.FileShare.None))
-                { stream.Write(bytes, 0, bytes.Length); stream.Flush(true); }
-                StatsState verified; string verifyReason;
-                // The temp copy is reloaded through the same validation as a normal load, so only
-                // a file that would itself load can replace the current one.
-                if (!TryLoad(temp, out verified, out verifyReason) || verified.Owner != state.Owner || verified.RunId != state.RunId || verified.Revision != state.Revision)
-                    throw new System.IO.IOException("Statistics write failed readback verification: " + verifyReason);
-                if (System.IO.File.Exists(path))
-                {
-                    StatsState current; string currentReason;
-                    if (TryLoad(path, out current, out currentReason))
-                    {
-                        // A valid file for a different owner is never overwritten; the write stops
-                        // and the temp file is removed.
-                        if (current.Owner != state.Owner) throw new System.IO.InvalidDataException("Statistics store belongs to another local owner.");
-                        // Replace swaps the files in a single step and keeps the old file as the
-                        // checkpoint, so a crash leaves either the old or the new file in place.
-                        System.IO.File.Replace(temp, path, backup, true);
-                    }
-                    else
-                    {
-                        // An unreadable current file is renamed aside with a time and random
-                        // suffix instead of becoming the checkpoint, so the checkpoint only ever
-                        // holds a file that passed validation.
-                        var corrupt = path + ".corrupt-" + System.DateTime.UtcNow.ToString("yyyyMMddTHHmmssfff", System.Globalization.CultureInfo.InvariantCulture) + "-" + Guid.NewGuid().ToString("N");
-                        System.IO.File.Move(path, corrupt); System.IO.File.Move(temp, path);
-                    }
-                }
-                else System.IO.File.Move(temp, path);
-                // Confirms the committed file, not just the temp copy, holds this owner, run and
-                // revision.
-                if (!TryLoad(path, out verified, out verifyReason) || verified.Owner != state.Owner || verified.RunId != state.RunId || verified.Revision != state.Revision)
-                    throw new System.IO.IOException("Statistics atomic commit could not be verified: " + verifyReason);
-            }
-            finally { if (System.IO.File.Exists(temp)) System.IO.File.Delete(temp); }
-        }
+		public static bool IsValid(StatsAmount value) {
+			return !double.IsNaN(value.Mantissa) && !double.IsInfinity(value.Mantissa) &&
+				value.Exponent >= -MaximumExponent && value.Exponent <= MaximumExponent &&
+				(value.Mantissa == 0 ? value.Exponent == 0 :
+					Math.Abs(value.Mantissa) >= 1 && Math.Abs(value.Mantissa) < 10);
+		}
+		private static void Require(StatsAmount value) {
+			if(!IsValid(value)) { throw new ArgumentException("Statistics cash is not normalized."); }
+		}
+		public static int Compare(StatsAmount left, StatsAmount right) {
+			Require(left); Require(right);
+			int leftSign = Math.Sign(left.Mantissa), rightSign = Math.Sign(right.Mantissa);
+			if(leftSign != rightSign) { return leftSign.CompareTo(rightSign); }
+			if(leftSign == 0) { return 0; }
+			// With equal exponents, mantissas within 1e-14 count as equal. This matches the 14
+			// digits the constructor keeps.
+			int magnitude = left.Exponent != right.Exponent ? left.Exponent.CompareTo(right.Exponent) :
+				Math.Abs(Math.Abs(left.Mantissa) - Math.Abs(right.Mantissa)) < 0.00000000000001 ? 0 :
+				Math.Abs(left.Mantissa).CompareTo(Math.Abs(right.Mantissa));
+			// For negatives, the larger magnitude is the smaller value, so the order is flipped.
+			return leftSign < 0 ? -magnitude : magnitude;
+		}
+		public static StatsAmount Add(StatsAmount left, StatsAmount right) {
+			Require(left); Require(right);
+			if(left.Mantissa == 0) { return right; }
+			if(right.Mantissa == 0) { return left; }
+			// The larger exponent goes on the left so the gap is never negative and only the
+			// smaller addend is scaled down.
+			if(left.Exponent < right.Exponent) { StatsAmount swap = left; left = right; right = swap; }
+			long gap = left.Exponent - right.Exponent;
+			// Fifteen or more decimal places apart, the smaller addend falls below the 14 kept
+			// fraction digits. For example, 1e20 + 1e5 stays 1e20, and the sum is never
+			// recomputed.
+			return gap >= 15 ? left : new StatsAmount(
+				left.Mantissa + right.Mantissa * Math.Pow(10, (double)-gap), left.Exponent);
+		}
+		public static StatsAmount Subtract(StatsAmount left, StatsAmount right) {
+			// Negating a normalized mantissa keeps it normalized. Only right is checked here,
+			// because Add checks left.
+			Require(right); right.Mantissa = -right.Mantissa; return Add(left, right);
+		}
+		public static StatsAmount Multiply(StatsAmount value, double factor) {
+			Require(value);
+			// The factor goes through the constructor, so a NaN or infinite factor throws
+			// ArgumentException, and very large or small factors are split into an exponent.
+			StatsAmount scale = new StatsAmount(factor, 0);
+			return value.Mantissa == 0 || scale.Mantissa == 0 ? Zero :
+				new StatsAmount(value.Mantissa * scale.Mantissa, value.Exponent + scale.Exponent);
+		}
+		// Exact normalized comparison for value >= basis * multiple.
+		public static bool AtLeastMultiple(StatsAmount value, StatsAmount basis, double multiple) {
+			Require(value); Require(basis);
+			if(value.Mantissa < 0 || basis.Mantissa <= 0 || double.IsNaN(multiple) ||
+				double.IsInfinity(multiple) || multiple < 0) {
+				throw new ArgumentException("A payout threshold needs nonnegative payout and positive stake.");
+			}
+			// A zero multiple is reached by any nonnegative payout, including zero, so the checks
+			// below are skipped.
+			if(multiple == 0) { return true; }
+			if(value.Mantissa == 0) { return false; }
+			// Normalizing the multiple first keeps the product in [1, 100). For example, a stake
+			// of 2.5e10 with multiple 3 gives 7.5 at exponent 10, with no carry.
+			StatsAmount scale = new StatsAmount(multiple, 0);
+			double threshold = basis.Mantissa * scale.Mantissa;
+			long exponent = basis.Exponent + scale.Exponent;
+			// A single carry is enough, because the product of two mantissas in [1, 10) is below
+			// 100.
+			while(threshold >= 10) { threshold /= 10; exponent++; }
+			// This rounds exactly as the constructor does, so the threshold matches the stored
+			// form of a real amount with the same value.
+			threshold = Math.Round(threshold * PrecisionScale) / PrecisionScale;
+			if(threshold >= 10) { threshold /= 10; exponent++; }
+			// When exponents differ, both sides are normalized, so the larger exponent alone
+			// decides. For example, a payout of 9.9e400 against a threshold of 3e401 is below it.
+			if(value.Exponent != exponent) { return value.Exponent > exponent; }
+			// The serialized mantissa keeps 15 significant decimal digits. The
+			// small tolerance rejects only values below that representation.
+			return value.Mantissa >= threshold || Math.Abs(value.Mantissa - threshold) < 0.00000000000001;
+		}
+	}
 
-        public void Flush(StatsState state)
-        {
-            Write(state);
-        }
+	[Serializable]
+	public sealed class StatsSettlement {
+		public string ReceiptId, RunId, Stream, PlayerName;
+		public long Sequence;
+		public ulong Player;
+		public int Game;
+		public StatsAmount Bet, Payout;
+	}
+	[Serializable]
+	public sealed class StatsRow {
+		public ulong Player;
+		public int Game;
+		// Display name of the player for the in-game UI.
+		public string PlayerName = "";
+		public long Plays, Wins, Losses, Ties, BigWins;
+		public StatsAmount Wager, Payout, Net, GrossProfit, GrossLoss, LargestNetWin,
+			LargestStake;
+		public long WinStreak, LossStreak, BestWinStreak, BestLossStreak;
+	}
+	[Serializable]
+	public sealed class StatsStreamState {
+		public string Stream;
+		public long Sequence;
+	}
+	[Serializable]
+	public sealed class StatsState {
+		public int Schema = 1;
+		public ulong Owner;
+		public string RunId = "";
+		public long Revision;
+		public List<StatsRow> Rows = new List<StatsRow>();
+		public List<StatsStreamState> Streams = new List<StatsStreamState>();
+		public List<string> Receipts = new List<string>();
+	}
+	public sealed class StatsLedger {
+		public const int MaximumPlayers = 32, NativeGameTypes = 17, MaximumReceipts = 2048,
+			MaximumStreams = 128, MaximumIdLength = 128, MaximumNameLength = 64;
+		public readonly StatsState State;
+		private readonly Dictionary<string, StatsRow> rows = new Dictionary<string, StatsRow>(StringComparer.Ordinal);
+		private readonly Dictionary<string, StatsStreamState> streams = new Dictionary<string, StatsStreamState>(StringComparer.Ordinal);
+		private readonly HashSet<string> receipts = new HashSet<string>(StringComparer.Ordinal);
+		private readonly HashSet<ulong> players = new HashSet<ulong>();
 
-        /// <summary>
-        /// Returns false with the innermost exception's message instead of throwing; the background
-        /// writer relies on this.
-        /// </summary>
-        public bool TryWrite(StatsState state, out string reason)
-        {
-            try { Write(state); reason = "Statistics saved."; return true; }
-            catch (Exception problem) { reason = "Statistics were not saved: " + problem.GetBaseException().Message; return false; }
-        }
+		public StatsLedger(ulong owner, string runId) {
+			State = new StatsState { Owner = owner, RunId = runId ?? "" };
+			Validate(State);
+		}
+		public static bool ValidId(string value) {
+			if(string.IsNullOrEmpty(value) || value.Length > MaximumIdLength) { return false; }
+			foreach(char character in value) { if(character < 33 || character > 126) { return false; } }
+			return true;
+		}
+		public static string CleanName(string value) {
+			if(string.IsNullOrEmpty(value)) { return ""; }
+			// Discard controls and bound lengths.
+			StringBuilder cleaned = new StringBuilder(Math.Min(value.Length, MaximumNameLength));
+			foreach(char character in value) {
+				if(char.IsControl(character)) { continue; }
+				if(cleaned.Length == MaximumNameLength) { break; }
+				cleaned.Append(character);
+			}
+			// Never split a surrogate pair.
+			if(cleaned.Length > 0 && char.IsHighSurrogate(cleaned[cleaned.Length - 1])) {
+				cleaned.Length -= 1;
+			}
+			return cleaned.ToString();
+		}
+		private static string Key(ulong player, int game) {
+			return player.ToString(System.Globalization.CultureInfo.InvariantCulture) + "/" +
+				game.ToString(System.Globalization.CultureInfo.InvariantCulture);
+		}
+		public bool ApplyPaidSettlement(StatsSettlement settlement, out string reason) {
+			reason = "Invalid paid settlement.";
+			if(settlement == null || !ValidId(settlement.ReceiptId) || !ValidId(settlement.RunId) ||
+				!ValidId(settlement.Stream) || settlement.Sequence <= 0 || settlement.Player == 0 ||
+				settlement.Game < 0 || settlement.Game >= NativeGameTypes ||
+				!StatsAmount.IsValid(settlement.Bet) || settlement.Bet.Mantissa <= 0 ||
+				!StatsAmount.IsValid(settlement.Payout) || settlement.Payout.Mantissa < 0) {
+				return false;
+			}
+			if(State.Owner != 0 && State.Owner != settlement.Player) {
+				reason = "Lifetime statistics belong to the local player only.";
+				return false;
+			}
+			// Owner 0 means run-scoped statistics, where every settlement must carry the ledger's
+			// run id. A ledger with an owner keeps lifetime statistics and ignores the run id.
+			if(State.Owner == 0 && !string.Equals(State.RunId, settlement.RunId, StringComparison.Ordinal)) {
+				reason = "Settlement belongs to another run.";
+				return false;
+			}
+			StatsStreamState cursor;
+			// A settlement is rejected if its receipt is still in the bounded journal, or if its
+			// stream has already seen this sequence or a later one. Streams are evicted oldest
+			// first, so an evicted stream accepts any positive sequence again.
+			if(receipts.Contains(settlement.ReceiptId) ||
+				(streams.TryGetValue(settlement.Stream, out cursor) && settlement.Sequence <= cursor.Sequence)) {
+				reason = "Settlement was already counted or is older than this stream.";
+				return false;
+			}
+			// Players already present are always admitted. Only a new player can hit the bound.
+			if(!players.Contains(settlement.Player) && players.Count >= MaximumPlayers) {
+				reason = "Current-run player bound reached.";
+				return false;
+			}
+			// Revision counts accepted settlements. Validate requires it to equal the sum of all
+			// row Plays.
+			if(State.Revision == long.MaxValue) { reason = "Statistics revision bound reached."; return false; }
 
-        /// <summary>
-        /// Never throws: any failure becomes false with a reason, and the state stays null.
-        /// </summary>
-        private static bool TryLoad(string candidate, out StatsState state, out string reason)
-        {
-            state = null; reason = "File is absent.";
-            if (!System.IO.File.Exists(candidate)) return false;
-            try
-            {
-                byte[] bytes;
-                using (var stream = new System.IO.FileStream(candidate, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read))
-                {
-                    // An empty file or one over 2 MiB is rejected before allocation, so the int
-                    // cast on the next line cannot overflow.
-                    if (stream.Length <= 0 || stream.Length > MaximumFileBytes) throw new System.IO.InvalidDataException("Invalid statistics file size.");
-                    bytes = new byte[(int)stream.Length]; int done = 0;
-                    while (done < bytes.Length) { var n = stream.Read(bytes, done, bytes.Length - done); if (n == 0) throw new System.IO.EndOfStreamException(); done += n; }
-                    // A byte after the expected length means the file grew during the read, so the
-                    // snapshot is treated as torn.
-                    if (stream.ReadByte() != -1) throw new System.IO.InvalidDataException("Statistics file changed while being read.");
-                }
-                var envelope = Newtonsoft.Json.JsonConvert.DeserializeObject<StatsFileEnvelope>(Utf8.GetString(bytes), Settings);
-                // The stored hash must be 64 lowercase hex characters and match the payload's
-                // recomputed SHA-256; only schema 1 is accepted.
-                if (envelope == null || envelope.Schema != 1 || string.IsNullOrEmpty(envelope.Payload) || envelope.Payload.Length > MaximumPayloadCharacters || !ValidHash(envelope.Sha256) || !string.Equals(envelope.Sha256, Hash(envelope.Payload), System.StringComparison.OrdinalIgnoreCase))
-                    throw new System.IO.InvalidDataException("Statistics checksum or schema is invalid.");
-                var loaded = Newtonsoft.Json.JsonConvert.DeserializeObject<StatsState>(envelope.Payload, Settings);
-                StatsLedger.Validate(loaded); state = loaded; reason = "Valid statistics."; return true;
-            }
-            catch (Exception problem) { reason = problem.GetBaseException().Message; return false; }
-        }
+			// Build the next immutable row first so arithmetic and counter
+			// overflow cannot acknowledge or partially publish a settlement.
+			string key = Key(settlement.Player, settlement.Game);
+			StatsRow existing;
+			rows.TryGetValue(key, out existing);
+			StatsRow next;
+			try { next = Advance(existing, settlement); }
+			catch(OverflowException) { reason = "Statistics amount or counter bound reached."; return false; }
+			catch(ArgumentException) { reason = "Statistics amount or counter bound reached."; return false; }
+			// The row is replaced at its existing position in the list, so the list order stays
+			// the order of first play.
+			if(existing == null) { State.Rows.Add(next); } else { State.Rows[State.Rows.IndexOf(existing)] = next; }
+			rows[key] = next;
+			players.Add(settlement.Player);
 
-        private static string Hash(string text)
-        {
-            byte[] hash;
-            using (var algorithm = System.Security.Cryptography.SHA256.Create()) hash = algorithm.ComputeHash(Utf8.GetBytes(text));
-            var output = new System.Text.StringBuilder(64);
-            // Lowercase "x2" per byte gives exactly the 64-character form that ValidHash accepts.
-            foreach (var value in hash) output.Append(value.ToString("x2", System.Globalization.CultureInfo.InvariantCulture));
-            return output.ToString();
-        }
-
-        private static bool ValidHash(string value)
-        {
-            if (value == null || value.Length != 64) return false;
-            foreach (var symbol in value)
-            {
-                if (!((symbol >= '0' && symbol <= '9') || (symbol >= 'a' && symbol <= 'f'))) return false;
-            }
-            return true;
-        }
-    }
-
-    [Serializable]
-    public sealed class StatsQuery
-    {
-        public int RequestId;
-        public int Scope;
-        public ulong PlayerId;
-    }
-
-    [Serializable]
-    public sealed class StatsPlayerOption
-    {
-        public ulong Id;
-        public string Name;
-        public bool LifetimeAvailable;
-        public bool CurrentRunAvailable = true;
-    }
-
-    [Serializable]
-    public sealed class StatsTotals
-    {
-        public long Played;
-        public long Wins;
-        public long Losses;
-        public long Ties;
-        public long BigWins;
-        public string Net;
-        public string PositiveNet;
-        public string NegativeNet;
-        public string Wagered;
-        public string Payout;
-        public string BestNetWin;
-        public string LargestBet;
-        public string WinRate;
-        public string BigWinRate;
-    }
-
-    [Serializable]
-    public sealed class StatsGameView
-    {
-        public int GameId;
-        public string Name;
-        public StatsTotals Totals;
-    }
-
-    [Serializable]
-    public sealed class StatsView
-    {
-        public int RequestId;
-        public int Scope;
-        public ulong PlayerId;
-        public ulong LocalPlayerId;
-        public string Status;
-        public string PeriodLabel;
-        public string PrivacyHint;
-        public StatsPlayerOption[] Players;
-        public StatsTotals Summary;
-        public StatsGameView[] Games;
-    }
-
-    /// <summary>
-    /// Holds in-flight bets per player until each is matched to its result or cancelled by its
-    /// source.
-    /// </summary>
-    public sealed class StatsWagers
-    {
-        private sealed class Charge
-        {
-            public int Source;
-            public int Game;
-            public StatsAmount Bet;
-        }
-
-        private readonly System.Collections.Generic.Dictionary<ulong, System.Collections.Generic.List<Charge>> charges =
-            new System.Collections.Generic.Dictionary<ulong, System.Collections.Generic.List<Charge>>();
-
-        public bool Add(ulong player, int source, int game, StatsAmount bet)
-        {
-            // Player and source 0 are rejected, game ids must lie in 0–16, and bets must be
-            // positive.
-            if (player == 0 || source == 0 || game < 0 || game >= 17 || !StatsAmount.IsValid(bet) || bet.Mantissa <= 0) return false;
-            System.Collections.Generic.List<Charge> list;
-            if (!charges.TryGetValue(player, out list))
-            {
-                // At most 32 players and 32 open charges per player; further bets are refused
-                // rather than evicting older ones.
-                if (charges.Count >= 32) return false;
-                list = new System.Collections.Generic.List<Charge>(); charges.Add(player, list);
-            }
-            if (list.Count >= 32) return false;
-            list.Add(new Charge { Source = source, Game = game, Bet = bet }); return true;
-        }
-
-        /// <summary>
-        /// Matches a settled amount to the earliest charges with the same source and game, in
-        /// insertion order. Example: charges 10 and 15 settle a 25 bet; a 20 bet fails because the
-        /// running sum goes 10 then 25 and skips past 20.
-        /// </summary>
-        public bool Consume(ulong player, int source, int game, StatsAmount bet)
-        {
-            System.Collections.Generic.List<Charge> list;
-            if (!StatsAmount.IsValid(bet) || bet.Mantissa <= 0 || !charges.TryGetValue(player, out list)) return false;
-            var total = StatsAmount.Zero; var taken = new System.Collections.Generic.List<Charge>();
-            for (var index = 0; index < list.Count; index++)
-            {
-                var charge = list[index];
-                if (charge.Source != source || charge.Game != game) continue;
-                total = StatsAmount.Add(total, charge.Bet); taken.Add(charge);
-                var compare = StatsAmount.Compare(total, bet);
-                // The running sum overshot the bet, so no earlier prefix matches; nothing is
-                // removed.
-                if (compare > 0) return false;
-                if (compare == 0)
-                {
-                    foreach (var used in taken) list.Remove(used);
-                    // An empty list is dropped so the player stops counting against the 32-player
-                    // cap.
-                    if (list.Count == 0) charges.Remove(player);
-                    return true;
-                }
-            }
-            return false;
-        }
-
-        public void Cancel(int source)
-        {
-            var removeKeys = new System.Collections.Generic.List<ulong>();
-            foreach (var entry in charges)
-            {
-                entry.Value.RemoveAll(delegate(Charge value) { return value.Source == source; });
-                if (entry.Value.Count == 0) removeKeys.Add(entry.Key);
-            }
-            foreach (var key in removeKeys) charges.Remove(key);
-        }
-
-        public void Clear() { charges.Clear(); }
-    }
-
-    /// <summary>Serializes bounded statistics snapshots off Unity's main thread while keeping the newest state per store.</summary>
-    internal sealed class StatsWriter
-    {
-        private sealed class Job { public StatsStore Store; public StatsState Snapshot; }
-        private readonly object gate = new object();
-        private readonly System.Collections.Generic.Dictionary<string, Job> pending =
-            new System.Collections.Generic.Dictionary<string, Job>(System.StringComparer.Ordinal);
-        private readonly System.Collections.Generic.Queue<string> order = new System.Collections.Generic.Queue<string>();
-        private readonly System.Collections.Generic.Queue<string> errors = new System.Collections.Generic.Queue<string>();
-        private readonly System.Threading.ManualResetEvent drained = new System.Threading.ManualResetEvent(true);
-        private bool running;
-
-        /// <summary>
-        /// Coalesces by path: a newer snapshot replaces a queued one but keeps its original place
-        /// in the queue. At most 8 distinct paths may wait; beyond that it returns false.
-        /// </summary>
-        public bool Enqueue(string path, StatsStore store, StatsState snapshot)
-        {
-            lock (gate)
-            {
-                if (!pending.ContainsKey(path))
-                {
-                    if (pending.Count >= 8) return false;
-                    order.Enqueue(path);
-                }
-                pending[path] = new Job { Store = store, Snapshot = snapshot };
-                // Only one worker runs at a time; drained is reset here so Finish waits for this
-                // batch.
-                if (!running) { running = true; drained.Reset(); System.Threading.ThreadPool.QueueUserWorkItem(Work); }
-                return true;
-            }
-        }
-
-        private void Work(object unused)
-        {
-            while (true)
-            {
-                Job job;
-                string path;
-                lock (gate)
-                {
-                    // Clearing running and setting drained inside the lock means a later Enqueue
-                    // always starts a new worker.
-                    if (order.Count == 0) { running = false; drained.Set(); return; }
-                    path = order.Dequeue(); job = pending[path]; pending.Remove(path);
-                }
-                string reason;
-                if (!job.Store.TryWrite(job.Snapshot, out reason))
-                {
-                    // Only the first 8 unread errors are kept; later ones are dropped.
-                    lock (gate) { if (errors.Count < 8) errors.Enqueue(reason); }
-                }
-            }
-        }
-
-        public string TakeError()
-        {
-            lock (gate) return errors.Count == 0 ? null : errors.Dequeue();
-        }
-
-        /// <summary>
-        /// Returns false if the queue has not drained within the timeout.
-        /// </summary>
-        public bool Finish(int milliseconds)
-        {
-            return drained.WaitOne(milliseconds);
-        }
-    }
+			if(!streams.TryGetValue(settlement.Stream, out cursor)) {
+				if(State.Streams.Count == MaximumStreams) {
+					streams.Remove(State.Streams[0].Stream); State.Streams.RemoveAt(0);
+				}
+				cursor = new StatsStreamState { Stream = settlement.Stream };
+				State.Streams.Add(cursor); streams.Add(cursor.Stream, cursor);
+			} else {
+				// Moving the cursor to the end keeps the list ordered by last use, so eviction at
+				// index 0 removes the stream touched least recently.
+				State.Streams.Remove(cursor); State.Streams.Add(cursor);
+			}
+			cursor.Sequence = settlement.Sequence;
+			// The receipt journal keeps only the newest 2048 ids. Validate relies on this when it
+			// expects Count to equal min(Revision, 2048).
+			if(State.Receipts.Count == MaximumReceipts) { receipts.Remove(State.Receipts[0]); State.Receipts.RemoveAt(0); }
+			State.Receipts.Add(settlement.ReceiptId); receipts.Add(settlement.ReceiptId);
+			State.Revision++;
+			reason = "Paid settlement counted.";
+			return true;
+		}
+		private static StatsRow Advance(StatsRow existing, StatsSettlement settlement) {
+			// Advance works on a copy, so a throw partway through leaves the published row
+			// untouched.
+			StatsRow row = existing == null ? new StatsRow { Player = settlement.Player, Game = settlement.Game } : Copy(existing);
+			// The latest settlement's name replaces the stored one, even when it is empty.
+			row.PlayerName = CleanName(settlement.PlayerName);
+			StatsAmount net = StatsAmount.Subtract(settlement.Payout, settlement.Bet);
+			row.Plays = checked(row.Plays + 1L);
+			if(net.Mantissa > 0) {
+				row.Wins = checked(row.Wins + 1L);
+				row.WinStreak = checked(row.WinStreak + 1L); row.LossStreak = 0;
+				row.BestWinStreak = Math.Max(row.BestWinStreak, row.WinStreak);
+			} else if(net.Mantissa < 0) {
+				row.Losses = checked(row.Losses + 1L);
+				row.LossStreak = checked(row.LossStreak + 1L); row.WinStreak = 0;
+				row.BestLossStreak = Math.Max(row.BestLossStreak, row.LossStreak);
+			} else { row.Ties = checked(row.Ties + 1L); row.WinStreak = 0; row.LossStreak = 0; }
+			// A big win is a payout of at least three times the stake. For example, a stake of
+			// 1e400 and a payout of 3e400 counts as one.
+			if(StatsAmount.AtLeastMultiple(settlement.Payout, settlement.Bet, 3.0)) {
+				row.BigWins = checked(row.BigWins + 1L);
+			}
+			row.Wager = StatsAmount.Add(row.Wager, settlement.Bet);
+			row.Payout = StatsAmount.Add(row.Payout, settlement.Payout);
+			if(net.Mantissa > 0) { row.GrossProfit = StatsAmount.Add(row.GrossProfit, net); }
+			else if(net.Mantissa < 0) {
+				// Flipping the sign of the local copy stores the loss as a positive amount, which
+				// keeps GrossLoss nonnegative.
+				net.Mantissa = -net.Mantissa; row.GrossLoss = StatsAmount.Add(row.GrossLoss, net);
+			}
+			// Net is always derived as GrossProfit minus GrossLoss. Validate checks this same
+			// equality.
+			row.Net = StatsAmount.Subtract(row.GrossProfit, row.GrossLoss);
+			StatsAmount loss = StatsAmount.Subtract(settlement.Payout, settlement.Bet);
+			// This compares against the net result of this settlement. On a loss it is negative
+			// and never beats the initial Zero.
+			if(StatsAmount.Compare(loss, row.LargestNetWin) > 0) { row.LargestNetWin = loss; }
+			if(StatsAmount.Compare(settlement.Bet, row.LargestStake) > 0) { row.LargestStake = settlement.Bet; }
+			return row;
+		}
+		public StatsRow Summarize(ulong player, int game) {
+			// A game of -1 means all games, and a player of 0 means all players.
+			if(game < -1 || game >= NativeGameTypes) { throw new ArgumentException("Unknown native statistics game."); }
+			StatsRow total = new StatsRow { Player = player, Game = game };
+			foreach(StatsRow row in State.Rows) {
+				if((player != 0 && row.Player != player) || (game >= 0 && row.Game != game)) { continue; }
+				total.Plays = checked(total.Plays + row.Plays);
+				total.Wins = checked(total.Wins + row.Wins);
+				total.Losses = checked(total.Losses + row.Losses);
+				total.Ties = checked(total.Ties + row.Ties);
+				total.BigWins = checked(total.BigWins + row.BigWins);
+				total.Wager = StatsAmount.Add(total.Wager, row.Wager);
+				total.Payout = StatsAmount.Add(total.Payout, row.Payout);
+				total.GrossProfit = StatsAmount.Add(total.GrossProfit, row.GrossProfit);
+				total.GrossLoss = StatsAmount.Add(total.GrossLoss, row.GrossLoss);
+				if(StatsAmount.Compare(row.LargestNetWin, total.LargestNetWin) > 0) { total.LargestNetWin = row.LargestNetWin; }
+				if(StatsAmount.Compare(row.LargestStake, total.LargestStake) > 0) { total.LargestStake = row.LargestStake; }
+				total.BestWinStreak = Math.Max(total.BestWinStreak, row.BestWinStreak);
+				total.BestLossStreak = Math.Max(total.BestLossStreak, row.BestLossStreak);
+				// When one player is selected, the name comes from that player's last row in list
+				// order.
+				if(player != 0) { total.PlayerName = row.PlayerName; }
+				// Current streams are copied only for a single player and game, because streams
+				// from different rows cannot be combined.
+				if(player != 0 && game >= 0) { total.WinStreak = row.WinStreak; total.LossStreak = row.LossStreak; }
+			}
+			total.Net = StatsAmount.Subtract(total.GrossProfit, total.GrossLoss);
+			return total;
+		}
+		public StatsState Snapshot() {
+			StatsState copy = new StatsState { Schema = State.Schema, Owner = State.Owner, RunId = State.RunId, Revision = State.Revision };
+			foreach(StatsRow row in State.Rows) { copy.Rows.Add(Copy(row)); }
+			foreach(StatsStreamState cursor in State.Streams) { copy.Streams.Add(new StatsStreamState { Stream = cursor.Stream, Sequence = cursor.Sequence }); }
+			copy.Receipts.AddRange(State.Receipts);
+			return copy;
+		}
+		public static string SelfTest() {
+			// The owner is 1 with an empty run id, because owned ledgers must have an empty RunId.
+			// The settlement's own run id is not checked here.
+			StatsLedger ledger = new StatsLedger(1, "");
+			string reason = "";
+			bool accepted = ledger.ApplyPaidSettlement(new StatsSettlement {
+				ReceiptId = "selftest:1", RunId = "selftest-run", Stream = "selftest", Sequence = 1,
+				Player = 1, Game = 0, Bet = new StatsAmount(1, 400), Payout = new StatsAmount(3, 400) }, out reason);
+			StatsRow total = ledger.Summarize(1, -1);
+			// An exponent of 400 lies far past the double range, so this exercises the
+			// large-amount path.
+			if(!accepted || total.BigWins != 1 || total.GrossProfit.Exponent != 400) {
+				throw new InvalidOperationException("Statistics large-cash or 3x payout policy failed.");
+			}
+			Validate(ledger.Snapshot());
+			return "PASS: paid settlement/3x big-win/large-cash statistics policy";
+		}
+		public void Restore(StatsState state) {
+			Validate(state);
+			// A ledger restores only its own scope: the same owner and the same run id.
+			if(state.Owner != State.Owner || !string.Equals(state.RunId, State.RunId, StringComparison.Ordinal)) { throw new ArgumentException("Statistics owner or run differs."); }
+			// Everything is copied out of the incoming state before the live collections are
+			// cleared. This way, the live state cannot share rows or cursors with it, and
+			// restoring from this ledger's own State object cannot empty its source.
+			List<StatsRow> savedRows = new List<StatsRow>(); foreach(StatsRow row in state.Rows) { savedRows.Add(Copy(row)); }
+			List<StatsStreamState> savedStreams = new List<StatsStreamState>();
+			foreach(StatsStreamState cursor in state.Streams) { savedStreams.Add(new StatsStreamState { Stream = cursor.Stream, Sequence = cursor.Sequence }); }
+			List<string> savedReceipts = new List<string>(state.Receipts);
+			State.Schema = state.Schema; State.Revision = state.Revision;
+			State.Rows.Clear(); State.Streams.Clear(); State.Receipts.Clear();
+			rows.Clear(); streams.Clear(); receipts.Clear(); players.Clear();
+			foreach(StatsRow row in savedRows) { State.Rows.Add(row); rows.Add(Key(row.Player, row.Game), row); players.Add(row.Player); }
+			foreach(StatsStreamState cursor in savedStreams) { State.Streams.Add(cursor); streams.Add(cursor.Stream, cursor); }
+			foreach(string receipt in savedReceipts) { State.Receipts.Add(receipt); receipts.Add(receipt); }
+		}
+		public static void Validate(StatsState state) {
+			if(state == null || state.Schema != 1 || state.Revision < 0 || state.RunId == null ||
+				(state.Owner == 0 ? !ValidId(state.RunId) : state.RunId.Length != 0) ||
+				state.Rows == null || state.Rows.Count > MaximumPlayers * NativeGameTypes ||
+				state.Streams == null || state.Streams.Count > MaximumStreams ||
+				state.Receipts == null || state.Receipts.Count > MaximumReceipts) {
+				throw new ArgumentException("Invalid statistics state bounds or scope.");
+			}
+			HashSet<string> rowKeys = new HashSet<string>(StringComparer.Ordinal);
+			HashSet<string> streamKeys = new HashSet<string>(StringComparer.Ordinal);
+			HashSet<string> receiptKeys = new HashSet<string>(StringComparer.Ordinal);
+			HashSet<ulong> rowPlayers = new HashSet<ulong>();
+			long playTotal = 0;
+			foreach(StatsRow row in state.Rows) {
+				if(row == null || row.Player == 0 ||
+					(state.Owner != 0 && row.Player != state.Owner) || row.Game < 0 ||
+					row.Game >= NativeGameTypes || !rowKeys.Add(Key(row.Player, row.Game)) ||
+					row.PlayerName == null || row.PlayerName != CleanName(row.PlayerName) ||
+					row.Plays < 0 || row.Wins < 0 || row.Losses < 0 || row.Ties < 0 ||
+					row.BigWins < 0 || row.Wins > row.Plays || row.Losses > row.Plays - row.Wins ||
+					row.Ties != row.Plays - row.Wins - row.Losses || row.BigWins > row.Wins ||
+					row.WinStreak < 0 || row.LossStreak < 0 || row.BestWinStreak < row.WinStreak ||
+					row.BestLossStreak < row.LossStreak || row.BestWinStreak > row.Wins ||
+					row.BestLossStreak > row.Losses || row.WinStreak != 0 && row.LossStreak != 0 ||
+					!Nonnegative(row.Wager) || !Nonnegative(row.Payout) || !Nonnegative(row.GrossProfit) ||
+					!Nonnegative(row.GrossLoss) || !Nonnegative(row.LargestNetWin) ||
+					!Nonnegative(row.LargestStake) || !StatsAmount.IsValid(row.Net) ||
+					StatsAmount.Compare(row.Net, StatsAmount.Subtract(row.GrossProfit, row.GrossLoss)) != 0 ||
+					StatsAmount.Compare(row.LargestStake, row.Wager) > 0 ||
+					StatsAmount.Compare(row.LargestNetWin, row.GrossProfit) > 0) {
+					throw new ArgumentException("Invalid statistics aggregate row.");
+				}
+				rowPlayers.Add(row.Player);
+				// Every stored row has at least one play. The running subtraction rejects totals
+				// above Revision without overflowing playTotal.
+				if(row.Plays == 0 || row.Plays > state.Revision - playTotal) { throw new ArgumentException("Statistics play totals exceed revision."); }
+				playTotal += row.Plays;
+			}
+			if(rowPlayers.Count > MaximumPlayers) {
+				throw new ArgumentException("Too many statistics players.");
+			}
+			if(playTotal != state.Revision ||
+				state.Receipts.Count != Math.Min(state.Revision, MaximumReceipts) ||
+				state.Revision == 0 && state.Streams.Count != 0 ||
+				state.Revision > 0 && state.Streams.Count == 0) {
+				throw new ArgumentException("Statistics journal and aggregate totals differ.");
+			}
+			foreach(StatsStreamState cursor in state.Streams) {
+				if(cursor == null || !ValidId(cursor.Stream) || cursor.Sequence <= 0 ||
+					!streamKeys.Add(cursor.Stream)) { throw new ArgumentException("Invalid statistics stream."); }
+			}
+			foreach(string receipt in state.Receipts) {
+				if(!ValidId(receipt) || !receiptKeys.Add(receipt)) { throw new ArgumentException("Invalid statistics receipt."); }
+			}
+		}
+		private static bool Nonnegative(StatsAmount amount) {
+			return StatsAmount.IsValid(amount) && amount.Mantissa >= 0;
+		}
+		private static StatsRow Copy(StatsRow row) {
+			return new StatsRow {
+				Player = row.Player, Game = row.Game, PlayerName = row.PlayerName, Plays = row.Plays,
+				Wins = row.Wins, Losses = row.Losses, Ties = row.Ties, BigWins = row.BigWins,
+				Wager = row.Wager, Payout = row.Payout, Net = row.Net, GrossProfit = row.GrossProfit,
+				GrossLoss = row.GrossLoss, LargestNetWin = row.LargestNetWin,
+				LargestStake = row.LargestStake, WinStreak = row.WinStreak,
+				LossStreak = row.LossStreak, BestWinStreak = row.BestWinStreak,
+				BestLossStreak = row.BestLossStreak
+			};
+		}
+	}
+	[HarmonyPatch]
+	static class StatsPayoutScopePatch {
+		static IEnumerable<MethodBase> TargetMethods() {
+			foreach(MethodInfo method in AccessTools.GetDeclaredMethods(typeof(GameBase))) {
+				// Exact names keep other helpers outside scope.
+				if(method.Name == "Payout") { yield return method; }
+			}
+		}
+		static void Prefix(GameBase __instance, out GameBase __state) {
+			// Restore the exact unwind target, including nested results.
+			__state = Plugin.StatsResultContext;
+			Plugin.StatsResultContext = __instance;
+		}
+		// Null-safe: a reentrant/overlapped result unwind may arrive after
+		// the prefix state was cleared, and must never throw a NRE here.
+		static Exception Finalizer(Exception __exception, GameBase __state) {
+			Plugin.StatsResultContext = __state; return __exception;
+		}
+	}
+	[HarmonyPatch(typeof(GameResultsManager), "ClearResults")]
+	static class StatsClearWagersPatch {
+		/// <summary>
+		/// Plugin.Instance can be null when results are cleared, and this guard skips the call in
+		/// that case.
+		/// </summary>
+		static void Prefix() { if(Plugin.Instance != null) { Plugin.Instance.ClearStatsWagers(); } }
+	}
+	[Serializable]
+	internal sealed class StatsFileEnvelope {
+		public int Schema = 1;
+		public string Payload, Sha256;
+	}
 }
