@@ -72,21 +72,21 @@ namespace ChaosNight.Core {
                 if (line.Length > charactersPerLine) {
                     // The 3 characters reserved here are the "..." inserted between the kept front
                     // and end of the line.
-                    int head = (charactersPerLine - 3) / 2;
-                    int tail = charactersPerLine - 3 - head;
-                    int split = line.Length - head;
-                    // Trimming keeps `tail` characters from the front and `head` from the end. If
+                    int endLength = (charactersPerLine - 3) / 2;
+                    int frontLength = charactersPerLine - 3 - endLength;
+                    int split = line.Length - endLength;
+                    // Trimming keeps `frontLength` characters from the front and `endLength` from the end. If
                     // the front cut would leave a high surrogate without its pair, it moves back
                     // one character so no half pair is emitted. Example: at 16 characters per
-                    // line, head is 6 and tail is 7, so a 30-character line becomes its first 7
+                    // line, endLength is 6 and frontLength is 7, so a 30-character line becomes its first 7
                     // characters, "...", and its last 6.
-                    if (tail > 0 && char.IsHighSurrogate(line[tail - 1])) tail--;
+                    if (frontLength > 0 && char.IsHighSurrogate(line[frontLength - 1])) frontLength--;
                     // If the end cut would start on a low surrogate, the cut moves forward one
                     // character. The line can then come out one or two characters shorter than
                     // `charactersPerLine`, but never longer.
                     if (split < line.Length && char.IsLowSurrogate(line[split]))
                         split++;
-                    line = line.Substring(0, tail) + "..." +
+                    line = line.Substring(0, frontLength) + "..." +
                         line.Substring(split);
                 }
                 lines.Add(line);
@@ -464,7 +464,7 @@ namespace ChaosNight.Core {
 
         public static string ActionHint(RunState s, Func<double, string> cash, Func<int, string> game = null, Func<double, string> tickets = null) {
             if (s == null || !s.DayOpen || !s.DayEnabled) return "Bonuses start with the next casino day.";
-            return "Bet at least " + Money(cash, 0.001) + " (or the table minimum, if higher) and finish the game. Wins, losses and ties count.\nFree or refunded games don't count. A win pays more than you bet. Profit is winnings minus bets; Chaos bonuses don't count.";
+            return "Bet at least " + Money(cash, Engine.MinimumStake) + " (or the table minimum, if higher) and finish the game. Wins, losses and ties count.\nFree or refunded games don't count. A win pays more than you bet. Profit is winnings minus bets; Chaos bonuses don't count.";
         }
         public static string Perks(RunState s, Func<double, string> cash, Func<int, string> game = null, Func<double, string> tickets = null) {
             if (s == null || s.PerkIds == null || s.PerkIds.Count == 0)
@@ -587,7 +587,7 @@ namespace ChaosNight.Core {
                 case "everybody_in": return CrewProgress(s, false);
                 case "profit_ladder": return "Profit: " + Money(cash, s.NativeProfit) + "/" + Money(cash, s.ContractTarget);
                 case "recovery_crew": return RecoveryProgress(s, cash);
-                case "budget_night": string spend = Spend(s, tickets); return spend + (s.Purchases <= 0.35 ? "; finish the day" : "");
+                case "budget_night": return Spend(s, tickets) + (s.Purchases <= 0.35 ? "; finish the day" : "");
                 case "small_stakes": return "Small-bet profit: " + Money(cash, s.SmallStakeProfit) + "/" + Money(cash, s.ContractTarget * 0.5);
                 case "high_roller": return "Games: " + Math.Min(3, s.HighRollerPlays) + "/3";
                 case "team_streak": return "Best win streak: " + Math.Min(3, s.BestDayStreak) + "/3";
@@ -646,7 +646,7 @@ namespace ChaosNight.Core {
             // With 64 or more receipts, a missing receipt may have been pushed out, so the wording
             // stays neutral.
             if (!receipt) return s.LegacyCash ? "Older payment; detailed receipt unavailable."
-                : s.CashReceipts != null && s.CashReceipts.Count >= 64
+                : s.CashReceipts != null && s.CashReceipts.Count >= Engine.MaximumCashReceipts
                 ? "No payment pending. Older receipts may be unavailable."
                 : "No cash payment; daily bonus cap or payment queue was full.";
             string text = paid > 0 ? "Paid: " + Money(cash, paid) + " shared cash." : "";

@@ -95,7 +95,7 @@ namespace ChaosNight.Core
             {
                 // Seed 0 in the rules means use the world seed. XOR with a fixed constant, and if
                 // the result is 0, replace it, since xorshift cannot leave 0.
-                State.RandomState = unchecked((uint)((State.ActiveRules.Seed == 0 ? worldSeed : State.ActiveRules.Seed) ^ unchecked((int)0x9e3779b9)));
+                State.RandomState = unchecked((uint)((State.ActiveRules.Seed == 0 ? worldSeed : State.ActiveRules.Seed) ^ (int)0x9e3779b9));
                 if (State.RandomState == 0) State.RandomState = 0x6d2b79f5;
                 State.RunId = State.RandomState.ToString("x8", CultureInfo.InvariantCulture);
             }
@@ -639,7 +639,7 @@ namespace ChaosNight.Core
             int separator = key.IndexOf("/s", 4, StringComparison.Ordinal);
             int floor; int serial;
             // The key must be n1/f<floor>/s<serial> with floor 1–64 and serial 0–511.
-            if (separator < 5 || !Int32.TryParse(key.Substring(4, separator - 4), NumberStyles.None, CultureInfo.InvariantCulture, out floor) || !Int32.TryParse(key.Substring(separator + 2), NumberStyles.None, CultureInfo.InvariantCulture, out serial) || floor < 1 || floor > 64 || serial < 0 || serial >= MaximumNpcKillsPerDay) return false;
+            if (separator < 5 || !Int32.TryParse(key.Substring(4, separator - 4), NumberStyles.None, CultureInfo.InvariantCulture, out floor) || !Int32.TryParse(key.Substring(separator + 2), NumberStyles.None, CultureInfo.InvariantCulture, out serial) || floor < 1 || floor > NpcCombatPolicy.MaximumFloors || serial < 0 || serial >= NpcCombatPolicy.MaximumNpcs) return false;
             // Rebuilding the key rejects forms that parse but differ, such as leading zeros, so
             // each NPC has exactly one spelling.
             return key == "n1/f" + floor.ToString(CultureInfo.InvariantCulture) + "/s" + serial.ToString(CultureInfo.InvariantCulture);
@@ -1210,7 +1210,7 @@ namespace ChaosNight.Core
             double scale = State.ActiveRules.MaxBonusQuotaFraction * SeverityScale();
             // Counts must stay within the catalog and the per-day limits; at most two negatives,
             // one per modifier.
-            if (!Finite(State.NegativeDaySeconds) || State.NegativeDaySeconds < 0 || State.NegativeDaySeconds > 86400 || !Finite(State.NegativeElapsedSeconds) || State.NegativeElapsedSeconds < 0 || State.NegativeElapsedSeconds > 86400 || !Finite(State.PenaltyReserved) || !Finite(State.PenaltyDelivered) || State.PenaltyDelivered < 0 || State.PenaltyReserved < 0 || State.PenaltyReserved > scale + 1e-9 || State.PenaltyDelivered > State.PenaltyReserved + 1e-9 || State.Negatives.Count > 2 || State.PendingPenaltyRewards.Count > 2 || State.PenaltyReceipts.Count > 64 || State.NegativeCooldowns.Count > NegativeModifiers.Length || State.NegativeDeck.Count > NegativeModifiers.Length || !KnownIds(State.NegativeDeck, NegativeModifiers)) throw new ArgumentException("Invalid negative-task checkpoint counters.");
+            if (!Finite(State.NegativeDaySeconds) || State.NegativeDaySeconds < 0 || State.NegativeDaySeconds > 86400 || !Finite(State.NegativeElapsedSeconds) || State.NegativeElapsedSeconds < 0 || State.NegativeElapsedSeconds > 86400 || !Finite(State.PenaltyReserved) || !Finite(State.PenaltyDelivered) || State.PenaltyDelivered < 0 || State.PenaltyReserved < 0 || State.PenaltyReserved > scale + 1e-9 || State.PenaltyDelivered > State.PenaltyReserved + 1e-9 || State.Negatives.Count > 2 || State.PendingPenaltyRewards.Count > 2 || State.PenaltyReceipts.Count > MaximumPenaltyReceipts || State.NegativeCooldowns.Count > NegativeModifiers.Length || State.NegativeDeck.Count > NegativeModifiers.Length || !KnownIds(State.NegativeDeck, NegativeModifiers)) throw new ArgumentException("Invalid negative-task checkpoint counters.");
             // The task count must equal the number of modifiers exactly when SelectNegatives would
             // have drawn tasks, and zero otherwise.
             int expectedNegatives = State.DayEnabled && State.ActiveRules.NegativesEnabled && State.NegativeDayChosen && State.Players.Length > 0 && State.Players.Length <= 32 && State.AvailableGames.Length > 0 ? State.ModifierIds.Count : 0;

@@ -104,7 +104,7 @@ public sealed class GunMagazine
   /// Scales the HUD to screen height with 900 px as 1.0, clamped to 0.7..1.5. For example, 1080 px
   /// gives 1.2.
   /// </summary>
-  public static double HudScale(int height) => Math.Max(.7, Math.Min(ReloadSeconds, height / 900.0));
+  public static double HudScale(int height) => Math.Max(.7, Math.Min(1.5, height / 900.0));
   public static int AmmoFont(double scale) => Math.Max(18, (int)Math.Round(27 * scale));
   public static int SmallFont(double scale) => Math.Max(11, (int)Math.Round(13 * scale));
 }
@@ -115,7 +115,7 @@ public sealed class GunMagazine
 /// </summary>
 public sealed class GunClientMagazine
 {
-  const int Size = 10;
+  const int Size = GunMagazine.Capacity;
   public const double SpendSeconds = .34;
   public int Ammo { get; private set; }
   public int AuthoritativeAmmo { get; private set; }
@@ -136,7 +136,7 @@ public sealed class GunClientMagazine
   }
   void ClearSpend()
   {
-    for (int a = 0; a < spent.Length; ++a) spent[a] = double.NegativeInfinity;
+    for (int index = 0; index < spent.Length; ++index) spent[index] = double.NegativeInfinity;
   }
   public bool Predict(int sequence)
   {
@@ -153,10 +153,10 @@ public sealed class GunClientMagazine
         (acceptedShot != 0 && acceptedShot != sequence)) return false;
     // Only a shot that this client predicted and the server accepted starts a spent-round
     // animation.
-    bool loss = acceptedShot != 0 && pending.Contains(acceptedShot);
+    bool predictedShotAccepted = acceptedShot != 0 && pending.Contains(acceptedShot);
     // When ammo goes up, as after a reload, all spent animations are cleared.
     if (authoritativeAmmo > AuthoritativeAmmo) ClearSpend();
-    else if (loss && authoritativeAmmo < AuthoritativeAmmo) spent[authoritativeAmmo] = now;
+    else if (predictedShotAccepted && authoritativeAmmo < AuthoritativeAmmo) spent[authoritativeAmmo] = now;
     Acknowledged = sequence; AuthoritativeAmmo = authoritativeAmmo;
     // Every prediction up to the acknowledged sequence is settled by this snapshot.
     pending.RemoveAll(s => s <= sequence);

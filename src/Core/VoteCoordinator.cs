@@ -116,7 +116,7 @@ namespace ChaosNight.Core
             var connected = new HashSet<ulong>(connectedPlayers);
             var members = new List<ulong>();
             foreach (ulong member in State.Members) if (connected.Contains(member)) members.Add(member);
-            // Nothing left, so state and ballots stay untouched and the caller sees false.
+            // No member departed, so state and ballots stay untouched and the caller sees false.
             if (members.Count == State.Members.Length) return false;
             State.Members = members.ToArray();
             // Ballots of departed players are removed so they neither count nor block the
