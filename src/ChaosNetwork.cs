@@ -322,7 +322,7 @@ namespace ChaosNight
                         if (c == null || IsLocal(c) || !c.isAuthenticated || !c.isReady) continue;
                         // A peer count over 128 always disables the mode, matching the 128-peer
                         // cap.
-                        if (++remote > 128) return false;
+                        if (++remote > MaxPeers) return false;
                         Peer p;
                         if (!_peers.TryGetValue(kv.Key, out p) || !p.Accepted || !ReferenceEquals(p.Connection, c)) return false;
                     }
@@ -348,7 +348,7 @@ namespace ChaosNight
                 {
                     var c = kv.Value;
                     if (c == null || IsLocal(c) || !c.isAuthenticated || !c.isReady) continue;
-                    if (++remote > 128) return false;
+                    if (++remote > MaxPeers) return false;
                     Peer p;
                     // A connection with no Peer yet, or whose Peer is bound to an older connection
                     // object, counts as pending rather than as a failure.
@@ -366,7 +366,7 @@ namespace ChaosNight
         internal static bool CanWaitForPeerHandshake(bool healthyHost, int remoteCount, bool pending, bool rejected)
         {
             // Zero remote peers means there is nothing to wait for, so the answer is false.
-            return healthyHost && remoteCount > 0 && remoteCount <= 128 && pending && !rejected;
+            return healthyHost && remoteCount > 0 && remoteCount <= MaxPeers && pending && !rejected;
         }
 
         /// <summary>
@@ -481,14 +481,14 @@ namespace ChaosNight
             RefreshHostPeers();
             // Subscribers receive a copy, so the caller's notice object is never mutated by the
             // stamping below.
-            var notice2 = CopyCompletion(notice);
-            notice2.Session = _hostNonce;
-            notice2.Sequence = _hostNoticeSequence = _hostNoticeSequence + 1;
-            var message = new CompletionMessage { Notice = notice2 };
+            var stamped = CopyCompletion(notice);
+            stamped.Session = _hostNonce;
+            stamped.Sequence = _hostNoticeSequence = _hostNoticeSequence + 1;
+            var message = new CompletionMessage { Notice = stamped };
             _publishingCompletion = true;
             try
             {
-                DeliverCompletion(notice2);
+                DeliverCompletion(stamped);
                 foreach (var item in _peers)
                 {
                     var p = item.Value; var c = p.Connection;
@@ -542,14 +542,14 @@ namespace ChaosNight
         /// </summary>
         void EnsureHandlers()
         {
-            bool h1 = _helloHandler.Ensure();
-            bool h2 = _actionHandler.Ensure();
-            bool h3 = _ackHandler.Ensure();
-            bool h4 = _snapshotHandler.Ensure();
-            bool h5 = _completionHandler.Ensure();
+            bool helloOwned = _helloHandler.Ensure();
+            bool actionOwned = _actionHandler.Ensure();
+            bool ackOwned = _ackHandler.Ensure();
+            bool snapshotOwned = _snapshotHandler.Ensure();
+            bool completionOwned = _completionHandler.Ensure();
             // Server handlers must all be owned for host mode, and client handlers for guest mode.
-            _serverHandlersOkay = h1 && h2 && _statsQueryHandler.Ensure() && _gunRequestHandler.Ensure() && _bailContinueHandler.Ensure();
-            _clientHandlersOkay = h3 && h4 && h5 && _statsReplyHandler.Ensure() && _statsPaidHandler.Ensure() && _gunStateHandler.Ensure();
+            _serverHandlersOkay = helloOwned && actionOwned && _statsQueryHandler.Ensure() && _gunRequestHandler.Ensure() && _bailContinueHandler.Ensure();
+            _clientHandlersOkay = ackOwned && snapshotOwned && completionOwned && _statsReplyHandler.Ensure() && _statsPaidHandler.Ensure() && _gunStateHandler.Ensure();
             if (!_serverHandlersOkay || !_clientHandlersOkay)
                 Log("handler-conflict", "Chaos Night found a network handler conflict; Chaos remains disabled.");
         }
@@ -626,7 +626,7 @@ namespace ChaosNight
                 if (!_peers.TryGetValue(item.Key, out p) || !ReferenceEquals(p.Connection, c))
                 {
                     // New peers beyond 128 are not tracked, and the flag keeps the mode disabled.
-                    if (_peers.Count >= 128) { _peerLimitExceeded = true; continue; }
+                    if (_peers.Count >= MaxPeers) { _peerLimitExceeded = true; continue; }
                     p = new Peer(c);
                     _peers[item.Key] = p;
                 }
@@ -647,7 +647,7 @@ namespace ChaosNight
                 _peers.Remove(_removeIds[i]);
                 _statsQueryRates.Remove(_removeIds[i]);
             }
-            if (_remoteReadyCount > 128) _peerLimitExceeded = true;
+            if (_remoteReadyCount > MaxPeers) _peerLimitExceeded = true;
             // Any change in counts or in the limit flag sets a rebroadcast, because RoomReady in
             // the snapshot depends on them.
             if (oldReady != _remoteReadyCount || oldAccepted != _compatibleCount || oldRejected != _incompatibleCount || oldLimit != _peerLimitExceeded) _needsBroadcast = true;
@@ -706,7 +706,7 @@ namespace ChaosNight
             if (!_peers.TryGetValue(connection.connectionId, out peer) || !ReferenceEquals(peer.Connection, connection))
             {
                 // At 128 tracked peers a new guest's Hello is ignored and no ack is sent.
-                if (_peers.Count >= 128) return;
+                if (_peers.Count >= MaxPeers) return;
                 peer = new Peer(connection);
                 _peers[connection.connectionId] = peer;
             }
@@ -887,7 +887,7 @@ namespace ChaosNight
         {
             // A vote needs Index 0 or 1, a positive voteId and a well-formed epoch. Every other
             // action must carry no vote data.
-            if (action == 6) return (index == 0 || index == 1) ? (voteId > 0 && ValidNonce(epoch)) : false;
+            if (action == 6) return (index == 0 || index == 1) && voteId > 0 && ValidNonce(epoch);
             return ValidAction(action, index) && voteId == 0 && string.IsNullOrEmpty(epoch);
         }
 
@@ -1080,7 +1080,7 @@ namespace ChaosNight
             // Task of 64 'é' is 128 bytes and Actor of 48 'é' is 96 bytes, so every field sits at
             // its byte maximum.
             var original = new CompletionNotice { Session = nonce, Sequence = long.MaxValue, Task = new string('é', MaxCompletionTaskBytes / 2),
-                Actor = new string('é', 48), Amount = new string('9', MaxCompletionAmountBytes), Penalty = true };
+                Actor = new string('é', MaxCompletionActorBytes / 2), Amount = new string('9', MaxCompletionAmountBytes), Penalty = true };
             var restored = RoundTrip(new CompletionMessage { Notice = original });
             Assert(restored.Notice.Session == original.Session && restored.Notice.Sequence == long.MaxValue &&
                 restored.Notice.Task == original.Task && restored.Notice.Actor == original.Actor &&
@@ -1439,7 +1439,7 @@ namespace ChaosNight
             StatsQueryRate rate;
             if (!_statsQueryRates.TryGetValue(connection.connectionId, out rate))
             {
-                if (_statsQueryRates.Count >= 128) return;
+                if (_statsQueryRates.Count >= MaxPeers) return;
                 rate = new StatsQueryRate(); _statsQueryRates[connection.connectionId] = rate;
             }
             double now = Now;
@@ -1526,7 +1526,7 @@ namespace ChaosNight
         {
             // Exactly 17 game rows with unique ids from 0 to 16, and at most 32 unique players.
             // Lifetime data is allowed only for the local player.
-            if (view == null || view.RequestId <= 0 || view.Scope < 0 || view.Scope > StatsQueryScope.Player || view.LocalPlayerId == 0 || !StatsText(view.Status, 256) || !StatsText(view.PeriodLabel, 128) || !StatsText(view.PrivacyHint, 256) || view.Players == null || view.Players.Length > 32 || view.Games == null || view.Games.Length != 17 || !ValidStatsTotals(view.Summary)) return false;
+            if (view == null || view.RequestId <= 0 || view.Scope < 0 || view.Scope > StatsQueryScope.Player || view.LocalPlayerId == 0 || !StatsText(view.Status, 256) || !StatsText(view.PeriodLabel, 128) || !StatsText(view.PrivacyHint, 256) || view.Players == null || view.Players.Length > 32 || view.Games == null || view.Games.Length != StatsLedger.NativeGameTypes || !ValidStatsTotals(view.Summary)) return false;
             var players = new HashSet<ulong>(); var games = new HashSet<int>();
             foreach (var player in view.Players) { if (player == null || player.Id == 0 || !players.Add(player.Id) || !StatsText(player.Name, MaxCompletionAmountBytes) || (player.LifetimeAvailable && player.Id != view.LocalPlayerId)) return false; }
             foreach (var game in view.Games) { if (game == null || game.GameId < 0 || game.GameId >= 17 || !games.Add(game.GameId) || !StatsText(game.Name, MaxCompletionAmountBytes) || !ValidStatsTotals(game.Totals)) return false; }

@@ -598,9 +598,9 @@ namespace ChaosNight
         private void BuildStats(Page p)
         {
             Row scope = PageLine(p, "Stats_Scope", 34f);
-            Button run = MakeButton("Stats_Run", scope.Rect, "This run", () => RequestStats(0, statsPlayer != 0 ? statsPlayer : statsLocal));
+            Button run = MakeButton("Stats_Run", scope.Rect, "This run", () => RequestStats(StatsQueryScope.Host, statsPlayer != 0 ? statsPlayer : statsLocal));
             Place((RectTransform)run.transform, 0f, 2f, 150f, 30f); statsRunImage = run.GetComponent<Image>();
-            Button life = MakeButton("Stats_Lifetime", scope.Rect, "My lifetime", () => RequestStats(1, statsLocal));
+            Button life = MakeButton("Stats_Lifetime", scope.Rect, "My lifetime", () => RequestStats(StatsQueryScope.Player, statsLocal));
             Place((RectTransform)life.transform, 160f, 2f, 150f, 30f); statsLifetimeImage = life.GetComponent<Image>();
             Place((RectTransform)MakeButton("Stats_Refresh", scope.Rect, "Refresh", () => RequestStats(statsScope, statsPlayer)).transform, 320f, 2f, 120f, 30f);
             statsPeriod = PageText(p, "Stats_Period", 14, FontStyle.Bold);
@@ -866,8 +866,8 @@ namespace ChaosNight
         {
             statsScope = scope;
             statsPlayer = player;
-            statsRunImage.color = scope == 0 ? SelectedColor : ButtonColor;
-            statsLifetimeImage.color = scope == 1 ? SelectedColor : ButtonColor;
+            statsRunImage.color = scope == StatsQueryScope.Host ? SelectedColor : ButtonColor;
+            statsLifetimeImage.color = scope == StatsQueryScope.Player ? SelectedColor : ButtonColor;
             if (statsRequest == null) { statsStatus.text = "Stats are not available in this session."; Layout(pages[StatsPage]); return; }
             statsStatus.text = "Loading stats…";
             Layout(pages[StatsPage]);
@@ -882,8 +882,8 @@ namespace ChaosNight
             statsScope = stats.Scope;
             statsPlayer = stats.PlayerId;
             if (stats.LocalPlayerId != 0) statsLocal = stats.LocalPlayerId;
-            statsRunImage.color = stats.Scope == 0 ? SelectedColor : ButtonColor;
-            statsLifetimeImage.color = stats.Scope == 1 ? SelectedColor : ButtonColor;
+            statsRunImage.color = stats.Scope == StatsQueryScope.Host ? SelectedColor : ButtonColor;
+            statsLifetimeImage.color = stats.Scope == StatsQueryScope.Player ? SelectedColor : ButtonColor;
             statsPeriod.text = stats.PeriodLabel ?? "";
             statsStatus.text = stats.Status ?? "";
             statsPrivacy.text = stats.PrivacyHint ?? "";
@@ -902,7 +902,7 @@ namespace ChaosNight
                     if (x + 160f > RowWidth) { x = 0f; y += 36f; }
                     Button button = MakeButton("Stats_Player_" + i, statsPlayers.Rect, option.Name ?? "Player", () => RequestStats(statsScope, id));
                     button.GetComponent<Image>().color = id == stats.PlayerId ? SelectedColor : ButtonColor;
-                    button.interactable = stats.Scope == 1 ? option.LifetimeAvailable : option.CurrentRunAvailable;
+                    button.interactable = stats.Scope == StatsQueryScope.Player ? option.LifetimeAvailable : option.CurrentRunAvailable;
                     Place((RectTransform)button.transform, x, y, 160f, 30f);
                     x += 168f;
                 }
@@ -938,7 +938,7 @@ namespace ChaosNight
             }
             Layout(pages[StatsPage]);
             // The first run view may name no player yet; the local player is then asked for once.
-            if (stats.Scope == 0 && stats.PlayerId == 0 && stats.LocalPlayerId != 0) RequestStats(0, stats.LocalPlayerId);
+            if (stats.Scope == StatsQueryScope.Host && stats.PlayerId == 0 && stats.LocalPlayerId != 0) RequestStats(StatsQueryScope.Host, stats.LocalPlayerId);
         }
 
         private static string Totals(StatsTotals t)

@@ -79,7 +79,7 @@ namespace ChaosNight {
 			// fraction digits. For example, 1e20 + 1e5 stays 1e20, and the sum is never
 			// recomputed.
 			return gap >= 15 ? left : new StatsAmount(
-				left.Mantissa + right.Mantissa * Math.Pow(10, (double)-gap), left.Exponent);
+				left.Mantissa + right.Mantissa * Math.Pow(10, -gap), left.Exponent);
 		}
 		public static StatsAmount Subtract(StatsAmount left, StatsAmount right) {
 			// Negating a normalized mantissa keeps it normalized. Only right is checked here,
@@ -302,10 +302,10 @@ namespace ChaosNight {
 			// Net is always derived as GrossProfit minus GrossLoss. Validate checks this same
 			// equality.
 			row.Net = StatsAmount.Subtract(row.GrossProfit, row.GrossLoss);
-			StatsAmount loss = StatsAmount.Subtract(settlement.Payout, settlement.Bet);
+			StatsAmount settlementNet = StatsAmount.Subtract(settlement.Payout, settlement.Bet);
 			// This compares against the net result of this settlement. On a loss it is negative
 			// and never beats the initial Zero.
-			if(StatsAmount.Compare(loss, row.LargestNetWin) > 0) { row.LargestNetWin = loss; }
+			if(StatsAmount.Compare(settlementNet, row.LargestNetWin) > 0) { row.LargestNetWin = settlementNet; }
 			if(StatsAmount.Compare(settlement.Bet, row.LargestStake) > 0) { row.LargestStake = settlement.Bet; }
 			return row;
 		}

@@ -263,13 +263,13 @@ namespace ChaosNight
         {
             // Player and source 0 are rejected, game ids must lie in 0–16, and bets must be
             // positive.
-            if (player == 0 || source == 0 || game < 0 || game >= 17 || !StatsAmount.IsValid(bet) || bet.Mantissa <= 0) return false;
+            if (player == 0 || source == 0 || game < 0 || game >= StatsLedger.NativeGameTypes || !StatsAmount.IsValid(bet) || bet.Mantissa <= 0) return false;
             System.Collections.Generic.List<Charge> list;
             if (!charges.TryGetValue(player, out list))
             {
                 // At most 32 players and 32 open charges per player; further bets are refused
                 // rather than evicting older ones.
-                if (charges.Count >= 32) return false;
+                if (charges.Count >= StatsLedger.MaximumPlayers) return false;
                 list = new System.Collections.Generic.List<Charge>(); charges.Add(player, list);
             }
             if (list.Count >= 32) return false;
