@@ -210,7 +210,6 @@ public sealed class ChaosGunReload : System.IDisposable
         if (manager == null || manager.spawnedItemInstances == null || manager.currentItems == null || gun.spawnableSo == null) return null;
         bool spawned = false;
         foreach (var item in manager.spawnedItemInstances) if (ReferenceEquals(item, gun)) { spawned = true; break; }
-        owned = 0;
         foreach (var spawnable in manager.currentItems) if (spawnable == gun.spawnableSo) owned++;
         // Slots are keyed by spawnable id and index. For example, two owned guns of one spawnable
         // get ":0" and ":1". The first index not used by another live gun is taken, and no more
@@ -321,7 +320,7 @@ public sealed class ChaosGunReload : System.IDisposable
             Gun = state.Gun.netId, Owner = state.Magazine.Owner, Sequence = state.Sequence,
             AcceptedShot = acceptedShot, Ammo = (byte)state.Magazine.Ammo,
             Reload = state.Magazine.Reloading
-                ? (float)System.Math.Max(0, System.Math.Min(1.5, state.Magazine.ReloadUntil - Now))
+                ? (float)System.Math.Max(0, System.Math.Min(GunMagazine.ReloadSeconds, state.Magazine.ReloadUntil - Now))
                 : 0
         });
     }
@@ -370,9 +369,9 @@ public sealed class ChaosGunReload : System.IDisposable
     void Reload()
     {
         if (!Enabled || localGun == null || !synced || display.PendingCount > 0
-            || ammo >= 10 || pendingReload > 0 || reloadUntil > Now) return;
+            || ammo >= GunMagazine.Capacity || pendingReload > 0 || reloadUntil > Now) return;
         reloadBegan = Now;
-        reloadUntil = Now + 1.5;
+        reloadUntil = Now + GunMagazine.ReloadSeconds;
         // This is the number Send will use, so AcceptReloadSnapshot can match the reply to this
         // reload.
         pendingReload = sequence + 1;
@@ -415,10 +414,10 @@ public sealed class ChaosGunReload : System.IDisposable
             || !ReferenceEquals(state.Gun, gun)) return false;
         if (route == 1)
         {
-            var identity = target as NetworkBehaviour;
+            var behaviour = target as NetworkBehaviour;
             NetworkIdentity registered;
-            if (identity == null || identity.netId == 0 || !NetworkServer.spawned.TryGetValue(identity.netId, out registered)
-                || !ReferenceEquals(registered, identity.netIdentity)
+            if (behaviour == null || behaviour.netId == 0 || !NetworkServer.spawned.TryGetValue(behaviour.netId, out registered)
+                || !ReferenceEquals(registered, behaviour.netIdentity)
                 || direction.sqrMagnitude < .9f || direction.sqrMagnitude > 1.1f) return false;
         }
         // TakeRoute makes the final choice. Its result is stored on the scope, so
@@ -546,7 +545,7 @@ public sealed class ChaosGunReload : System.IDisposable
         var transform = localGun.transform;
         if (transform.parent == null || localGun.NetworkHolder == null || transform.parent != localGun.NetworkHolder.handTransform) return;
         // For example, 0.75 s into a 1.5 s reload gives a progress of 0.5.
-        var progress = Mathf.Clamp01((float)((Now - reloadBegan) / 1.5));
+        var progress = Mathf.Clamp01((float)((Now - reloadBegan) / GunMagazine.ReloadSeconds));
         var motion = (float)GunMagazine.Motion(progress, false);
         pose = transform;
         poseParent = transform.parent;
@@ -592,8 +591,8 @@ public sealed class ChaosGunReload : System.IDisposable
         GUI.DrawTexture(new Rect(x, y, 3f * scale, height), Texture2D.whiteTexture);
         GUI.color = Color.white;
         GUI.Label(new Rect(x + 14f * scale, y + 5f * scale, width - 24f * scale, 21f * scale),
-            synced ? "AMMO  " + ammo + " / " + 10 : "AMMO  Syncing", titleStyle);
-        for (var i = 0; i < 10; i++)
+            synced ? "AMMO  " + ammo + " / " + GunMagazine.Capacity : "AMMO  Syncing", titleStyle);
+        for (var i = 0; i < GunMagazine.Capacity; i++)
         {
             var cx = x + (17 + i * 18) * scale;
             var cy = y + 33f * scale;
@@ -621,7 +620,7 @@ public sealed class ChaosGunReload : System.IDisposable
         {
             GUI.color = new Color(.25f, .72f, .98f);
             GUI.DrawTexture(new Rect(x, y + height - 3f * scale,
-                width * Mathf.Clamp01(1f - (float)(remaining / 1.5)), 3f * scale),
+                width * Mathf.Clamp01(1f - (float)(remaining / GunMagazine.ReloadSeconds)), 3f * scale),
                 Texture2D.whiteTexture);
         }
         GUI.color = color;

@@ -34,9 +34,9 @@ namespace ChaosNight
         /// <summary>
         /// Five entries hold the footprint centre followed by its four corners.
         /// </summary>
-        private readonly double[] supportHeights = new double[5];
-        private readonly double[] supportNormals = new double[5];
-        private readonly List<string> anchorHierarchy = new List<string>(16);
+        private readonly double[] supportHeights = new double[GunShopPolicy.SupportPoints];
+        private readonly double[] supportNormals = new double[GunShopPolicy.SupportPoints];
+        private readonly List<string> anchorHierarchy = new List<string>(GunShopPolicy.MaximumAnchorDepth);
         private GameObject template, vendor;
         private InteractableEventTrigger vendorInteract;
         private BoxCollider vendorCollider;
@@ -121,7 +121,7 @@ namespace ChaosNight
                 if (anchor != null && !IsItemShopAnchor(anchor, scene)) { DestroyVendor(); anchor = null; ClearBusAnchors(); }
                 // Placement is retried at most every 2 seconds.
                 if (vendor != null || Time.unscaledTime < nextPlacement) return;
-                nextPlacement = Time.unscaledTime + 2f;
+                nextPlacement = Time.unscaledTime + GunShopPolicy.PlacementRetrySeconds;
                 if (!EnsureRegistered()) return;
                 if (gun == null) FindGun();
                 if (!GunRegistered()) { Hold("Gun stand waiting: the native gun prefab is not registered yet."); return; }
@@ -206,7 +206,7 @@ namespace ChaosNight
                 // The 0.3 second window is consumed before the remaining checks run, so failed
                 // attempts also wait. A press at 10.0 blocks that connection until 10.3.
                 if (now < attempt.Next || !GunShopPolicy.Finite(now)) return;
-                attempt.Next = now + 0.3f;
+                attempt.Next = now + GunShopPolicy.MinimumInterval;
                 // A missing MoneyManager is passed as a balance of 0, which the policy rejects as
                 // SelfTest shows. A missing collider gives an infinite distance.
                 if (!GunShopPolicy.CanBuy(true, true, true, true, nativeInputReady, gateMoney == null ? 0L : gateMoney.ticketBalance,
@@ -307,7 +307,7 @@ namespace ChaosNight
             List<NetworkConnectionToClient> expected = readyParty();
             // The party must match the server's full connection count, include the host's local
             // connection and hold at most 32 entries.
-            if (expected == null || expected.Count == 0 || expected.Count > 32 || expected.Count != NetworkServer.connections.Count
+            if (expected == null || expected.Count == 0 || expected.Count > GunShopPolicy.MaximumParty || expected.Count != NetworkServer.connections.Count
                 || !expected.Contains(NetworkServer.localConnection)) return false;
             HashSet<int> ids = new HashSet<int>();
             foreach (NetworkConnectionToClient connection in expected)
@@ -435,7 +435,7 @@ namespace ChaosNight
             anchorHierarchy.Clear();
             Transform cursor = candidate.transform;
             // Names are gathered from the button upward, for at most 16 levels.
-            for (int depth = 0; depth < 16 && cursor != null; depth++, cursor = cursor.parent) anchorHierarchy.Add(cursor.name);
+            for (int depth = 0; depth < GunShopPolicy.MaximumAnchorDepth && cursor != null; depth++, cursor = cursor.parent) anchorHierarchy.Add(cursor.name);
             return GunShopPolicy.IsItemShopHierarchy(anchorHierarchy);
         }
 
@@ -457,8 +457,8 @@ namespace ChaosNight
             Vector3 half = shape.size * .5f;
             // The footprint is padded by 0.04 on x and z. With the 0.82 collider, half.x and
             // half.z are both 0.45, and the starting front limit is 0.53.
-            half.x += .04f; half.z += .04f;
-            float frontLimit = half.z + .08f;
+            half.x += GunShopPolicy.ClearancePadding; half.z += GunShopPolicy.ClearancePadding;
+            float frontLimit = half.z + GunShopPolicy.BusGap;
             bool foundBus = false;
             for (int i = 0; i < busColliders.Length; i++)
             {
@@ -474,7 +474,7 @@ namespace ChaosNight
                 double depth = GunShopPolicy.ProjectedExtent(forward.x, forward.z, bounds.extents.x, bounds.extents.z);
                 if (!GunShopPolicy.Finite(depth)) return false;
                 float farFace = Vector3.Dot(bounds.center - sign, forward) + (float)depth;
-                frontLimit = Mathf.Max(frontLimit, farFace + half.z + .08f);
+                frontLimit = Mathf.Max(frontLimit, farFace + half.z + GunShopPolicy.BusGap);
                 foundBus = true;
             }
             // If no truck collider lies in the slice, or the stand would sit more than 2 units in
@@ -486,7 +486,7 @@ namespace ChaosNight
                 // The three tries are at the front limit plus 0, 0.18 and 0.36.
                 Vector3 center = sign + forward * (frontLimit + attempt * .18f);
                 bool support = true;
-                for (int i = 0; i < 5; i++)
+                for (int i = 0; i < GunShopPolicy.SupportPoints; i++)
                 {
                     Vector3 point = center;
                     if (i > 0)
@@ -503,7 +503,7 @@ namespace ChaosNight
                 if (!support || !GunShopPolicy.TrySupportHeight(supportHeights, supportNormals, out chosen)) continue;
                 // The floor is raised by 0.03 so the box check below does not touch the ground it
                 // stands on.
-                Vector3 floor = new Vector3(center.x, (float)chosen + .03f, center.z);
+                Vector3 floor = new Vector3(center.x, (float)chosen + GunShopPolicy.GroundLift, center.z);
                 // Every layer is tested and triggers are ignored. Any overlap with the padded box
                 // rejects this offset.
                 if (Physics.CheckBox(floor + rotation * shape.center, half, rotation, ~0,
@@ -523,21 +523,21 @@ namespace ChaosNight
                 && signAnchor.IsChildOf(itemShopRoot) && busAnchor.IsChildOf(itemShopRoot) && anchor.transform.IsChildOf(itemShopRoot)) return true;
             ClearBusAnchors();
             Transform cursor = anchor.transform;
-            for (int depth = 0; cursor != null && depth < 16; depth++, cursor = cursor.parent)
+            for (int depth = 0; cursor != null && depth < GunShopPolicy.MaximumAnchorDepth; depth++, cursor = cursor.parent)
             {
                 // The climb stops at the first ItemShop or ItemShop(Clone), or at the scene root.
                 if (cursor.name == "ItemShop" || cursor.name == "ItemShop(Clone)") { itemShopRoot = cursor; break; }
                 if (cursor == anchor.transform.root) break;
             }
             if (itemShopRoot == null) return false;
-            Transform sign = itemShopRoot.Find("Model/Signs/SM_Misfortune");
-            Transform bus = itemShopRoot.Find("Model/Base/SM_ItemStoreTruck");
+            Transform sign = itemShopRoot.Find(GunShopPolicy.SignPath);
+            Transform bus = itemShopRoot.Find(GunShopPolicy.BusPath);
             if (sign == null || bus == null || !sign.gameObject.activeInHierarchy || !bus.gameObject.activeInHierarchy) return false;
             Renderer renderer = sign.GetComponent<Renderer>();
             Collider[] colliders = bus.GetComponentsInChildren<Collider>(true);
             // Inactive colliders are included here; TryPlacement skips them. More than 64
             // colliders is refused.
-            if (renderer == null || !renderer.enabled || colliders.Length == 0 || colliders.Length > 64) return false;
+            if (renderer == null || !renderer.enabled || colliders.Length == 0 || colliders.Length > GunShopPolicy.MaximumBusColliders) return false;
             signAnchor = sign; busAnchor = bus; signRenderer = renderer; busColliders = colliders;
             return true;
         }
@@ -558,7 +558,7 @@ namespace ChaosNight
                 // or below maximumGround is kept.
                 if (collider == null || collider.attachedRigidbody != null || collider.transform.IsChildOf(itemShopRoot) || (int)collider.gameObject.scene.handle != observedScene
                     || collider.GetComponentInParent<PlayerController>() != null || collider.GetComponentInParent<ConsumableItem>() != null || !Finite(hits[i].point)
-                    || !GunShopPolicy.Finite(hits[i].normal.y) || hits[i].normal.y < .995 || hits[i].point.y > maximumGround || hits[i].point.y <= best) continue;
+                    || !GunShopPolicy.Finite(hits[i].normal.y) || hits[i].normal.y < GunShopPolicy.MinimumGroundNormal || hits[i].point.y > maximumGround || hits[i].point.y <= best) continue;
                 best = hits[i].point.y; height = best; normal = hits[i].normal.y; found = true;
             }
             return found;
@@ -634,16 +634,16 @@ namespace ChaosNight
             Bounds bounds = new Bounds(Vector3.zero, Vector3.zero); bool any = false; int count = 0;
             for (int i = 0; i < filters.Length; i++)
             {
-                MeshRenderer teacher = filters[i].GetComponent<MeshRenderer>();
+                MeshRenderer sourceRenderer = filters[i].GetComponent<MeshRenderer>();
                 // At most 12 meshes are copied.
-                if (filters[i].sharedMesh == null || teacher == null || count >= 12) continue;
+                if (filters[i].sharedMesh == null || sourceRenderer == null || count >= 12) continue;
                 GameObject copy = new GameObject("Gun mesh"); copy.transform.SetParent(preview.transform, false);
                 copy.layer = parent.gameObject.layer;
                 copy.transform.localPosition = gun.prefab.transform.InverseTransformPoint(filters[i].transform.position);
                 copy.transform.localRotation = Quaternion.Inverse(gun.prefab.transform.rotation) * filters[i].transform.rotation;
                 copy.transform.localScale = filters[i].transform.lossyScale;
                 copy.AddComponent<MeshFilter>().sharedMesh = filters[i].sharedMesh;
-                MeshRenderer renderer = copy.AddComponent<MeshRenderer>(); renderer.sharedMaterials = teacher.sharedMaterials;
+                MeshRenderer renderer = copy.AddComponent<MeshRenderer>(); renderer.sharedMaterials = sourceRenderer.sharedMaterials;
                 if (!any) { bounds = renderer.bounds; any = true; } else bounds.Encapsulate(renderer.bounds);
                 count++;
             }

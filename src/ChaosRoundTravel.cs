@@ -496,17 +496,17 @@ namespace ChaosNight
                 SceneSwitcher switcher = DepartureSwitcher(zone);
                 // The switcher is re-enabled only in Home; in Casino the zone is reset without
                 // touching the switcher.
-                bool pristine = active.name == "HomeScene" && manager.state == GameState.Home;
+                bool home = active.name == "HomeScene" && manager.state == GameState.Home;
                 // The switcher must be the one resolved when the countdown started and must still
                 // live in that scene.
                 if (!RoundTravelPolicy.CanRecoverProgression(switcher != null &&
                     object.ReferenceEquals(switcher, attempt.Switcher) &&
                     switcher.gameObject.scene.handle == (SceneHandle) attempt.Scene, attempt.InitiallyInteractable,
-                    pristine, switcher != null && (bool) SwitcherInteractable.GetValue(switcher)))
+                    home, switcher != null && (bool) SwitcherInteractable.GetValue(switcher)))
                 {
                     return;
                 }
-                if (pristine)
+                if (home)
                 {
                     SwitcherInteractable.SetValue(switcher, true);
                 }
@@ -654,7 +654,7 @@ namespace ChaosNight
             List<NetworkConnectionToClient> ready = readyParty();
             // The ready list has to cover every server connection, holding between 1 and 32
             // players.
-            if (ready == null || ready.Count == 0 || ready.Count > 32 || ready.Count != NetworkServer.connections.Count)
+            if (ready == null || ready.Count == 0 || ready.Count > RoundTravelPolicy.MaximumParty || ready.Count != NetworkServer.connections.Count)
             {
                 return false;
             }

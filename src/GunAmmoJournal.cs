@@ -6,7 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 
-// One recovery record for native GunHandler slots. Schema 1 stores the
+// One recovery record for native QuotaGun slots. Schema 1 stores the
 // older magazine format and is migrated on load; schema 2 is current.
 [Serializable]
   internal sealed class GunAmmoFile
@@ -57,10 +57,10 @@ internal sealed class GunAmmoJournal
       {
         // Schema 1 allowed up to 15 rounds. Those values are clamped to 10 when loaded.
         if (entry == null || string.IsNullOrEmpty(entry.Slot) || entry.Slot.Length > 64 ||
-            entry.Ammo < 0 || entry.Ammo > (file.Schema == 1 ? 15 : 10) ||
+            entry.Ammo < 0 || entry.Ammo > (file.Schema == 1 ? 15 : Core.GunMagazine.Capacity) ||
             values.ContainsKey(entry.Slot))
           throw new InvalidDataException("Magazine companion contains invalid entries.");
-        values.Add(entry.Slot, Math.Min(entry.Ammo, 10));
+        values.Add(entry.Slot, Math.Min(entry.Ammo, Core.GunMagazine.Capacity));
       }
 
       if (file.Schema == 1)
@@ -70,7 +70,7 @@ internal sealed class GunAmmoJournal
           migrated.Entries.Add(new GunAmmoEntry { Slot = slot, Ammo = values[slot] });
         // The original schema-1 file is copied to a unique recovery folder before it is rewritten
         // as schema 2.
-        string recovery = Path.Combine(directory, "recovery", "capacity-" + 10 + "-" +
+        string recovery = Path.Combine(directory, "recovery", "capacity-" + Core.GunMagazine.Capacity + "-" +
           DateTime.UtcNow.ToString("yyyyMMddTHHmmssfffZ") + "-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(recovery);
         File.Copy(path, Path.Combine(recovery, "magazines.v1.json"), false);
@@ -87,7 +87,7 @@ internal sealed class GunAmmoJournal
     // The prefix runs up to and including the first ':'. A slot with no colon gets an empty
     // prefix, so every entry matches.
     string prefix = slot.Substring(0, slot.IndexOf(':') + 1);
-    int inherited = 10, highestOwned = -1;
+    int inherited = Core.GunMagazine.Capacity, highestOwned = -1;
     foreach (KeyValuePair<string, int> pair in values)
     {
       if (!pair.Key.StartsWith(prefix, StringComparison.Ordinal)) continue;
@@ -102,13 +102,13 @@ internal sealed class GunAmmoJournal
     // recorded under the prefix. For example, entries 5 and 8 with owned = 3 give 5.
     if (highestOwned >= owned) return inherited;
     int value;
-    return values.TryGetValue(slot, out value) ? value : 10;
+    return values.TryGetValue(slot, out value) ? value : Core.GunMagazine.Capacity;
   }
 
   public void Commit(string slot, int ammo)
   {
     // The 512-entry cap applies only to new slots. Updating an existing slot is always allowed.
-    if (save == null || string.IsNullOrEmpty(slot) || slot.Length > 64 || ammo < 0 || ammo > 10 ||
+    if (save == null || string.IsNullOrEmpty(slot) || slot.Length > 64 || ammo < 0 || ammo > Core.GunMagazine.Capacity ||
         (!values.ContainsKey(slot) && values.Count >= 512)) throw new InvalidDataException("Invalid magazine commit.");
     GunAmmoFile next = new GunAmmoFile { Save = save };
     foreach (string existing in values.Keys.OrderBy(k => k, StringComparer.Ordinal))

@@ -109,7 +109,7 @@ namespace ChaosNight
             npc = null;
             var current = collider == null ? null : collider.transform;
             // The climb is capped at 32 parents so very deep hierarchies stop early.
-            for (int depth = 0; current != null && depth < 32; current = current.parent, depth++)
+            for (int depth = 0; current != null && depth < Core.NpcCombatPolicy.MaximumNpcAncestorDepth; current = current.parent, depth++)
             {
                 var candidate = current.GetComponent<NPC>();
                 if (candidate != null) { npc = candidate; return true; }
@@ -195,7 +195,7 @@ namespace ChaosNight
             double networkX, networkY, networkZ, rayRange;
             // The shared policy rebuilds the shot origin from the eye and the reported point,
             // offset relative to the eye, and it can reject the line outright.
-            if (!global::ChaosNight.Core.NpcCombatPolicy.TryCameraLine(eye.x, eye.y, eye.z, reportedPoint.x, reportedPoint.y, reportedPoint.z,
+            if (!Core.NpcCombatPolicy.TryCameraLine(eye.x, eye.y, eye.z, reportedPoint.x, reportedPoint.y, reportedPoint.z,
                 direction.x, direction.y, direction.z, gunRange, out networkX, out networkY, out networkZ, out rayRange)) return false;
             var networkOrigin = eye + new Vector3((float)networkX, (float)networkY, (float)networkZ);
             int mask = (int)(LayerMask)GunMask.GetValue(gun);
@@ -208,10 +208,10 @@ namespace ChaosNight
                 holder, gun, serverHits, out prior, out saturated) || saturated)) return false;
             // The extra .4 of range allows for the adjusted origin sitting slightly past the eye.
             // The hit must resolve to the same NPC and land within 1 unit of the reported point.
-            if (!FirstHit(networkOrigin, direction.normalized, gunRange + .4f, mask, holder, gun, serverHits, out hit, out saturated)) return false;
+            if (!FirstHit(networkOrigin, direction.normalized, gunRange + (float)Core.NpcCombatPolicy.MaximumCameraOffset, mask, holder, gun, serverHits, out hit, out saturated)) return false;
             NPC hitNpc;
             return TryResolveNpc(hit.collider, out hitNpc) && object.ReferenceEquals(hitNpc, npc)
-                && Vector3.Distance(hit.point, reportedPoint) <= 1.0;
+                && Vector3.Distance(hit.point, reportedPoint) <= Core.NpcCombatPolicy.MaximumHitPointError;
         }
         private static bool FirstHit(Vector3 origin, Vector3 direction, float range, int mask,
             PlayerInventory owner, QuotaGun gun, RaycastHit[] buffer, out RaycastHit closest, out bool saturated)
@@ -234,7 +234,7 @@ namespace ChaosNight
                 // The shared policy decides between colliders at similar distances, taking
                 // ownership and NPC status into account; the shooter's own and the gun's colliders
                 // are passed as own.
-                if (global::ChaosNight.Core.NpcCombatPolicy.PreferObstruction(collider != null, own, candidate.distance, best, candidateIsNpc, bestIsNpc))
+                if (Core.NpcCombatPolicy.PreferObstruction(collider != null, own, candidate.distance, best, candidateIsNpc, bestIsNpc))
                 {
                     closest = candidate; best = candidate.distance; bestIsNpc = candidateIsNpc;
                 }

@@ -42,12 +42,12 @@ namespace ChaosNight
             try
             {
                 int state = (int)AccessTools.Field(coroutine.GetType(), "<>1__state").GetValue(coroutine);
-                GameManager managed = GameInstance.GetValue(null) as GameManager;
+                GameManager manager = GameInstance.GetValue(null) as GameManager;
                 // State 1 is the resumption point this check waits for; any mismatch leaves native
                 // behaviour alone.
-                if (state != 1 || !object.ReferenceEquals(managed, TimerOwner) || managed == null || !managed.isServer
-                    || !NetworkServer.active || managed.state != GameState.Casino || !managed.HasDayStarted
-                    || !(bool)Expired.GetValue(managed) || SceneManager.GetActiveScene().name != "CasinoScene") return;
+                if (state != 1 || !object.ReferenceEquals(manager, TimerOwner) || manager == null || !manager.isServer
+                    || !NetworkServer.active || manager.state != GameState.Casino || !manager.HasDayStarted
+                    || !(bool)Expired.GetValue(manager) || SceneManager.GetActiveScene().name != "CasinoScene") return;
                 plugin.PrepareExpiredTimerItems(ElevatorInstance.GetValue(null) as ElevatorManager);
                 plugin.TraceTimerReturn("Expired timer: native item cleanup and return sequence resumed.");
             }
@@ -86,19 +86,19 @@ namespace ChaosNight
             try
             {
             Plugin plugin = Plugin.Instance;
-            GameManager managed = GameInstance.GetValue(null) as GameManager;
-            bool serverScope = managed != null && elevator != null && managed.isServer && elevator.isServer
-                && object.ReferenceEquals(managed, TimerOwner) && object.ReferenceEquals(ElevatorInstance.GetValue(null), elevator)
-                && ServerSpawned(managed.netIdentity) && ServerSpawned(elevator.netIdentity)
+            GameManager manager = GameInstance.GetValue(null) as GameManager;
+            bool serverScope = manager != null && elevator != null && manager.isServer && elevator.isServer
+                && object.ReferenceEquals(manager, TimerOwner) && object.ReferenceEquals(ElevatorInstance.GetValue(null), elevator)
+                && ServerSpawned(manager.netIdentity) && ServerSpawned(elevator.netIdentity)
                 && elevator.gameObject.scene.handle == SceneManager.GetActiveScene().handle;
-            bool owner = NetworkServer.active && NetworkServer.localConnection != null
+            bool hostReady = NetworkServer.active && NetworkServer.localConnection != null
                 && NetworkServer.localConnection.isAuthenticated && NetworkServer.localConnection.isReady;
             bool enabled = serverScope && plugin != null && plugin.TimerReturnAllowed;
             // The enabled flag is also passed as partyReady, and serverScope as sameOwner; a null
             // manager counts as transitioning and a null elevator as busy.
-            bool allowed = TimerReturnPolicy.CanContinue(enabled, owner, TimerOwner != null, serverScope,
-                SceneManager.GetActiveScene().name == "CasinoScene", managed != null && managed.state == GameState.Casino && managed.HasDayStarted,
-                managed != null && (bool)Expired.GetValue(managed), managed == null || (bool)Transitioning.GetValue(managed),
+            bool allowed = TimerReturnPolicy.CanContinue(enabled, hostReady, TimerOwner != null, serverScope,
+                SceneManager.GetActiveScene().name == "CasinoScene", manager != null && manager.state == GameState.Casino && manager.HasDayStarted,
+                manager != null && (bool)Expired.GetValue(manager), manager == null || (bool)Transitioning.GetValue(manager),
                 elevator == null || elevator.isTeleporting, enabled,
                 elevator == null ? -1 : (int)Floor.GetValue(elevator), targetFloor);
             if (allowed) plugin.TraceTimerReturn("Expired timer at floor 0: continuing the native elevator and return-limo sequence.");
@@ -132,10 +132,10 @@ namespace ChaosNight
             object teleportTarget = code[candidate - 1].operand;
             // Labels move to the inserted first instruction so jumps that reached the ret now run
             // the check first.
-            var retry = new CodeInstruction(OpCodes.Ldarg_0); retry.labels.AddRange(code[candidate].labels); code[candidate].labels.Clear();
+            var loadElevator = new CodeInstruction(OpCodes.Ldarg_0); loadElevator.labels.AddRange(code[candidate].labels); code[candidate].labels.Clear();
             code.InsertRange(candidate, new[]
             {
-                retry, new CodeInstruction(OpCodes.Ldarg_1),
+                loadElevator, new CodeInstruction(OpCodes.Ldarg_1),
                 new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(ChaosTimerReturn), "ContinueSameFloor")),
                 new CodeInstruction(OpCodes.Brtrue, teleportTarget)
             });
