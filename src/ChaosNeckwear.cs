@@ -185,7 +185,7 @@ namespace ChaosNight
                 wear.Parts = parts;
                 wear.PartMeshes = new Mesh[parts.Length];
                 wear.PartRelative = new Matrix4x4[parts.Length];
-                if (!wear.Source.isReadable || !wear.Garment.isReadable || wear.Source.vertexCount > 32768 || wear.Garment.vertexCount > 32768) return;
+                if (!wear.Source.isReadable || !wear.Garment.isReadable || wear.Source.vertexCount > NeckwearEnvelope.MaximumVertices || wear.Garment.vertexCount > NeckwearEnvelope.MaximumVertices) return;
 
                 var body = new List<NeckPoint>();
                 var indices = new List<int>();
@@ -203,7 +203,7 @@ namespace ChaosNight
                     // Combined clothing is capped at 32768 vertices and 196608 triangle indices,
                     // which is 65536 triangles; going over throws, and the catch below restores
                     // the original.
-                    if (body.Count + source.vertexCount > 32768) throw new ArgumentException("Clothing detail vertex limit.");
+                    if (body.Count + source.vertexCount > NeckwearEnvelope.MaximumVertices) throw new ArgumentException("Clothing detail vertex limit.");
                     var start = body.Count;
                     foreach (var vertex in source.vertices)
                     {

@@ -148,9 +148,8 @@ namespace ChaosNight
             // and at most 512 keys.
             if (disposed || token == null || token.Length > 128 ||
                 keys == null || keys.Length > 512) return;
-            bool clear = NpcCombatPolicy.ClearDeathEpoch(token, keys.Length,
-                enabled);
-            if (clear)
+            if (NpcCombatPolicy.ClearDeathEpoch(token, keys.Length,
+                enabled))
             {
                 ResetAuthoritativeDeaths();
                 return;
@@ -258,7 +257,7 @@ namespace ChaosNight
             SyncList<NPC> npcs = NativeNpcs();
             // Above 512 NPCs nothing is processed, matching the cap used in slot mapping and
             // corpse tracking.
-            if (npcs == null || npcs.Count > 512) { panic.Reset(false); return; }
+            if (npcs == null || npcs.Count > NpcCombatPolicy.MaximumNpcs) { panic.Reset(false); return; }
             panic.Tick(true, npcs);
             // Corpses are only built once every NPC has a consistent key; one unmapped NPC pauses
             // this for the whole tick.
@@ -316,7 +315,7 @@ namespace ChaosNight
 
         bool CacheStableKeys(SyncList<NPC> npcs)
         {
-            if (npcs == null || npcs.Count > 512) return false;
+            if (npcs == null || npcs.Count > NpcCombatPolicy.MaximumNpcs) return false;
             bool stale = false;
             foreach (NPC npc in npcs)
             {
@@ -336,7 +335,7 @@ namespace ChaosNight
             if (!stale) return true;
 
             int[] floors = new int[npcs.Count];
-            int[] transforms = new int[npcs.Count];
+            int[] holderIds = new int[npcs.Count];
             bool[] registered = new bool[npcs.Count];
             string[] remembered = new string[npcs.Count];
             string[] output;
@@ -353,13 +352,13 @@ namespace ChaosNight
                 // the list.
                 if (floor == null || !seenNpcs.Add(npc)) return false;
                 floors[i] = floor.floorIndex;
-                transforms[i] = parent.GetInstanceID();
+                holderIds[i] = parent.GetInstanceID();
                 registered[i] = true;
                 // Earlier keys are passed in so the policy can keep them where it is able to.
                 stableKeys.TryGetValue(npc, out remembered[i]);
                 transformByIndex[i] = parent;
             }
-            if (!NpcCombatPolicy.TryMapSlots(floors, transforms, registered,
+            if (!NpcCombatPolicy.TryMapSlots(floors, holderIds, registered,
                 remembered, out output)) return false;
 
             // The caches are replaced only after the mapping fully succeeds, so a failure never
@@ -405,13 +404,13 @@ namespace ChaosNight
             bool heldSpawnedGun = gun != null && gun.netId != 0 &&
                 holder != null && identity != null &&
                 object.ReferenceEquals(holder.netIdentity, identity) &&
-                holder.holdingItem == (Item)gun && !gun.isInPocket &&
+                holder.holdingItem == gun && !gun.isInPocket &&
                 NetworkServer.spawned.TryGetValue(gun.netId, out spawnedGun) &&
                 object.ReferenceEquals(spawnedGun, gun.netIdentity);
             NetworkIdentity spawnedNpc;
             bool registeredCasinoNpc = npc != null && npc.isServer &&
                 npc.isActiveAndEnabled && npc.netId != 0 &&
-                stableKey != null && npcs != null && npcs.Count <= 512 &&
+                stableKey != null && npcs != null && npcs.Count <= NpcCombatPolicy.MaximumNpcs &&
                 npcs.Contains(npc) &&
                 npc.GetComponent<Rigidbody>() != null &&
                 NetworkServer.spawned.TryGetValue(npc.netId,
@@ -572,11 +571,11 @@ namespace ChaosNight
             if (systems.Length == 0 || systems.Length > 4) return;
             // Faces back along the shot and slightly up; a near-zero direction, as from Tick's
             // sync bursts, uses no rotation.
-            Quaternion normal = direction.sqrMagnitude > 0.01f ?
+            Quaternion rotation = direction.sqrMagnitude > 0.01f ?
                 Quaternion.LookRotation(-direction + Vector3.up * 0.35f) :
                 Quaternion.identity;
             GameObject instance = UnityEngine.Object.Instantiate(prefab,
-                point, normal);
+                point, rotation);
             blood.Add(instance);
             // Copied scripts are destroyed so that nothing runs on enable; the particles are
             // driven by hand below.

@@ -77,13 +77,12 @@ namespace ChaosNight
                             });
                         break;
                     case "bet_it_all":
-                        var allIn = new UiProgress
+                        result.Add(new UiProgress
                         {
                             Caption = state.BetItAllUsed
                                 ? "Crew all-in used today"
                                 : "1 shared all-in available today"
-                        };
-                        result.Add(allIn);
+                        });
                         break;
                     case "closing_time":
                     case "pressure_cooker":

@@ -21,7 +21,7 @@ namespace ChaosNight
         {
             if (settings == null || rules == null || settings.floorData == null || settings.floorData.Count == 0)
                 throw new InvalidOperationException("The native ticket schedule is unavailable.");
-            if (day < 1 || day > 9999)
+            if (day < 1 || day > NativeSessionReset.MaximumDay)
                 throw new ArgumentOutOfRangeException("day");
             if (rules.startingTickets < 0 || settings.dailyTicketReward < 0)
                 throw new InvalidOperationException("The native ticket schedule contains a negative grant.");

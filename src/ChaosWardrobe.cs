@@ -238,10 +238,10 @@ namespace ChaosNight
                     copy.transform.localPosition = image.transform.localPosition;
                     copy.transform.localRotation = image.transform.localRotation;
                     copy.transform.localScale = image.transform.localScale;
-                    var image2 = copy.AddComponent<SpriteRenderer>();
-                    image2.sprite = image.sprite; image2.sharedMaterial = image.sharedMaterial;
-                    image2.color = image.color; image2.flipX = image.flipX; image2.flipY = image.flipY;
-                    image2.sortingLayerID = image.sortingLayerID; image2.sortingOrder = image.sortingOrder; image2.enabled = image.enabled;
+                    var copiedImage = copy.AddComponent<SpriteRenderer>();
+                    copiedImage.sprite = image.sprite; copiedImage.sharedMaterial = image.sharedMaterial;
+                    copiedImage.color = image.color; copiedImage.flipX = image.flipX; copiedImage.flipY = image.flipY;
+                    copiedImage.sortingLayerID = image.sortingLayerID; copiedImage.sortingOrder = image.sortingOrder; copiedImage.enabled = image.enabled;
                 }
 
                 var backing = slot.AddComponent<ChaosWardrobeSlot>();

@@ -231,21 +231,21 @@ internal static class NativeSessionReset
         var history = NetworkSingleton<MoneyDisplayAndFeedbacks>.Instance;
         if (history != null)
         {
-            long mantissa, compact; double exponent;
+            long amount, exponent; double mantissa;
             var lobby = Resources.Load<LobbySettings>("LobbySettings");
             foreach (var profit in history.GetProfitHistorySnapshot())
             {
                 BigNumber value = profit.Value;
-                value.WriteSave(out mantissa, out exponent, out compact);
+                value.WriteSave(out amount, out mantissa, out exponent);
                 // Without LobbySettings or a matching player, playerName is stored as null.
                 PlayerInfo player = lobby == null ? null : lobby.GetPlayerBySteamId(profit.Key);
                 data.profitHistory.Add(new ProfitHistorySaveData
                 {
                     steamId = profit.Key.ToString(),
                     playerName = player == null ? null : player.playerName,
-                    profitAmount = mantissa,
-                    profitAmountM = exponent,
-                    profitAmountE = compact
+                    profitAmount = amount,
+                    profitAmountM = mantissa,
+                    profitAmountE = exponent
                 });
             }
         }

@@ -138,9 +138,8 @@ namespace ChaosNight
             if (horizontal < 1e-8 || y < minY - 1e-8 || y > maxY + 1e-8) return 0;
             x /= horizontal; z /= horizontal;
             double best = 0;
-            foreach (Edge raw in slices[Band(y)])
+            foreach (Edge edge in slices[Band(y)])
             {
-                Edge edge = raw;
                 double dx = edge.B.X - edge.A.X, dz = edge.B.Z - edge.A.Z;
                 double determinant = Cross(x, z, dx, dz);
                 // The edge runs parallel to the ray. It counts only if it lies on the ray's line,

@@ -30,8 +30,8 @@ namespace ChaosNight
             if (owner == null || !owner.PoliceBailHoldsProgress || __instance == null) return true;
             // The patched method is a compiler-generated iterator, so the owning GameManager is
             // read from its captured "<>4__this" field.
-            FieldInfo owner_field = AccessTools.Field(__instance.GetType(), "<>4__this");
-            GameManager manager = owner_field == null ? null : owner_field.GetValue(__instance) as GameManager;
+            FieldInfo ownerField = AccessTools.Field(__instance.GetType(), "<>4__this");
+            GameManager manager = ownerField == null ? null : ownerField.GetValue(__instance) as GameManager;
             // Only the live server-side GameManager is held; clients and stale instances run the
             // original timer step unchanged.
             if (manager == null || !object.ReferenceEquals(manager, GameManager.Instance) || !manager.isServer) return true;
