@@ -20,7 +20,7 @@ namespace ChaosNight
                 (ui!=null&&ui.WantsWorldInputBlocked)||PoliceBailBlocksInput;
             // Held inputs are released and the layer is saved only on the transition into a
             // blocked state. Later frames keep the saved layer.
-            if(blocked&&!uiWasOpen)
+            if(blocked&&!inputWasBlocked)
             {
                 if(InputEvents.OnMoveEvent!=null)
                     InputEvents.OnMoveEvent(Vector2.zero);
@@ -55,11 +55,11 @@ namespace ChaosNight
             // is still UI_INPUT.
             if(blocked)
                 InputEvents.ActiveLayer=InputLayer.UI_INPUT;
-            else if(uiWasOpen&&InputEvents.ActiveLayer==
+            else if(inputWasBlocked&&InputEvents.ActiveLayer==
                 InputLayer.UI_INPUT)
                 InputEvents.ActiveLayer=previousLayer;
-            // uiWasOpen holds the previous frame's blocked state for edge detection.
-            uiWasOpen=blocked;
+            // inputWasBlocked holds the previous frame's blocked state for edge detection.
+            inputWasBlocked=blocked;
         }
 
         private void LateUpdate()
@@ -663,8 +663,7 @@ namespace ChaosNight
                         // Amount is scaled by the same accepted/requested ratio, so the relative
                         // record stays consistent with the cash actually bound. A ratio of 1
                         // leaves it unchanged.
-                        BigNumber acceptedRatio=accepted/requested;
-                        double adjusted=acceptedRatio.ToDouble();
+                        double adjusted=(accepted/requested).ToDouble();
                         if(double.IsNaN(adjusted)||double.IsInfinity(adjusted)||
                             adjusted<=0d)
                             throw new InvalidOperationException(

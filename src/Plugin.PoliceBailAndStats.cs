@@ -86,10 +86,10 @@ namespace ChaosNight
             policeBailState = ChaosJson.Read<PoliceBailJournalState>(ChaosJson.Write(value));
             // Only incidents from the current generation are kept; records from other generations
             // are dropped before anything is restored into the coordinator.
-            List<PoliceBailIncidentRecord> legacy = new List<PoliceBailIncidentRecord>();
+            List<PoliceBailIncidentRecord> kept = new List<PoliceBailIncidentRecord>();
             foreach (PoliceBailIncidentRecord item in policeBailState.Incidents)
-                if (item.Generation == policeBailGeneration) legacy.Add(item);
-            policeBailState.Incidents = legacy.ToArray();
+                if (item.Generation == policeBailGeneration) kept.Add(item);
+            policeBailState.Incidents = kept.ToArray();
             // The journal's restart snapshot is used only when no day-start snapshot is loaded
             // yet, so an existing one is never overwritten.
             if (string.IsNullOrEmpty(dayStartNativeJson)) {
@@ -182,7 +182,7 @@ namespace ChaosNight
             else if (reason == "Arrest") kind = PoliceBailReason.Arrest;
             else return false;
             // Incidents are capped at 256 per day to bound the journal size.
-            if (incident <= 0 || PoliceBailHold(player) != null || policeBailState.Incidents.Length >= 256)
+            if (incident <= 0 || PoliceBailHold(player) != null || policeBailState.Incidents.Length >= PoliceBailCoordinator.MaximumCommittedIncidents)
                 return false;
             ulong[] voters;
             SessionIdentityStatus status;
@@ -271,7 +271,7 @@ namespace ChaosNight
             try {
                 // The restart save is prepared before the reservation is consumed, so a bad
                 // snapshot throws while the request is still Reserved.
-                SaveData stake = PoliceBailCash.Prepare(policeBailState.RestartNativeJson, data,
+                SaveData restart = PoliceBailCash.Prepare(policeBailState.RestartNativeJson, data,
                     policeBailState.Day, PoliceOriginalCash);
                 if (current.Phase == PoliceBailPhase.Reserved) {
                     if (!policeBail.MarkRestartQueued(policeBailPlan, Time.unscaledTime))
@@ -288,7 +288,7 @@ namespace ChaosNight
                 // Resume is cleared before the reload so a resumed AwaitingHome request does not
                 // reload again on the next tick.
                 policeBailResume = false;
-                StartSessionReload(stake, false);
+                StartSessionReload(restart, false);
                 sessionControlNote = "Bail paid. Returning everyone to bed on day "
                     + policeBailState.Day + ".";
                 PoliceBailChanged();
@@ -312,11 +312,11 @@ namespace ChaosNight
                 throw new IOException("The bail checkpoint could not be saved safely.");
             string path = NativePath(data.saveName);
             if (path == null || !File.Exists(path)) throw new IOException("The native bail save is unavailable.");
-            string native;
-            ChaosCheckpoint checkpoint = saves.Load(data.saveName, File.ReadAllText(path), out native);
+            string hold;
+            ChaosCheckpoint checkpoint = saves.Load(data.saveName, File.ReadAllText(path), out hold);
             // The checkpoint on disk must load fully into a companion record, and its bail JSON
             // must hash equal to the in-memory state; any mismatch aborts the save.
-            if (native != null || checkpoint == null || string.IsNullOrEmpty(checkpoint.PoliceBailJson)
+            if (hold != null || checkpoint == null || string.IsNullOrEmpty(checkpoint.PoliceBailJson)
                 || ChaosSave.Hash(checkpoint.PoliceBailJson) != ChaosSave.Hash(ChaosJson.Write(policeBailState)))
                 throw new IOException("The exact native bail save and companion receipt did not match.");
         }
@@ -383,8 +383,8 @@ namespace ChaosNight
         private void TickPoliceBailInput()
         {
             bool visible = PoliceBailReceiptVisible;
-            if (policeBailLastBlocked && !visible) policeBailClosedFrame = Time.frameCount;
-            policeBailLastBlocked = visible;
+            if (policeBailLastVisible && !visible) policeBailClosedFrame = Time.frameCount;
+            policeBailLastVisible = visible;
             bool pressed = policeBailELatched;
             policeBailELatched = false;
             if (!pressed || !visible || Time.unscaledTime < policeBailNextAck || network == null) return;
@@ -429,18 +429,18 @@ namespace ChaosNight
             // Receipts are bounded to at most 6 crew members and positive ids, revision and day.
             if (view.PoliceBailRequestId <= 0 || view.PoliceBailRevision <= 0 || view.PoliceBailDay < 1
                 || view.PoliceBailCrew == null || view.PoliceBailCrew.Length == 0
-                || view.PoliceBailCrew.Length > 6 || view.PoliceBailContinued == null
+                || view.PoliceBailCrew.Length > PoliceBailCoordinator.MaximumPlayers || view.PoliceBailContinued == null
                 || view.PoliceBailWaived == null) throw new InvalidDataException("Invalid bail receipt.");
             HashSet<ulong> crew = new HashSet<ulong>();
             foreach (ulong id in view.PoliceBailCrew)
                 if (id == 0 || !crew.Add(id)) throw new InvalidDataException("Invalid bail crew.");
             // One set covers both lists, so a player cannot appear as both continued and waived,
             // or twice in either.
-            HashSet<ulong> receipts = new HashSet<ulong>();
+            HashSet<ulong> resolved = new HashSet<ulong>();
             foreach (ulong id in view.PoliceBailContinued)
-                if (!crew.Contains(id) || !receipts.Add(id)) throw new InvalidDataException("Invalid bail acknowledgement.");
+                if (!crew.Contains(id) || !resolved.Add(id)) throw new InvalidDataException("Invalid bail acknowledgement.");
             foreach (ulong id in view.PoliceBailWaived)
-                if (!crew.Contains(id) || !receipts.Add(id)) throw new InvalidDataException("Invalid bail disconnect receipt.");
+                if (!crew.Contains(id) || !resolved.Add(id)) throw new InvalidDataException("Invalid bail disconnect receipt.");
             foreach (string value in new string[] { view.PoliceBailFee, view.PoliceBailOriginal,
                 view.PoliceBailRemaining, view.PoliceBailStatus }) {
                 if (value == null || value.Length > 512) throw new InvalidDataException("Invalid bail receipt wording.");
@@ -604,7 +604,7 @@ namespace ChaosNight
             statsRunStore = runStore;
             statsRunPath = runPath;
             statsSaveKey = saveKey;
-            statsIndexPath = Path.Combine(StatsDirectory, "save-" + saveKey + ".json");
+            statsIndexPath = indexPath;
             statsIndexStore = index;
             statsIndexDirty = false;
             // With 32 cached runs, a new key clears the whole cache instead of evicting one entry.

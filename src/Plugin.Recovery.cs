@@ -113,10 +113,6 @@ namespace ChaosNight
         private static readonly FieldInfo NativeChallengeParent = AccessTools.Field(typeof(ChallengeManager), "activeChallengeListParent");
         private static readonly FieldInfo NativeUpgradeInstance = AccessTools.Field(typeof(UpgradeUI), "_instance");
         private static readonly FieldInfo NativeUpgradeParent = AccessTools.Field(typeof(UpgradeUI), "entryParent");
-        /// <summary>
-        /// NativeTransition and NativeTransitionField both resolve the same field.
-        /// </summary>
-        private static readonly FieldInfo NativeTransition = AccessTools.Field(typeof(GameManager), "_isTransitioning");
         private static readonly MethodInfo SetQuotaMethod = AccessTools.PropertySetter(typeof(GameManager), "currentQuota");
         private static readonly MethodInfo GetDurationMethod = AccessTools.PropertyGetter(typeof(GameManager), "DayDuration");
         private static readonly FieldInfo SaveDataField = AccessTools.Field(typeof(SaveManager), "currentSaveData");

@@ -47,14 +47,14 @@ namespace ChaosNight
             foreach (var connection in NetworkServer.connections.Values)
             {
                 proofs.Add(SessionPlayerProof(connection));
-                if (proofs.Count > 32)
+                if (proofs.Count > VoteCoordinator.MaximumMembers)
                 {
                     status = SessionIdentityStatus.TooManyPlayers;
                     return false;
                 }
             }
             return SessionIdentity.TryRoster(
-                proofs, 32, out players, out status);
+                proofs, VoteCoordinator.MaximumMembers, out players, out status);
         }
 
         /// <summary>
@@ -455,9 +455,9 @@ namespace ChaosNight
             // Gun and bail recovery only apply to a fresh run; a restart uses no-op closures.
             var restoreGun = fresh && gunReload != null
                 ? gunReload.CaptureResetRecovery() : () => { };
-            var familyBeforeFresh = GetSaveData();
-            var restoreBail = fresh && policeBailJournal != null && familyBeforeFresh != null
-                ? policeBailJournal.CaptureRecovery(familyBeforeFresh.saveName, familyBeforeFresh.seed)
+            var saveBeforeFresh = GetSaveData();
+            var restoreBail = fresh && policeBailJournal != null && saveBeforeFresh != null
+                ? policeBailJournal.CaptureRecovery(saveBeforeFresh.saveName, saveBeforeFresh.seed)
                 : () => { };
             Engine retryEngine = null;
             int retryConsumedDay;
@@ -685,7 +685,7 @@ namespace ChaosNight
                 && restartVote.State.Status != VoteStatus.Passed)
                 return;
             var manager = Extensions.NetworkSingleton<GameManager>.Instance;
-            // A vote is tied to the current casino day, so leaving DAY or entering a transition
+            // A vote is tied to the current casino day, so leaving the casino day or entering a transition
             // cancels it.
             if (manager == null || manager.state != GameState.Casino || NativeTransitioning)
             {
@@ -729,7 +729,7 @@ namespace ChaosNight
             view.FreshRunHint = freshHold ?? sessionControlNote
                 ?? "Replaces the current run. A recovery backup is saved before anything changes.";
             view.FreshRunMinDay = 1;
-            view.FreshRunMaxDay = 9999;
+            view.FreshRunMaxDay = NativeSessionReset.MaximumDay;
             view.FreshRunDefaultDay = "1";
             string recommendedCash;
             // The recommended starting cash is filled in only for the host.
@@ -779,7 +779,7 @@ namespace ChaosNight
         static void ValidateVoteView(UiState view)
         {
             if (view.VoteMembers == null || view.VoteVoters == null
-                || view.VoteMembers.Length > 32
+                || view.VoteMembers.Length > VoteCoordinator.MaximumMembers
                 || view.VoteVoters.Length > view.VoteMembers.Length || view.VoteId < 0
                 || view.VoteYes < 0 || view.VoteNo < 0
                 || view.VotePlayers != view.VoteMembers.Length

@@ -52,25 +52,25 @@ private Action CaptureStatsRecovery() { var beforeRun=statsRun;var beforeStore=s
 /// If building the view left an error, a view with no ledger is shown on top so that the error
 /// status is what the player sees.
 /// </summary>
-private void RequestStats(StatsQuery query) { StatsSafe(() => { ulong local=StatsLocalPlayer();if(query.Scope==1){EnsureStatsLifetime();ui.PresentStats(BuildStatsView(query,statsLifetime,local));return;}if(NetworkServer.active){EnsureStatsRun();ui.PresentStats(BuildStatsView(query,statsRun,local));return;}if(network==null||!network.RequestStats(query))ui.PresentStats(BuildStatsView(query,null,local)); }); if(!string.IsNullOrEmpty(statsError))ui.PresentStats(BuildStatsView(query,null,StatsLocalPlayer())); }
+private void RequestStats(StatsQuery query) { StatsSafe(() => { ulong local=StatsLocalPlayer();if(query.Scope==StatsQueryScope.Player){EnsureStatsLifetime();ui.PresentStats(BuildStatsView(query,statsLifetime,local));return;}if(NetworkServer.active){EnsureStatsRun();ui.PresentStats(BuildStatsView(query,statsRun,local));return;}if(network==null||!network.RequestStats(query))ui.PresentStats(BuildStatsView(query,null,local)); }); if(!string.IsNullOrEmpty(statsError))ui.PresentStats(BuildStatsView(query,null,StatsLocalPlayer())); }
 /// <summary>
 /// The reply is built only for a connection whose session proof resolves to a player id; unresolved
 /// requests are dropped without any reply.
 /// </summary>
-private void ReceiveStatsQuery(StatsQuery query,NetworkConnectionToClient connection) { ulong local;if(!ChaosNight.Core.SessionIdentity.TryResolve(SessionPlayerProof(connection),out local))return;StatsSafe(()=>{EnsureStatsRun();network.ReplyStats(connection,BuildStatsView(query,statsRun,local));});if(!string.IsNullOrEmpty(statsError))network.ReplyStats(connection,BuildStatsView(query,null,local)); }
+private void ReceiveStatsQuery(StatsQuery query,NetworkConnectionToClient connection) { ulong requester;if(!ChaosNight.Core.SessionIdentity.TryResolve(SessionPlayerProof(connection),out requester))return;StatsSafe(()=>{EnsureStatsRun();network.ReplyStats(connection,BuildStatsView(query,statsRun,requester));});if(!string.IsNullOrEmpty(statsError))network.ReplyStats(connection,BuildStatsView(query,null,requester)); }
 private void ReceiveStatsView(StatsView view) { if(ui!=null&&view.LocalPlayerId==StatsLocalPlayer())ui.PresentStats(view); }
 private StatsView BuildStatsView(StatsQuery query,StatsLedger ledger,ulong local) {
 // Ledger rows are listed first and the HashSet drops duplicate players; the option list is capped
 // at 32 entries here and in the steps below.
 var options=new List<StatsPlayerOption>();var seen=new HashSet<ulong>();if(ledger!=null)foreach(var row in ledger.State.Rows)if(seen.Add(row.Player))options.Add(new StatsPlayerOption{Id=row.Player,Name=string.IsNullOrEmpty(row.PlayerName)?"Player":row.PlayerName,LifetimeAvailable=row.Player==local});
-if(NetworkServer.active&&query.Scope==0)foreach(var conn in NetworkServer.connections.Values){ulong id;if(options.Count>=32||!ChaosNight.Core.SessionIdentity.TryResolve(SessionPlayerProof(conn),out id)||!seen.Add(id))continue;var profile=conn.identity.GetComponent<PlayerProfile>();options.Add(new StatsPlayerOption{Id=id,Name=StatsLedger.CleanName(profile.playerName),LifetimeAvailable=id==local});}
+if(NetworkServer.active&&query.Scope==StatsQueryScope.Host)foreach(var conn in NetworkServer.connections.Values){ulong id;if(options.Count>=32||!ChaosNight.Core.SessionIdentity.TryResolve(SessionPlayerProof(conn),out id)||!seen.Add(id))continue;var profile=conn.identity.GetComponent<PlayerProfile>();options.Add(new StatsPlayerOption{Id=id,Name=StatsLedger.CleanName(profile.playerName),LifetimeAvailable=id==local});}
 // The local player is always offered when not yet listed and there is room, so lifetime stats stay
 // reachable even with an empty run.
 if(local!=0&&!seen.Contains(local)&&options.Count<32)options.Add(new StatsPlayerOption{Id=local,Name="You",LifetimeAvailable=true});
-ulong target=query.Scope==1?local:query.PlayerId;
+ulong target=query.Scope==StatsQueryScope.Player?local:query.PlayerId;
 // The games array is fixed at 17 entries, and each index is taken as a CasinoGameType value by
 // StatsGameName.
-var view=new StatsView{RequestId=query.RequestId,Scope=query.Scope,PlayerId=target,LocalPlayerId=local,Status=!string.IsNullOrEmpty(statsError)?statsError:ledger==null?"Join a compatible lobby to view this run.":"Stats loaded. Refresh after more games.",PeriodLabel=query.Scope==1?"Your lifetime · all saves and hosts":"Current run · includes restarted-day attempts",PrivacyHint="Your lifetime stats stay on this computer across runs and hosts.",Players=options.ToArray(),Summary=StatsTotalsFor(ledger==null?new StatsRow():ledger.Summarize(target,-1)),Games=new StatsGameView[17]};
+var view=new StatsView{RequestId=query.RequestId,Scope=query.Scope,PlayerId=target,LocalPlayerId=local,Status=!string.IsNullOrEmpty(statsError)?statsError:ledger==null?"Join a compatible lobby to view this run.":"Stats loaded. Refresh after more games.",PeriodLabel=query.Scope==StatsQueryScope.Player?"Your lifetime · all saves and hosts":"Current run · includes restarted-day attempts",PrivacyHint="Your lifetime stats stay on this computer across runs and hosts.",Players=options.ToArray(),Summary=StatsTotalsFor(ledger==null?new StatsRow():ledger.Summarize(target,-1)),Games=new StatsGameView[StatsLedger.NativeGameTypes]};
 for(int game=0;game<view.Games.Length;game++)view.Games[game]=new StatsGameView{GameId=game,Name=StatsGameName(game),Totals=StatsTotalsFor(ledger==null?new StatsRow():ledger.Summarize(target,game))};
 return view; }
 /// <summary>
@@ -96,19 +96,19 @@ internal void ClearStatsWagers(){ statsWagers.Clear(); }
 /// </summary>
 private void TickDailyNegatives(){ float now=Time.time;double elapsed=Math.Max(0,now-lastNegativeTime);lastNegativeTime=now;
 if(!(NetworkServer.active&&compatible&&inDay&&!daySuspended&&!sessionResetActive&&engine!=null&&String.IsNullOrEmpty(holdReason)))return;
-GameManager game=Extensions.NetworkSingleton<GameManager>.Instance;if(game==null||game.state!=GameState.Casino||!game.HasDayStarted||Time.timeScale<=0||NativeTransition==null||(bool)NativeTransition.GetValue(game)||network==null||!network.ReadyForChaos)return;
+GameManager game=Extensions.NetworkSingleton<GameManager>.Instance;if(game==null||game.state!=GameState.Casino||!game.HasDayStarted||Time.timeScale<=0||NativeTransitionField==null||(bool)NativeTransitionField.GetValue(game)||network==null||!network.ReadyForChaos)return;
 // Timers only advance while some timed risk is still open. The popup refreshes at most once per
 // second.
 Safe(()=>{bool active=false;foreach(var pending in engine.State.Negatives)if(pending.Timed&&!pending.Completed&&!pending.Failed){active=true;break;}if(active){var expired=engine.TickNegatives(elapsed);if(expired.Count>0){Apply(expired);Changed();}}if(engine.State.PendingPenaltyRewards.Count>0)Apply(new List<Reward>(engine.State.PendingPenaltyRewards));if(active&&now>=nextNegativePresentation){nextNegativePresentation=now+1;Changed();}});
 }
 private static string NegativeHud(RunState state){if(state==null||state.Negatives==null||state.Negatives.Count==0)return "";int pending=0;foreach(var risk in state.Negatives)if(!risk.Completed&&!risk.Failed)pending++;return pending==0?"Risks resolved":pending+(pending==1?" risk task":" risk tasks")+" · Tab for details";}
-private void ReceiveCompletion(CompletionNotice notice){ if(ui==null||notice==null)return;string task=DisplayText(notice.Task,128);string actor=DisplayText(notice.Actor,96);string amount=DisplayText(notice.Amount,64);if(notice.IsGunPurchase()){ui.ShowGunPurchaseCompletion("Gun purchased",actor+" bought a gun for 1 ticket.\nCollect it from the elevator item guy. Pickup is free.");return;}ui.ShowCompletion(notice.Penalty?"Daily task missed":"Bonus paid",task+"\n"+actor+(notice.Penalty?" · Team lost ":" · Added ")+amount+" shared cash",notice.Penalty); }
-private void PrepareRewardActor(Reward reward){ if(!string.IsNullOrEmpty(reward.ActorName))return;var player=ResolveRewardPlayer(reward.Actor);reward.ActorName=player==null?(reward.Actor==0?"Team":"A starting player"):DisplayText(player.playerName,96);if(string.IsNullOrEmpty(reward.ActorName))reward.ActorName="A starting player"; }
+private void ReceiveCompletion(CompletionNotice notice){ if(ui==null||notice==null)return;string task=DisplayText(notice.Task,ChaosNetwork.MaxCompletionTaskBytes);string actor=DisplayText(notice.Actor,ChaosNetwork.MaxCompletionActorBytes);string amount=DisplayText(notice.Amount,ChaosNetwork.MaxCompletionAmountBytes);if(notice.IsGunPurchase()){ui.ShowGunPurchaseCompletion("Gun purchased",actor+" bought a gun for 1 ticket.\nCollect it from the elevator item guy. Pickup is free.");return;}ui.ShowCompletion(notice.Penalty?"Daily task missed":"Bonus paid",task+"\n"+actor+(notice.Penalty?" · Team lost ":" · Added ")+amount+" shared cash",notice.Penalty); }
+private void PrepareRewardActor(Reward reward){ if(!string.IsNullOrEmpty(reward.ActorName))return;var player=ResolveRewardPlayer(reward.Actor);reward.ActorName=player==null?(reward.Actor==0?"Team":"A starting player"):DisplayText(player.playerName,ChaosNetwork.MaxCompletionActorBytes);if(string.IsNullOrEmpty(reward.ActorName))reward.ActorName="A starting player"; }
 /// <summary>
 /// Notices are merged by day, round, description, actor and penalty flag, and their cash is summed.
 /// The buffer is flushed once it reaches 16 keys, before a new key is added.
 /// </summary>
-private void QueuePaidNotice(Reward reward,BigNumber actual,bool penalty){ bool publicReward=reward.TaskCompleted||reward.Description=="Vault cash grant"||reward.Description=="Golden Payout"||reward.Description=="House Refund"||reward.Description=="House Credit";if(!penalty&&!publicReward)return;var key=reward.Day+"/"+reward.Round+"/"+reward.Description+"/"+reward.Actor+"/"+penalty;PaidNotice notice;if(!paidNotices.TryGetValue(key,out notice)){if(paidNotices.Count>=16)FlushPaidNotices();string label=reward.Description??"Chaos reward";if(!penalty&&reward.TaskCompleted&&!reward.NpcKill)label=label.Replace(" complete","")+" completed";notice=new PaidNotice{Task=DisplayText(label,128),Actor=reward.ActorName??"Team",Cash=BigNumber.Zero,Penalty=penalty};paidNotices.Add(key,notice);}notice.Cash+=actual; }
+private void QueuePaidNotice(Reward reward,BigNumber actual,bool penalty){ bool publicReward=reward.TaskCompleted||reward.Description=="Vault cash grant"||reward.Description=="Golden Payout"||reward.Description=="House Refund"||reward.Description=="House Credit";if(!penalty&&!publicReward)return;var key=reward.Day+"/"+reward.Round+"/"+reward.Description+"/"+reward.Actor+"/"+penalty;PaidNotice notice;if(!paidNotices.TryGetValue(key,out notice)){if(paidNotices.Count>=16)FlushPaidNotices();string label=reward.Description??"Chaos reward";if(!penalty&&reward.TaskCompleted&&!reward.NpcKill)label=label.Replace(" complete","")+" completed";notice=new PaidNotice{Task=DisplayText(label,ChaosNetwork.MaxCompletionTaskBytes),Actor=reward.ActorName??"Team",Cash=BigNumber.Zero,Penalty=penalty};paidNotices.Add(key,notice);}notice.Cash+=actual; }
 private void FlushPaidNotices(){foreach(var notice in paidNotices.Values){try{if(network!=null)network.BroadcastCompletion(new CompletionNotice{Task=notice.Task,Actor=notice.Actor,Amount=MoneyFormatter.FormatWithDollar(notice.Cash,false),Penalty=notice.Penalty});}catch(Exception ex){Logger.LogWarning("Completion popup could not be sent: "+ex.Message);}}paidNotices.Clear();}
 private void ApplyPenalty(Reward reward, MoneyManager money) {
     bool pending=false;foreach(var owned in engine.State.PendingPenaltyRewards){if(ReferenceEquals(owned,reward)){pending=true;break;}}
@@ -124,7 +124,7 @@ private void ApplyPenalty(Reward reward, MoneyManager money) {
     // Subtracting and adding back rounds the request to what the balance can actually remove; up
     // to three shrinks by a tiny factor keep the removable amount from exceeding the raw penalty
     // when precision rounds upward.
-    BigNumber allowed=current-(current-request); for(int exact=0;allowed>raw&&exact<3;exact++){request*=0.999999999999;allowed=current-(current-request);}
+    BigNumber allowed=current-(current-request); for(int attempt=0;allowed>raw&&attempt<3;attempt++){request*=0.999999999999;allowed=current-(current-request);}
     double fraction=(allowed/originalQuota).ToDouble();
     // The charge goes through only if it stays within the raw amount and its share of the original
     // quota does not exceed the reserved fraction, with a 1e-9 allowance for floating-point slack.

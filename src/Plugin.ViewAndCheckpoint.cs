@@ -297,7 +297,7 @@ namespace ChaosNight
             UiState missing = ChaosJson.Read<UiState>("{\"Choices\":[]}");
             // A UiState with missing fields must read back as false or null. The whole snapshot
             // must stay within 16384 UTF-8 bytes.
-            if (loadedPlain.ActionHint != plain.ActionHint || loadedPlain.RewardSummary != plain.RewardSummary || loadedPlain.CashSummary != plain.CashSummary || loadedPlain.SettingsHint != plain.SettingsHint || !loadedPlain.AllInEnabled || !loadedPlain.AllInAvailable || missing == null || missing.AllInEnabled || missing.AllInAvailable || loadedPlain.RerollModifierHint != plain.RerollModifierHint || loadedPlain.RerollContractHint != plain.RerollContractHint || loadedPlain.RerollPerksHint != plain.RerollPerksHint || missing == null || missing.ActionHint != null || Encoding.UTF8.GetByteCount(MakeSnapshot()) > 16384)
+            if (loadedPlain.ActionHint != plain.ActionHint || loadedPlain.RewardSummary != plain.RewardSummary || loadedPlain.CashSummary != plain.CashSummary || loadedPlain.SettingsHint != plain.SettingsHint || !loadedPlain.AllInEnabled || !loadedPlain.AllInAvailable || missing == null || missing.AllInEnabled || missing.AllInAvailable || loadedPlain.RerollModifierHint != plain.RerollModifierHint || loadedPlain.RerollContractHint != plain.RerollContractHint || loadedPlain.RerollPerksHint != plain.RerollPerksHint || missing.ActionHint != null || Encoding.UTF8.GetByteCount(MakeSnapshot()) > ChaosNetwork.MaxSnapshotBytes)
                 throw new InvalidOperationException("Plain menu snapshot roundtrip/fallback/bounds failed.");
             // With progression floor 0 only floor 1 counts as unlocked, and with floor 2 it is
             // floor 3. Endless mode caps this at 4, and negative game floors never count.
@@ -519,7 +519,7 @@ namespace ChaosNight
                 RestoreNativeTarget(GameManager.Instance);
             }
             // The previous input layer is restored only if the overlay still owns input.
-            if (uiWasOpen && InputEvents.ActiveLayer == InputLayer.UI_INPUT)
+            if (inputWasBlocked && InputEvents.ActiveLayer == InputLayer.UI_INPUT)
                 InputEvents.ActiveLayer = previousLayer;
             if (roundTravel != null) roundTravel.Dispose();
             if (npcCombat != null) npcCombat.Dispose();

@@ -54,7 +54,7 @@ namespace ChaosNight
         bool policeBailInputSubscribed;
         bool policeBailELatched;
         bool policeBailKeyReleased;
-        bool policeBailLastBlocked;
+        bool policeBailLastVisible;
         float policeBailNextAck;
         StatsLedger statsLifetime;
         StatsLedger statsRun;
@@ -104,7 +104,7 @@ namespace ChaosNight
         bool compatible;
         bool inDay;
         bool quotaChanged;
-        bool uiWasOpen;
+        bool inputWasBlocked;
         bool checkpointLoaded;
         bool daySuspended;
         bool wasHost;
@@ -193,10 +193,10 @@ namespace ChaosNight
             List<NetworkConnectionToClient> ready = new List<NetworkConnectionToClient>();
             foreach (NetworkConnectionToClient connection in NetworkServer.connections.Values)
             {
-                ulong proof;
+                ulong player;
                 // A single unverified connection withholds the whole party, so party features
                 // never run for an unresolved player.
-                if (!SessionIdentity.TryResolve(SessionPlayerProof(connection), out proof)) return null;
+                if (!SessionIdentity.TryResolve(SessionPlayerProof(connection), out player)) return null;
                 ready.Add(connection);
             }
             ready.Sort((a, b) => a.connectionId.CompareTo(b.connectionId));
@@ -298,10 +298,10 @@ namespace ChaosNight
         /// </summary>
         bool AuthenticAllInPlayer(PlayerProfile player)
         {
-            ulong profile;
+            ulong resolvedId;
             return NetworkServer.active && player != null && player.isServer &&
-                   SessionIdentity.TryResolve(SessionPlayerProof(player.connectionToClient), out profile) &&
-                   profile == player.steamId &&
+                   SessionIdentity.TryResolve(SessionPlayerProof(player.connectionToClient), out resolvedId) &&
+                   resolvedId == player.steamId &&
                    player.connectionToClient != null && player.connectionToClient.identity != null &&
                    ReferenceEquals(player.connectionToClient.identity.GetComponent<PlayerProfile>(), player);
         }
@@ -312,7 +312,7 @@ namespace ChaosNight
             {
                 return;
             }
-            string actor = DisplayText(buyer.playerName, 96);
+            string actor = DisplayText(buyer.playerName, ChaosNetwork.MaxCompletionActorBytes);
             if (string.IsNullOrWhiteSpace(actor))
             {
                 actor = "A player";
@@ -581,8 +581,7 @@ namespace ChaosNight
         {
             policeBailJournal = new PoliceBailJournal(Paths.ConfigPath);
             policeBailHud = new ChaosPoliceBailHud(transform);
-            network.BailContinueRequested +=
-                new Action<NetworkConnectionToClient, ChaosNetwork.BailContinue>(ReceivePoliceBailContinue);
+            network.BailContinueRequested += ReceivePoliceBailContinue;
             InputSystem.onAfterUpdate += CapturePoliceBailContinue;
             policeBailInputSubscribed = true;
         }
@@ -665,7 +664,7 @@ namespace ChaosNight
                 value.Day != day || value.ChapterKey != chapter || string.IsNullOrEmpty(value.RunEpoch) ||
                 value.RunEpoch.Length != 32 || value.FinancialDayKey !=
                 PoliceFinancialDayKey(current, day, chapter, value.RunEpoch) ||
-                value.Incidents == null || value.Incidents.Length > 256 ||
+                value.Incidents == null || value.Incidents.Length > PoliceBailCoordinator.MaximumCommittedIncidents ||
                 value.LastRequestId < 0L || value.LastRequestId >= long.MaxValue ||
                 value.LastRevision < 0L || value.LastRevision >= long.MaxValue)
             {
@@ -733,7 +732,7 @@ namespace ChaosNight
                     (receipt.Reason != PoliceBailReason.Arrest &&
                      receipt.Reason != PoliceBailReason.Surrender) ||
                     receipt.Players == null || receipt.Players.Length == 0 ||
-                    receipt.Players.Length > 6 || receipt.ContinuedPlayers == null ||
+                    receipt.Players.Length > PoliceBailCoordinator.MaximumPlayers || receipt.ContinuedPlayers == null ||
                     receipt.WaivedPlayers == null ||
                     (receipt.Phase != PoliceBailPhase.Reserved &&
                      receipt.Phase != PoliceBailPhase.AwaitingHome &&
